@@ -25,7 +25,7 @@ namespace DSPMolecularHub
     /// 3）改配方时重建分配：新布局下没有筛选格的旧库存、共享格不足时多出的库存都退回玩家背包。
     /// 4）配方变化后刷新 entityNeeds，外部分拣器才会按需投料。
     /// </summary>
-    internal sealed class HubComponent
+    internal sealed partial class HubComponent
     {
         // ====== 分配状态（只读暴露） ======
         private bool allocOk;

@@ -612,6 +612,7 @@ internal static class HubRegistry
                         entityId = kv.Key,
                         recipes = hub.ExportRecipes(),
                         slotPoolIds = hub.ExportSlotPoolIds(),
+                        feedLevels = hub.ExportSlotFeedLevels(),
                         busItems = new int[0],
                         busCounts = new int[0],
                     });
@@ -676,6 +677,7 @@ internal static class HubRegistry
                 }
                 hub.AdoptSlotPoolIds(rec.slotPoolIds);
                 hub.ImportRecipes(rec.recipes);
+                hub.AdoptSlotFeedLevels(rec.feedLevels);
                 // 旧存档里的总线物品：迁入枢纽。
                 if (rec.busItems != null && rec.busCounts != null && rec.busItems.Length != 0)
                 {
@@ -702,6 +704,7 @@ internal static class HubRegistry
         public int entityId;
         public int[] recipes = new int[0];
         public int[] slotPoolIds = new int[0];
+        public int[] feedLevels = new int[0];
         // 旧版总线物品字段：新存档写空数组，仅用于读取旧存档。
         public int[] busItems = new int[0];
         public int[] busCounts = new int[0];

@@ -215,9 +215,8 @@ namespace DSPMolecularHub
                 }
                 else
                 {
-                    // persist: false, so this test recipe is not written the way a normal slot
-                    // change would be.
-                    hb.SetSlotRecipe(0, testRecipe, persist: false);
+                    // refund: false, so no displaced stock is returned for this test recipe.
+                    hb.SetSlotRecipe(0, testRecipe, refund: false);
                     RecipeProto rp = LDB.recipes.Select(testRecipe);
                     if (rp != null && rp.Items != null && rp.Items.Length > 0)
                     {
@@ -424,7 +423,7 @@ namespace DSPMolecularHub
 
                 // 仓库按钮：打开接管窗口，再触发「原版仓库」
                 HubWindow.OpenFor(hubEntity);
-                HubWindow.Instance.OpenVanillaStorage(ignoreAvailable: false);
+                HubWindow.Instance.OpenVanillaStorage(rememberReopen: false);
                 // Passes only if the vanilla window is open and bound to this hub's own storage
                 // id.
                 bool storageOpened = game.storageWindow.active && game.storageWindow.storageId == vanillaStorageId;

@@ -1,0 +1,21 @@
+// The start: plays the host's part. BepInEx loads CommonAPI and then the plug-in (a GameObject gets the Plugin
+// component, so Awake runs), CommonAPI reports the game's protos loaded, the game starts a session and runs frames.
+using System;
+using CommonAPI;
+using CommonAPI.Systems;
+using DSPMolecularHub;
+using UnityEngine;
+
+internal static class Program
+{
+    private static void Main(string[] args)
+    {
+        int frames = args.Length > 0 ? int.Parse(args[0]) : 120;
+        CommonAPIPlugin.Load();
+        new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        ProtoRegistry.FinishLoading();
+        GameMain.StartSession(1234);
+        for (int i = 0; i < frames; i++) EngineLoop.Frame();
+        GameMain.End();
+    }
+}
