@@ -13,6 +13,9 @@ internal static class Program
         int frames = args.Length > 0 ? int.Parse(args[0]) : 120;
         CommonAPIPlugin.Load();
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        // The mods BepInEx loads after this plug-in: DSPQualitySystem, IcarusII.
+        System.Reflection.Assembly.Load("DSPQualitySystem");
+        System.Reflection.Assembly.Load("IcarusII");
         ProtoRegistry.FinishLoading();
         GameMain.StartSession(1234);
         for (int i = 0; i < frames; i++) EngineLoop.Frame();

@@ -1408,13 +1408,13 @@ namespace DSPMolecularHub
         /// <summary>如果该实体在工厂里已经有之前分配过的装配机组件，直接认领，避免重复分配。</summary>
         private void ReuseExistingSlots()
         {
-            // Scans live pool entries from 1 up to assemblerCount that are not yet registered,
+            // Scans live pool entries from 1 up to assemblerCursor that are not yet registered,
             // claiming those tied to this entity or, in storage mode, detached entries carrying
             // this hub's pcId. Each claim fills the first empty slot index and records its recipe
             // in lastSeenRecipe. The scan stops once all eight slots are filled.
             FactorySystem fs = (factory != null) ? factory.factorySystem : null;
             if (fs == null || fs.assemblerPool == null) return;
-            for (int i = 1; i < Mathf.Min(fs.assemblerCount, fs.assemblerPool.Length); i++)
+            for (int i = 1; i < Mathf.Min(fs.assemblerCursor, fs.assemblerPool.Length); i++)
             {
                 // 跳过已经在 slotIds 中的组件
                 if (fs.assemblerPool[i].id == i && !IsSlotRegistered(i))
@@ -1900,8 +1900,8 @@ namespace DSPMolecularHub
                     if (poolId > 0 && poolId < fs.assemblerPool.Length)
                     {
                         AssemblerComponent slot = fs.assemblerPool[poolId];
-                        // Only entries tied to this entity count here.
-                        if (slot.id == poolId && slot.entityId == entityId)
+                        // Only entries tied to this entity count here (detached ones in storage mode).
+                        if (slot.id == poolId && (slot.entityId == entityId || (HubConst.StorageMode && slot.entityId == 0)))
                         {
                             if (slot.replicating) anySlotWorking = true;
                             if (slot.recipeId > 0)

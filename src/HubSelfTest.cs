@@ -132,7 +132,7 @@ namespace DSPMolecularHub
             float best = float.MaxValue;
             int refId = 0;
             // Index 0 is skipped; a slot whose id differs from its index is free.
-            for (int i = 1; i < factory.entityCount; i++)
+            for (int i = 1; i < factory.entityCursor; i++)
             {
                 EntityData e = factory.entityPool[i];
                 if (e.id != i || e.protoId <= 0) continue;
@@ -439,9 +439,9 @@ namespace DSPMolecularHub
 
                 HubWindow.CloseCurrent();
 
-                // 存档结构：新 trailer 版本号应为 3；v2 总线迁移后物品总量应增加
+                // 存档结构：新 trailer 版本号应为 5；v2 总线迁移后物品总量应增加
                 HubSaveStore.TrailerFile tf = new HubSaveStore.TrailerFile();
-                Log($"[P4-TEST] 存档结构：新 TrailerFile.version={tf.version} → {(tf.version == 3 ? "通过" : "失败")}");
+                Log($"[P4-TEST] 存档结构：新 TrailerFile.version={tf.version} → {(tf.version == 5 ? "通过" : "失败")}");
 
                 int itemsBefore = hub.DebugTotalItems();
                 // This adds 5 real items to the hub and is not undone afterwards.

@@ -1735,7 +1735,7 @@ namespace DSPMolecularHub
             {
                 if (matFrames[i] == null || matIcons[i] == null || matCounts[i] == null)
                     continue;
-                int item = (i < matShown) ? matItems[i] : 0;
+                int item = matItems[i] = (i < matShown) ? matItems[i] : 0;
                 bool flashing = Time.realtimeSinceStartup < matFlashUntil;
 
                 if (item <= 0)

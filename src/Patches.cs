@@ -255,6 +255,9 @@ internal static class Patches
         {
             HubComponent hub = HoveredHub();
             if (hub == null || GameMain.mainPlayer == null) return;
+            QuickFillCache.Clear();
+            foreach (StorageComponent.GRID g in GameMain.mainPlayer.package.grids)
+                if (g.itemId > 0 && g.count > 0 && !QuickFillCache.Contains(g.itemId)) QuickFillCache.Add(g.itemId);
             // With nothing in hand, the fill-in key takes items out instead of putting them in.
             int n = GameMain.mainPlayer.inhandItemId > 0
                 ? hub.QuickFill(GameMain.mainPlayer, QuickFillCache)

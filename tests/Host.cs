@@ -19,6 +19,9 @@ public sealed class Host
         File.Delete(Path.Combine(PluginDir, "hot-tune.txt"));
         CommonAPIPlugin.Load();
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        // The mods BepInEx loads after this plug-in (by name, so their assemblies load only now).
+        System.Reflection.Assembly.Load("DSPQualitySystem");
+        System.Reflection.Assembly.Load("IcarusII");
         ProtoRegistry.FinishLoading();
     }
 

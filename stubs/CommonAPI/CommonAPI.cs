@@ -23,6 +23,7 @@ namespace CommonAPI
         {
             if (loaded) return;
             loaded = true;
+            // One patch holds for every ProtoSet<T>: their Select shares its code.
             new Harmony("dsp.common-api.CommonAPI").Patch(AccessTools.Method(typeof(ProtoSet<ItemProto>), "Select"),
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(ProtoSet_Patch), nameof(ProtoSet_Patch.ChangeSelectDefault))));
         }
@@ -77,7 +78,7 @@ namespace CommonAPI.Systems
 
         public static int GetGridIndex(int tab, int x, int y) { return tab * 1000 + y * 100 + x; }
 
-        public static IconDesc GetDefaultIconDesc(Color faceColor, Color sideColor) { return new IconDesc { faceColor = faceColor, sideColor = sideColor }; }
+        public static IconDesc GetDefaultIconDesc(Color faceColor, Color sideColor) { return new IconDesc(); }
 
         /// <summary>A model whose prefabDesc is built from prefabPath when loading finishes; materials, if given, replace the prefab's.</summary>
         public static ModelProto RegisterModel(int id, string prefabPath, Material[] materials, int rendererType)
@@ -93,7 +94,7 @@ namespace CommonAPI.Systems
         public static ItemProto RegisterItem(int id, string name, string description, string iconPath, int gridIndex, int stackSize, EItemType type, IconDesc iconDesc)
         {
             CheckScope();
-            var item = new ItemProto { ID = id, Name = name, IconPath = iconPath, GridIndex = gridIndex, StackSize = stackSize, Type = type };
+            var item = new ItemProto { ID = id, Name = name, IconPath = iconPath, GridIndex = gridIndex, StackSize = stackSize };
             LDB.items.Add(item);
             items.Add(item);
             return item;
@@ -104,7 +105,6 @@ namespace CommonAPI.Systems
         {
             item.ModelIndex = model.ID;
             item.DescFields = descFields;
-            item.BuildIndex = buildIndex;
         }
 
         public static RecipeProto RegisterRecipe(int id, ERecipeType type, int time, int[] input, int[] inCounts, int[] output, int[] outCounts,
@@ -120,7 +120,7 @@ namespace CommonAPI.Systems
             int[] jellos, int[] jelloCounts, long hashNeeded, int[] unlockRecipes, Vector2 position)
         {
             CheckScope();
-            var tech = new TechProto { ID = id, Name = name, PreTechs = preTechs, Items = jellos, ItemPoints = jelloCounts, HashNeeded = hashNeeded, UnlockRecipes = unlockRecipes };
+            var tech = new TechProto { ID = id, Name = name, PreTechs = preTechs, Items = jellos, ItemPoints = jelloCounts, UnlockRecipes = unlockRecipes };
             LDB.techs.Add(tech);
             return tech;
         }

@@ -3,9 +3,9 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum EObjectType { Entity = 0, Prebuild = 1, Vein = 2, Vegetable = 3 }
+public enum EObjectType { Entity = 0, Prebuild = 1 }
 
-public enum EStorageType { Default = 0, Fuel = 1, Filtered = 2, DeliveryFiltered = 3 }
+public enum EStorageType { Default = 0, Filtered = 2, DeliveryFiltered = 3 }
 
 public struct EntityData
 {
@@ -23,6 +23,7 @@ public struct PrebuildData
     public int id;
     public short protoId;
     public Vector3 pos;
+    public string content;
 }
 
 public struct SignData { public uint signType, iconType, iconId0; public float count0; }
@@ -115,7 +116,7 @@ public struct InserterComponent
 {
     public int id, entityId, pcId;
     public int insertTarget, pickTarget;
-    public short insertOffset, pickOffset;
+    public short insertOffset;
     public uint insertTargetTypedId;
     public EInserterStage stage;
     public bool careNeeds;
@@ -126,7 +127,6 @@ public struct PowerConsumerComponent
 {
     public int id, entityId, networkId;
     public long requiredEnergy, workEnergyPerTick, idleEnergyPerTick;
-    public long servedEnergy;
 
     public void SetRequiredEnergy(bool working, int permillage) { requiredEnergy = working ? workEnergyPerTick * permillage / 1000 : idleEnergyPerTick; }
 }

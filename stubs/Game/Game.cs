@@ -101,12 +101,13 @@ public class PlayerController
 {
     public Player player;
     public PlayerAction_Inspect actionInspect;
-    public PlayerAction_Build actionBuild = new PlayerAction_Build();
+    public PlayerAction_Build actionBuild;
 
     public PlayerController(Player player)
     {
         this.player = player;
         actionInspect = new PlayerAction_Inspect(player);
+        actionBuild = new PlayerAction_Build(player);
     }
 }
 
@@ -139,9 +140,24 @@ public class PlayerAction_Inspect
     public void FastTakeOut() { onFastTakeOut?.Invoke(); }
 }
 
+/// <summary>The build tool: the ghosts (prebuilds) it places carry the copied building parameters.</summary>
 public class PlayerAction_Build
 {
+    public Player player;
     public bool active;
+
+    public PlayerAction_Build(Player player) { this.player = player; }
+
+    /// <summary>Host: the player places a building with the tool; its ghost takes the template's content. Returns the prebuild id.</summary>
+    public int CreatePrebuild(int protoId, Vector3 pos)
+    {
+        active = true;
+        PlanetFactory f = player.factory;
+        int id = f.prebuildCursor++;
+        if (id >= f.prebuildPool.Length) Array.Resize(ref f.prebuildPool, f.prebuildPool.Length * 2);
+        f.prebuildPool[id] = new PrebuildData { id = id, protoId = (short)protoId, pos = pos, content = BuildingParameters.template.content };
+        return id;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Close() { active = false; }
@@ -177,7 +193,8 @@ public struct BuildingParameters
         return true;
     }
 
-    /// <summary>Applies a blueprint's or paste's parameters to an entity built from a prebuild.</summary>
+    /// <summary>Applies a prebuild's parameters to the entity built from it (PlanetFactory.AddEntityDataWithComponents calls it); the
+    /// stand-in's buildings take nothing from the content.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ApplyPrebuildParametersToEntity(int entityId, string content, PlanetFactory factory) { }
 

@@ -10,7 +10,7 @@ public class StorageComponent
         public int itemId, filter, count, inc, stackSize;
     }
 
-    public int id, entityId, previous, next, bottom, top;
+    public int id, entityId, next, bottom;
     public EStorageType type;
     public int size, bans;
     public GRID[] grids;
@@ -134,7 +134,6 @@ public class FactorySystem
     public PlanetData planet;
     public AssemblerComponent[] assemblerPool = new AssemblerComponent[32];
     public int assemblerCursor = 1;
-    public int assemblerCount;
     public InserterComponent[] inserterPool = new InserterComponent[32];
     public int inserterCursor = 1;
 
@@ -147,14 +146,12 @@ public class FactorySystem
         if (id == assemblerCursor) assemblerCursor++;
         if (id >= assemblerPool.Length) Array.Resize(ref assemblerPool, assemblerPool.Length * 2);
         assemblerPool[id] = new AssemblerComponent { id = id, entityId = entityId, speed = speed };
-        assemblerCount++;
         factory.entityPool[entityId].assemblerId = id;
         return id;
     }
 
     public void RemoveAssemblerComponent(int id)
     {
-        if (assemblerPool[id].id != 0) assemblerCount--;
         assemblerPool[id] = default;
     }
 
@@ -213,8 +210,6 @@ public class FactorySystem
 public class PlanetData
 {
     public int id, index;
-    public string displayName = "Planet";
-    public float radius = 200f;
     public PlanetFactory factory;
     public bool factoryLoaded;
     public FactorySystem factorySystem => factory != null ? factory.factorySystem : null;
@@ -274,6 +269,17 @@ public class PlanetFactory
                 factorySystem.assemblerPool[a].pcId = entityPool[id].powerConId;
             }
         }
+        if (prebuildId > 0 && prebuildPool[prebuildId].id == prebuildId) BuildingParameters.ApplyPrebuildParametersToEntity(id, prebuildPool[prebuildId].content, this);
+        return id;
+    }
+
+    /// <summary>A prebuild's construction finishes: it becomes an entity with its parameters and leaves the prebuild pool.</summary>
+    public int BuildFinally(int prebuildId)
+    {
+        if (prebuildId <= 0 || prebuildId >= prebuildCursor || prebuildPool[prebuildId].id != prebuildId) return 0;
+        PrebuildData pb = prebuildPool[prebuildId];
+        int id = AddEntityDataWithComponents(new EntityData { protoId = pb.protoId, modelIndex = (short)LDB.items.Select(pb.protoId).ModelIndex, pos = pb.pos }, prebuildId);
+        prebuildPool[prebuildId] = default;
         return id;
     }
 

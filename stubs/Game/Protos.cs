@@ -6,7 +6,7 @@ using UnityEngine;
 
 public enum ERecipeType { None, Smelt, Chemical, Refine, Assemble, Particle, Exchange, PhotonStore, Fractionate, Research }
 
-public enum EItemType { Resource, Material, Component, Logistics, Production, Matrix }
+public enum EItemType { Production }
 
 public class Proto
 {
@@ -70,16 +70,12 @@ public class PrefabDesc
     }
 }
 
-public class IconDesc
-{
-    public Color faceColor, sideColor;
-}
+public class IconDesc { }
 
 public class ItemProto : Proto
 {
-    public EItemType Type;
     public string IconPath;
-    public int GridIndex, StackSize, ModelIndex, BuildIndex;
+    public int GridIndex, StackSize, ModelIndex;
     public int[] DescFields;
     public PrefabDesc prefabDesc;
     public Sprite _iconSprite;
@@ -129,7 +125,6 @@ public class ModelProto : Proto
 public class TechProto : Proto
 {
     public int[] PreTechs, PreTechsImplicit, Items, ItemPoints, UnlockRecipes;
-    public long HashNeeded;
 }
 
 /// <summary>The game's proto database. The vanilla entries are seeded when LDB is first used.</summary>
@@ -164,32 +159,31 @@ public static class LDB
             isPowerConsumer = true, workEnergyPerTick = 45000, idleEnergyPerTick = 1600,
             isAssembler = true, assemblerSpeed = 30000, assemblerRecipeType = ERecipeType.Assemble,
         };
-        for (int id = 1; id <= 620; id++) models.Add(new ModelProto { ID = id, Name = "Model " + id });
+        for (int id = 1; id <= 620; id++) models.Add(new ModelProto { ID = id });
         ModelProto mk4 = models.Select(456);
-        mk4.Name = "Assembling Machine Mk.IV";
         mk4.PrefabPath = mk4Path;
-        mk4.HpMax = 300; mk4.HpUpgrade = 50; mk4.HpRecover = 5; mk4.ObjectType = 0; mk4.RendererType = 0; mk4.RotSymmetry = 1; mk4.Order = 456;
+        mk4.HpMax = 300; mk4.HpUpgrade = 50; mk4.HpRecover = 5; mk4.RotSymmetry = 1; mk4.Order = 456;
         mk4.Preload();
 
-        void Item(int id, string name, EItemType type, int stack, Color color, string icon = null)
+        void Item(int id, string name, int stack, Color color, string icon = null)
         {
             icon = icon ?? "Icons/ItemRecipe/item-" + id;
-            var tex = new Texture2D(80, 80);
+            var tex = new Texture2D(80, 80, TextureFormat.RGBA32, false);
             var pix = new Color[80 * 80];
             for (int i = 0; i < pix.Length; i++) pix[i] = color;
             tex.SetPixels(pix);
             icons[icon] = Sprite.Create(tex, new Rect(0, 0, 80, 80), new Vector2(0.5f, 0.5f));
-            items.Add(new ItemProto { ID = id, Name = name, Type = type, StackSize = stack, IconPath = icon });
+            items.Add(new ItemProto { ID = id, Name = name, StackSize = stack, IconPath = icon });
         }
-        Item(1001, "Iron Ore", EItemType.Resource, 100, new Color(0.45f, 0.5f, 0.6f));
-        Item(1101, "Iron Ingot", EItemType.Material, 100, new Color(0.7f, 0.72f, 0.75f));
-        Item(1201, "Gear", EItemType.Component, 100, new Color(0.8f, 0.7f, 0.4f));
-        Item(1301, "Circuit Board", EItemType.Component, 200, new Color(0.2f, 0.6f, 0.3f));
-        Item(1305, "Quantum Chip", EItemType.Component, 100, new Color(0.3f, 0.4f, 0.9f));
-        Item(2014, "Pile Sorter", EItemType.Logistics, 50, new Color(0.9f, 0.9f, 0.9f));
-        Item(2305, "Assembling Machine Mk.III", EItemType.Production, 50, new Color(0.3f, 0.5f, 0.8f));
-        Item(2318, "Assembling Machine Mk.IV", EItemType.Production, 50, new Color(0.15f, 0.15f, 0.18f), "Icons/ItemRecipe/assembler-4");
-        Item(6006, "Universe Matrix", EItemType.Matrix, 200, new Color(1f, 1f, 1f));
+        Item(1001, "Iron Ore", 100, new Color(0.45f, 0.5f, 0.6f));
+        Item(1101, "Iron Ingot", 100, new Color(0.7f, 0.72f, 0.75f));
+        Item(1201, "Gear", 100, new Color(0.8f, 0.7f, 0.4f));
+        Item(1301, "Circuit Board", 200, new Color(0.2f, 0.6f, 0.3f));
+        Item(1305, "Quantum Chip", 100, new Color(0.3f, 0.4f, 0.9f));
+        Item(2014, "Pile Sorter", 50, new Color(0.9f, 0.9f, 0.9f));
+        Item(2305, "Assembling Machine Mk.III", 50, new Color(0.3f, 0.5f, 0.8f));
+        Item(2318, "Assembling Machine Mk.IV", 50, new Color(0.15f, 0.15f, 0.18f), "Icons/ItemRecipe/assembler-4");
+        Item(6006, "Universe Matrix", 200, new Color(1f, 1f, 1f));
         ItemProto mk4Item = items.Select(2318);
         mk4Item.ModelIndex = 456;
         mk4Item.DescFields = new[] { 22, 11, 12 };

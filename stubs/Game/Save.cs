@@ -10,7 +10,7 @@ public static class GameSave
     public static bool AllowRecursive = false;
     private static readonly byte[] Magic = { (byte)'V', (byte)'F', (byte)'S', (byte)'A', (byte)'V', (byte)'E' };
 
-    public static string SavePath(string saveName) { return GameConfig.gameSaveFolder + saveName + saveExt; }
+    public static string SavePath(string saveName) { return GameConfig.gameSaveFolder + CommonUtils.ValidFileName(saveName) + saveExt; }
 
     /// <summary>Writes the session (seed, history, player package, the local factory) to the save file.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -38,15 +38,16 @@ public static class GameSave
         return true;
     }
 
-    /// <summary>Reads the save file up to the length in its header and brings the session back; the factory through PlanetFactory.Import.</summary>
+    /// <summary>Reads the save file, refused when the length in its header is not the file's, and brings the session back; the factory
+    /// through PlanetFactory.Import. Bytes past the game's data are never read.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool LoadCurrentGame(string saveName)
     {
         string path = SavePath(saveName);
         if (!File.Exists(path)) return false;
         byte[] all = File.ReadAllBytes(path);
-        long headerLen = BitConverter.ToInt64(all, 6);
-        using (var r = new BinaryReader(new MemoryStream(all, 0, (int)headerLen)))
+        if (all.Length < 14 || BitConverter.ToInt64(all, 6) != all.Length) return false;
+        using (var r = new BinaryReader(new MemoryStream(all)))
         {
             r.ReadBytes(14);
             if (GameMain.data != null) GameMain.End();
@@ -164,12 +165,10 @@ public static class GameSave
         FactorySystem fs = f.factorySystem;
         fs.assemblerCursor = r.ReadInt32();
         fs.assemblerPool = new AssemblerComponent[Math.Max(32, fs.assemblerCursor + 1)];
-        fs.assemblerCount = 0;
         for (int i = 1; i < fs.assemblerCursor; i++)
         {
             int id = r.ReadInt32(), entityId = r.ReadInt32(), pcId = r.ReadInt32(), recipeId = r.ReadInt32(), speed = r.ReadInt32(), time = r.ReadInt32();
             var a = new AssemblerComponent { id = id, entityId = entityId, pcId = pcId, speed = speed };
-            if (id != 0) fs.assemblerCount++;
             if (recipeId > 0) a.SetRecipe(recipeId, f.entitySignPool);
             a.time = time;
             a.served = ReadInts(r) ?? a.served; a.incServed = ReadInts(r) ?? a.incServed; a.produced = ReadInts(r) ?? a.produced;

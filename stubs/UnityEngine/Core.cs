@@ -78,6 +78,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
+        public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
     }
 
     public class Behaviour : Component
@@ -208,6 +209,15 @@ namespace UnityEngine
             foreach (Component c in components)
                 if (c is T t && !c.destroyed) return t;
             return default(T);
+        }
+
+        /// <summary>Every live component of that type, in the order added (how the event system finds a click's handlers).</summary>
+        public T[] GetComponents<T>()
+        {
+            var list = new List<T>();
+            foreach (Component c in components)
+                if (c is T t && !c.destroyed) list.Add(t);
+            return list.ToArray();
         }
 
         public T GetComponentInParent<T>()

@@ -16,8 +16,6 @@ namespace UnityEngine
         public int width { get; private set; }
         public int height { get; private set; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             Resize(width, height);
