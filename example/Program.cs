@@ -18,6 +18,8 @@ internal static class Program
         System.Reflection.Assembly.Load("IcarusII");
         ProtoRegistry.FinishLoading();
         GameMain.StartSession(1234);
+        // The session's world: one Mk.IV assembler already stands near the player.
+        GameMain.localPlanet.factory.AddEntityDataWithComponents(new EntityData { protoId = 2318, modelIndex = 456, pos = new Vector3(0f, 200f, 5f) }, 0);
         for (int i = 0; i < frames; i++) EngineLoop.Frame();
         GameMain.End();
     }
