@@ -39,6 +39,9 @@ public sealed class Host
         for (int i = 0; i < n; i++) EngineLoop.Frame();
     }
 
+    /// <summary>The storage on an entity (the hub's 60 grids).</summary>
+    public static StorageComponent StorageOf(PlanetFactory f, int entityId) { return f.factoryStorage.storagePool[f.entityPool[entityId].storageId]; }
+
     /// <summary>The player places a hub: the game adds the entity with its components.</summary>
     public static int PlaceHub(PlanetFactory factory)
     {

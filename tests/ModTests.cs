@@ -12,8 +12,6 @@ using Xunit;
 [Collection("host")]
 public class ModTests
 {
-    private static StorageComponent StorageOf(PlanetFactory f, int entityId) { return f.factoryStorage.storagePool[f.entityPool[entityId].storageId]; }
-
     [Fact]
     public void The_hub_icon_is_the_assembler_icon_recoloured_or_the_png_beside_the_dll()
     {
@@ -110,7 +108,7 @@ public class ModTests
         int id = Host.PlaceHub(f);
         HubComponent hub = HubRegistry.FindByEntity(f, id);
         hub.SetSlotRecipe(0, 2);
-        StorageComponent st = StorageOf(f, id);
+        StorageComponent st = Host.StorageOf(f, id);
         st.AddItem(1101, 20, 40, out _);   // level 2 iron ingots
         DSPQualitySystem.QualityData.SetBuildingInc(f.planet.id, id, 10);   // from 10 points a cycle rises 2 levels
         try

@@ -6,8 +6,6 @@ using Xunit;
 [Collection("host")]
 public class RuntimeTests
 {
-    private static StorageComponent StorageOf(PlanetFactory f, int entityId) { return f.factoryStorage.storagePool[f.entityPool[entityId].storageId]; }
-
     private static ref AssemblerComponent Slot(PlanetFactory f, HubComponent hub, int i) { return ref f.factorySystem.assemblerPool[hub.GetSlotPoolId(i)]; }
 
     private static int[] Filters(StorageComponent st) { return st.grids.Select(g => g.filter).ToArray(); }
@@ -19,7 +17,7 @@ public class RuntimeTests
         int id = Host.PlaceHub(f);
         HubComponent hub = Assert.Single(HubRegistry.All);
         Assert.Equal(id, hub.entityId);
-        Assert.Equal(60, StorageOf(f, id).size);
+        Assert.Equal(60, Host.StorageOf(f, id).size);
         Assert.Equal(0, f.entityPool[id].assemblerId);
         int[] pools = Enumerable.Range(0, 8).Select(hub.GetSlotPoolId).ToArray();
         Assert.Equal(8, pools.Distinct().Count(p => p > 0));
@@ -35,7 +33,7 @@ public class RuntimeTests
         HubComponent hub = HubRegistry.FindByEntity(f, id);
         Assert.True(hub.TrySetSlotRecipe(0, 4, out _));   // 1301 + 1201 -> 1305
         Assert.True(hub.TrySetSlotRecipe(1, 2, out _));   // 1101 -> 1201
-        StorageComponent st = StorageOf(f, id);
+        StorageComponent st = Host.StorageOf(f, id);
         Assert.Equal(new[] { 1101, 1201, 1301, 1305, 1201 }, Filters(st).Take(5));
         Assert.All(Filters(st).Skip(5), x => Assert.Equal(0, x));
         Assert.Equal(100, st.grids[3].stackSize);
@@ -52,7 +50,7 @@ public class RuntimeTests
         int id = Host.PlaceHub(f);
         HubComponent hub = HubRegistry.FindByEntity(f, id);
         hub.SetSlotRecipe(0, 2);
-        StorageComponent st = StorageOf(f, id);
+        StorageComponent st = Host.StorageOf(f, id);
         st.AddItem(1101, 20, 40, out _);
         Host.Frames(1);
         int hold = System.Math.Max(HotTune.HoldMul, HotTune.HoldFloor);
@@ -72,7 +70,7 @@ public class RuntimeTests
         int id = Host.PlaceHub(f);
         HubComponent hub = HubRegistry.FindByEntity(f, id);
         hub.SetSlotRecipe(0, 2);
-        StorageComponent st = StorageOf(f, id);
+        StorageComponent st = Host.StorageOf(f, id);
         st.AddItem(1101, 10, 0, out _);
         st.AddItem(1201, 7, 0, out _);
         Host.Frames(1);
@@ -92,7 +90,7 @@ public class RuntimeTests
         int id = Host.PlaceHub(f);
         HubComponent hub = HubRegistry.FindByEntity(f, id);
         hub.SetSlotRecipe(0, 2);
-        int[] before = Filters(StorageOf(f, id));
+        int[] before = Filters(Host.StorageOf(f, id));
         // A recipe of 58 inputs and one product needs 58 + 1 + 2 reserved = 61 grids.
         LDB.recipes.Add(new RecipeProto { ID = 9901, Name = "Too wide", Type = ERecipeType.Assemble, TimeSpend = 60,
             Items = Enumerable.Range(9000, 58).ToArray(), ItemCounts = Enumerable.Repeat(1, 58).ToArray(), Results = new[] { 9100 }, ResultCounts = new[] { 1 } });
@@ -101,7 +99,7 @@ public class RuntimeTests
             Assert.False(hub.TrySetSlotRecipe(0, rid, out string reason));
             Assert.NotEmpty(reason);
             Assert.Equal(2, hub.GetSlotRecipe(0));
-            Assert.Equal(before, Filters(StorageOf(f, id)));
+            Assert.Equal(before, Filters(Host.StorageOf(f, id)));
         }
         Assert.False(hub.TrySetSlotRecipe(1, 9901, out _));
         Assert.Equal(0, hub.GetSlotRecipe(1));
@@ -109,7 +107,7 @@ public class RuntimeTests
         LDB.recipes.Add(new RecipeProto { ID = 9902, Name = "Just fits", Type = ERecipeType.Assemble, TimeSpend = 60,
             Items = Enumerable.Range(9000, 57).ToArray(), ItemCounts = Enumerable.Repeat(1, 57).ToArray(), Results = new[] { 9100, 9000 }, ResultCounts = new[] { 1, 1 } });
         Assert.True(hub.TrySetSlotRecipe(0, 9902, out _));
-        Assert.Equal(Enumerable.Range(9000, 57).Append(9100).Append(0).Append(0), Filters(StorageOf(f, id)));
+        Assert.Equal(Enumerable.Range(9000, 57).Append(9100).Append(0).Append(0), Filters(Host.StorageOf(f, id)));
     }
 
     [Fact]
@@ -117,7 +115,7 @@ public class RuntimeTests
     {
         PlanetFactory f = Host.NewSession();
         int id = Host.PlaceHub(f);
-        StorageComponent st = StorageOf(f, id);
+        StorageComponent st = Host.StorageOf(f, id);
         Assert.Equal(6000, st.AddItem(1101, 6000, 0, out _));
         Assert.True(HubRegistry.FindByEntity(f, id).TrySetSlotRecipe(0, 2, out _));   // 1101 -> 1201 leaves 58 free grids
         Assert.Equal(5900, st.GetItemCount(1101));
@@ -132,8 +130,8 @@ public class RuntimeTests
         int id = Host.PlaceHub(f);
         HubComponent hub = HubRegistry.FindByEntity(f, id);
         hub.SetSlotRecipe(0, 2);
-        StorageOf(f, id).AddItem(1101, 30, 0, out _);
-        StorageOf(f, id).AddItem(1001, 5, 0, out _);
+        Host.StorageOf(f, id).AddItem(1101, 30, 0, out _);
+        Host.StorageOf(f, id).AddItem(1001, 5, 0, out _);
         Host.Frames(1);
         Slot(f, hub, 0).produced[0] = 2;
         int[] pools = Enumerable.Range(0, 8).Select(hub.GetSlotPoolId).ToArray();
@@ -150,7 +148,7 @@ public class RuntimeTests
         PlanetFactory f = Host.NewSession();
         int id = Host.PlaceHub(f);
         HubRegistry.FindByEntity(f, id).SetSlotRecipe(0, 2);
-        StorageOf(f, id).AddItem(1101, 30, 0, out _);
+        Host.StorageOf(f, id).AddItem(1101, 30, 0, out _);
         Host.Frames(1);
         int cursor = f.factorySystem.assemblerCursor;
         GameSave.SaveCurrentGame("rt-reload");
@@ -162,8 +160,8 @@ public class RuntimeTests
         Assert.Equal((id, 2), (hub.entityId, hub.GetSlotRecipe(0)));
         Assert.Equal(Enumerable.Range(1, 8), Enumerable.Range(0, 8).Select(hub.GetSlotPoolId));
         Assert.Equal(cursor, f.factorySystem.assemblerCursor);   // the saved slots are claimed, none made anew
-        Assert.Equal(30, StorageOf(f, id).GetItemCount(1101) + Slot(f, hub, 0).served[0]);
-        Assert.Equal(new[] { 1101, 1201 }, Filters(StorageOf(f, id)).Take(2));
+        Assert.Equal(30, Host.StorageOf(f, id).GetItemCount(1101) + Slot(f, hub, 0).served[0]);
+        Assert.Equal(new[] { 1101, 1201 }, Filters(Host.StorageOf(f, id)).Take(2));
     }
 
     [Fact]
@@ -203,7 +201,7 @@ public class RuntimeTests
         fs.inserterPool[ins[0]].filter = 1101;
         fs.inserterPool[ins[1]].filter = 1001;   // no grid takes ore: the front grids are filtered, the rest banned
         for (int t = 0; t < 3; t++) fs.GameTickInserters(t, true);
-        StorageComponent st = StorageOf(f, id);
+        StorageComponent st = Host.StorageOf(f, id);
         Assert.Equal((1101, 3), (st.grids[0].itemId, st.grids[0].count));
         Assert.Equal(0, st.GetItemCount(1001));
     }

@@ -14,7 +14,7 @@ public class WindowTests
     private static HubComponent hub;
     private static UIGame Ui => UIRoot.instance.uiGame;
     private static Player P => GameMain.mainPlayer;
-    private static StorageComponent HubStorage => f.factoryStorage.storagePool[f.entityPool[hubEntity].storageId];
+    private static StorageComponent HubStorage => Host.StorageOf(f, hubEntity);
 
     /// <summary>A fresh session with a placed hub, inspected as the player's click does, and one frame run.</summary>
     private static void OpenHub()
