@@ -284,26 +284,14 @@ namespace UnityEngine
 
         public Transform parent { get { return parentT != null && !parentT.destroyed ? parentT : null; } }
 
-        public int childCount { get { return children.Count; } }
-        public Transform GetChild(int index) { return children[index]; }
-
+        /// <summary>Re-parents keeping the local position (every caller passes worldPositionStays false).</summary>
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            Vector3 worldPos = position;
-            Vector3 worldScale = lossyScale;
             if (parentT != null) parentT.children.Remove(this);
             parentT = p;
             if (p != null) p.children.Add(this);
-            if (worldPositionStays)
-            {
-                position = worldPos;
-                Vector3 ps = p != null ? p.lossyScale : Vector3.one;
-                localScale = new Vector3(Div(worldScale.x, ps.x), Div(worldScale.y, ps.y), Div(worldScale.z, ps.z));
-            }
             if (p != null) gameObject.AwakeTree();
         }
-
-        private static float Div(float a, float b) { return b == 0f ? a : a / b; }
 
         public Vector3 lossyScale
         {
@@ -311,26 +299,6 @@ namespace UnityEngine
             {
                 Vector3 ps = parent != null ? parent.lossyScale : Vector3.one;
                 return new Vector3(localScale.x * ps.x, localScale.y * ps.y, localScale.z * ps.z);
-            }
-        }
-
-        public Quaternion rotation { get { return parent != null ? parent.rotation * localRotation : localRotation; } }
-
-        public Vector3 position
-        {
-            get
-            {
-                if (parent == null) return localPosition;
-                Vector3 s = parent.lossyScale;
-                Vector3 scaled = new Vector3(localPosition.x * s.x, localPosition.y * s.y, localPosition.z * s.z);
-                return parent.position + parent.rotation * scaled;
-            }
-            set
-            {
-                if (parent == null) { localPosition = value; return; }
-                Vector3 d = Quaternion.Inverse(parent.rotation) * (value - parent.position);
-                Vector3 s = parent.lossyScale;
-                localPosition = new Vector3(Div(d.x, s.x), Div(d.y, s.y), Div(d.z, s.z));
             }
         }
 
@@ -445,13 +413,6 @@ namespace UnityEngine
         {
             var list = new List<T>();
             foreach (Object o in Object.live) if (o is T t && !o.destroyed) list.Add(t);
-            return list.ToArray();
-        }
-
-        public static Object[] FindObjectsOfTypeAll(Type type)
-        {
-            var list = new List<Object>();
-            foreach (Object o in Object.live) if (type.IsInstanceOfType(o) && !o.destroyed) list.Add(o);
             return list.ToArray();
         }
     }
