@@ -34,8 +34,6 @@ public class GameStatData { public ProductionStatistics production = new Product
 public class GameData
 {
     public GameDesc gameDesc = new GameDesc();
-    public PlanetFactory[] factories = new PlanetFactory[8];
-    public int factoryCount;
     public Player mainPlayer;
     public PlanetData localPlanet;
 }
@@ -56,11 +54,10 @@ public static class GameMain
         history = new GameHistoryData();
         statistics = new GameStatData();
         var planet = new PlanetData { id = 103, index = 0 };
-        data.factories[0] = new PlanetFactory(planet, 0);
-        data.factoryCount = 1;
+        new PlanetFactory(planet, 0);
         statistics.production.factoryStatPool[0] = new FactoryProductionStat();
         data.localPlanet = planet;
-        data.mainPlayer = new Player { factory = planet.factory, planetData = planet };
+        data.mainPlayer = new Player { factory = planet.factory };
         UIRoot.CreateGameUI();
     }
 
@@ -77,18 +74,14 @@ public static class GameMain
 public class Player
 {
     public PlanetFactory factory;
-    public PlanetData planetData;
     public StorageComponent package = new StorageComponent(120);
     public PlayerController controller;
-    public int inhandItemId, inhandItemCount, inhandItemInc;
+    public int inhandItemId;
     public Vector3 position;
 
     public Player() { controller = new PlayerController(this); }
 
-    public void SetHandItems(int itemId, int count, int inc)
-    {
-        inhandItemId = itemId; inhandItemCount = count; inhandItemInc = inc;
-    }
+    public void SetHandItems(int itemId, int count, int inc) { inhandItemId = itemId; }
 
     /// <summary>Adds to the package; what does not fit is dropped (the real game throws it on the ground).</summary>
     public int TryAddItemToPackage(int itemId, int count, int inc, bool throwTrash, int objId = 0, bool playerOnly = false)
@@ -99,28 +92,22 @@ public class Player
 
 public class PlayerController
 {
-    public Player player;
-    public PlayerAction_Inspect actionInspect;
+    public PlayerAction_Inspect actionInspect = new PlayerAction_Inspect();
     public PlayerAction_Build actionBuild;
 
     public PlayerController(Player player)
     {
-        this.player = player;
-        actionInspect = new PlayerAction_Inspect(player);
         actionBuild = new PlayerAction_Build(player);
     }
 }
 
 public class PlayerAction_Inspect
 {
-    public Player player;
     public EObjectType inspectType;
     public int inspectId;
     public int hoveringEntityId;
     public event Action onFastFillIn;
     public event Action onFastTakeOut;
-
-    public PlayerAction_Inspect(Player player) { this.player = player; }
 
     /// <summary>The player inspects an object: the game UI is told of the change.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -131,13 +131,12 @@ public class FactoryStorage
 public class FactorySystem
 {
     public PlanetFactory factory;
-    public PlanetData planet;
     public AssemblerComponent[] assemblerPool = new AssemblerComponent[32];
     public int assemblerCursor = 1;
     public InserterComponent[] inserterPool = new InserterComponent[32];
     public int inserterCursor = 1;
 
-    public FactorySystem(PlanetFactory factory) { this.factory = factory; planet = factory.planet; }
+    public FactorySystem(PlanetFactory factory) { this.factory = factory; }
 
     public int NewAssemblerComponent(int entityId, int speed)
     {

@@ -70,7 +70,6 @@ public class UIGame : ManualBehaviour
     public UIStorageWindow storageWindow;
     public UIAssemblerWindow assemblerWindow;
     public UIBuildMenu buildMenu;
-    public UIInserterBuildTip inserterBuildTip;
     public bool inventoryOpened;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -81,7 +80,6 @@ public class UIGame : ManualBehaviour
         assemblerWindow.windowTrans = assemblerWindow.gameObject.AddComponent<RectTransform>();
         buildMenu = Child<UIBuildMenu>(transform, "Build Menu");
         buildMenu._OnCreate();
-        inserterBuildTip = Child<UIInserterBuildTip>(transform, "Inserter Build Tip");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -216,14 +214,10 @@ public class UIButton : MonoBehaviour, IPointerClickHandler
     public class Transition
     {
         public Graphic target;
-        public Color normalColor = Color.white, mouseoverColor = Color.white, pressedColor = Color.white, disabledColor = Color.white;
+        public Color normalColor = Color.white, mouseoverColor = Color.white, pressedColor = Color.white;
     }
 
-    public class TipSettings
-    {
-        public string tipTitle, tipText;
-        public float delay;
-    }
+    public class TipSettings { }
 
     public Transition[] transitions;
     public TipSettings tips;
@@ -298,12 +292,10 @@ public class UIRecipePicker : ManualBehaviour
 {
     private static Action<RecipeProto> onReturn;
     public static bool isOpened { get; private set; }
-    public static ERecipeType filter;
 
     public static void Popup(Vector2 pos, Action<RecipeProto> _onReturn, ERecipeType filter)
     {
         onReturn = _onReturn;
-        UIRecipePicker.filter = filter;
         isOpened = true;
     }
 
