@@ -275,6 +275,9 @@ namespace DSPMolecularHub
             // The selection is reset on every real open, so a slot chosen for a previous hub
             // cannot receive a picker result here.
             selectedSlot = -1;
+            // The rate read-out starts afresh for the hub bound now (a cleared recipe takes the
+            // reset branch in UpdateUI).
+            Array.Clear(rateLastRecipe, 0, rateLastRecipe.Length);
 
             UpdateUI();
             Plugin.Log.LogInfo(string.Format("已打开分子装配枢纽窗口（实体 {0}，槽位 {1} 个）"
@@ -314,7 +317,9 @@ namespace DSPMolecularHub
                 UIGame game = (UIRoot.instance != null && UIRoot.instance.uiGame != null)
                     ? UIRoot.instance.uiGame : null;
                 UIStorageWindow storage = (game != null) ? game.storageWindow : null;
-                if (storage != null && storage.active)
+                // Only the storage window on this hub's own storage is shut.
+                if (storage != null && storage.active && factory != null
+                    && storage.storageId == factory.entityPool[closedEntity].storageId)
                 {
                     // 直接关原版仓库窗，别走 ShutAllFunctionWindow
                     UIRoot.instance.uiGame.ShutStorageWindow();
@@ -1403,12 +1408,16 @@ namespace DSPMolecularHub
         {
             try
             {
+                // Both callers have ended the mirror, and no _OnClose runs for a window hidden
+                // here or left to another building, so the shifted position is put back now.
+                RestoreVanillaWindowPos();
                 UIGame game = (UIRoot.instance != null) ? UIRoot.instance.uiGame : null;
                 UIAssemblerWindow win = (game != null) ? game.assemblerWindow : null;
-                if (win == null || !win.active)
+                // Only the window showing this hub's mirrored slot is ours; another building's
+                // window the player just opened stays.
+                if (win == null || !win.active || hub == null
+                    || win.assemblerId != hub.GetSlotPoolId(vanillaSlot))
                     return;
-                // Setting assemblerId to 0 also satisfies UpdateUI's check, so the shifted window
-                // position gets restored on the next refresh.
                 win.assemblerId = 0;
                 win.gameObject.SetActive(false);
                 Plugin.Log.LogInfo("[mirror] 枢纽窗关闭 → 一并关掉只读镜像的原版制造台窗口");
@@ -1465,11 +1474,6 @@ namespace DSPMolecularHub
                     fs.assemblerPool[poolId].entityId = 0;
                     fs.assemblerPool[poolId].recipeId = sid;
                     fs.assemblerPool[poolId].recipeType = savedType;
-                    // Served counts are wiped along with the entityId reset, so the slot carries
-                    // no input tally built up while it was shown in the vanilla window.
-                    if (fs.assemblerPool[poolId].served != null)
-                        Array.Clear(fs.assemblerPool[poolId].served, 0,
-                            fs.assemblerPool[poolId].served.Length);
                 }
 
                 // The hub entity's assemblerId is cleared only if it still points at this pool id.

@@ -46,16 +46,22 @@ public class WindowTests
     {
         f = Host.NewSession();
         int first = Host.PlaceHub(f), second = Host.PlaceHub(f);
-        Assert.True(HubRegistry.FindByEntity(f, second).TrySetSlotRecipe(0, 2, out _));
+        Assert.True(HubRegistry.FindByEntity(f, first).TrySetSlotRecipe(0, 2, out _));
+        HubComponent hubB = HubRegistry.FindByEntity(f, second);
+        for (int s = 0; s < 2; s++) Assert.True(hubB.TrySetSlotRecipe(s, 2, out _));
         Inspect(second);
         Assert.False(IsOpen);
         Host.Frames(1);
         Assert.True(IsOpen);
-        Assert.StartsWith("槽1 Gear", Txt("grid/slot0/label"));
+        Assert.StartsWith("槽2 Gear", Txt("grid/slot1/label"));
         Assert.False(Ui.storageWindow.active);
+        f.factorySystem.assemblerPool[hubB.GetSlotPoolId(0)].cycleCount = 13;   // the game's assembler ran 13 cycles
+        Host.Frames(130);
+        Assert.NotEqual("槽1 Gear 0.0/min", Txt("grid/slot0/label"));
         Inspect(first);
         Host.Frames(1);
-        Assert.Equal("槽1（空）", Txt("grid/slot0/label"));
+        Assert.Equal("槽2（空）", Txt("grid/slot1/label"));
+        Assert.Equal("槽1 Gear 0.0/min", Txt("grid/slot0/label"));   // the rate starts afresh for this hub
     }
 
     [Fact]
@@ -75,8 +81,15 @@ public class WindowTests
 
         OpenHub();
         int box = f.AddEntityDataWithComponents(new EntityData { protoId = 2014 }, 0);
+        f.factoryStorage.NewStorageComponent(box, 20);
         Inspect(box);
         Assert.False(IsOpen);
+        Assert.True(Ui.storageWindow.active);   // the game opened the box's window; it stays
+
+        OpenHub();
+        Inspect(f.AddEntityDataWithComponents(new EntityData { protoId = 2318 }, 0));
+        Assert.False(IsOpen);
+        Assert.True(Ui.assemblerWindow.active);
 
         OpenHub();
         Ui.ShutAllFunctionWindow();
@@ -253,6 +266,7 @@ public class WindowTests
         OpenHub();
         Assert.True(hub.TrySetSlotRecipe(0, 2, out _));
         int pool = hub.GetSlotPoolId(0);
+        HubStorage.AddItem(1101, 50, 0, out _);
         Click("grid/slot0", Btn.Right);
         Assert.False(UIRecipePicker.isOpened);
         Assert.True(Ui.assemblerWindow.active);
@@ -262,7 +276,9 @@ public class WindowTests
         Assert.Equal(140f, Ui.assemblerWindow.windowTrans.anchoredPosition.y);
         Host.Frames(5);
         Assert.Equal(2, f.factorySystem.assemblerPool[pool].recipeId);
+        int stock = hub.GetHubStock(1101);
         Ui.assemblerWindow._Close();
+        Assert.Equal(stock, hub.GetHubStock(1101));
         Assert.Equal(0, f.factorySystem.assemblerPool[pool].entityId);
         Assert.Equal(0, f.entityPool[hubEntity].assemblerId);
         Assert.Equal(2, f.factorySystem.assemblerPool[pool].recipeId);
@@ -273,6 +289,11 @@ public class WindowTests
         Ui.OpenAssemblerWindow();
         Assert.False(Ui.assemblerWindow.active);
         Assert.Equal(0, Ui.assemblerWindow.assemblerId);
+        // Closing the hub window during a mirror puts the assembler window back where it was.
+        Click("grid/slot0", Btn.Right);
+        Click("bar/close");
+        Assert.False(Ui.assemblerWindow.active);
+        Assert.Equal(0f, Ui.assemblerWindow.windowTrans.anchoredPosition.y);
     }
 
     [Fact]
