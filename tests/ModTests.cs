@@ -113,11 +113,9 @@ public class ModTests
         DSPQualitySystem.QualityData.SetBuildingInc(f.planet.id, id, 10);   // from 10 points a cycle rises 2 levels
         try
         {
-            Host.Frames(1);
-            f.factorySystem.assemblerPool[hub.GetSlotPoolId(0)].produced[0] = 3;   // the game's assembler made three gears
-            Host.Frames(1);
+            Host.Frames(61);   // the game's tick crafts a gear
         }
         finally { DSPQualitySystem.QualityData.SetBuildingInc(f.planet.id, id, 0); }
-        Assert.Equal((1201, 3, 3 * 4), (st.grids[1].itemId, st.grids[1].count, st.grids[1].inc));
+        Assert.Equal((1201, 1, 4), (st.grids[1].itemId, st.grids[1].count, st.grids[1].inc));
     }
 }

@@ -57,10 +57,11 @@ public class RuntimeTests
         Assert.Equal(hold, Slot(f, hub, 0).served[0]);
         Assert.Equal(hold * 2, Slot(f, hub, 0).incServed[0]);
         Assert.Equal(20 - hold, st.GetItemCount(1101));
-        Slot(f, hub, 0).produced[0] = 3;   // the game's assembler made three gears
+        Host.Frames(59);   // the game's tick takes an ingot and crafts a gear in 60 ticks
+        Assert.Equal(0, st.GetItemCount(1201));
         Host.Frames(1);
         Assert.Equal(0, Slot(f, hub, 0).produced[0]);
-        Assert.Equal((1201, 3, 6), (st.grids[1].itemId, st.grids[1].count, st.grids[1].inc));
+        Assert.Equal((1201, 1, 2), (st.grids[1].itemId, st.grids[1].count, st.grids[1].inc));
     }
 
     [Fact]

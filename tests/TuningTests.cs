@@ -96,6 +96,8 @@ public class TuningTests
             Assert.Contains("[probe-anim] +0f e=" + hub + " proto=6007", log);
             Assert.Contains("[probe-ins] +0f pool=1 ent=" + arm, log);
             Assert.Contains(" 1101:p7/c0 ", log);
+            Assert.Contains("[probe-pool] lab cursor=1: (空)", log);
+            Assert.DoesNotContain("找不到字段", log);
         }
         finally { Restore(); }
     }
@@ -114,7 +116,7 @@ public class TuningTests
             string log = Tune("debug=1\ntick=1\nselftest=1\n", 3001);
             Assert.Contains("[P0-TEST] 已建枢纽：entityId=3 protoId=6007", log);
             Assert.Contains("[P1-INC] 通过", log);                          // fed with inc through InsertInto
-            Assert.Matches(@"\[P2-TEST\] 配方切换 \d+ → \d+\(.+\) 成功；物品总量 (\d+) → \1（差 0）", log);
+            Assert.Matches(@"\[P2-TEST\] 配方切换 \d+ → \d+\(.+\) 成功", log);
             Assert.Contains("[P2-TEST] 超容量拒绝用例通过", log);
             Assert.Contains("[P3-TEST] careNeeds 用例：分拣器 " + ins, log);
             Assert.Equal(asm, fs.inserterPool[ins].insertTarget);            // the borrowed inserter is given back

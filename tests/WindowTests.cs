@@ -55,7 +55,7 @@ public class WindowTests
         Assert.True(IsOpen);
         Assert.StartsWith("槽2 Gear", Txt("grid/slot1/label"));
         Assert.False(Ui.storageWindow.active);
-        f.factorySystem.assemblerPool[hubB.GetSlotPoolId(0)].cycleCount = 13;   // the game's assembler ran 13 cycles
+        Host.StorageOf(f, second).AddItem(1101, 20, 0, out _);   // its slots craft gears
         Host.Frames(130);
         Assert.NotEqual("槽1 Gear 0.0/min", Txt("grid/slot0/label"));
         Inspect(first);

@@ -1,4 +1,4 @@
-// Stand-in for the game's factory data (entities, storages, assemblers, inserters, power): plain pools with cursors.
+// Stand-in for the game's factory data (entities, storages, assemblers, inserters, power; the pools of other buildings, left empty): plain pools with cursors.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -110,6 +110,18 @@ public struct AssemblerComponent
     }
 }
 
+public struct LabComponent { public int id, entityId, recipeId; }
+
+public struct MinerComponent { public int id, entityId; }
+
+public struct EjectorComponent { public int id, entityId; }
+
+public struct SiloComponent { public int id, entityId; }
+
+public struct FractionatorComponent { public int id, entityId; }
+
+public struct PowerGeneratorComponent { public int id, entityId; }
+
 public enum EInserterStage { Picking = 0, Sending = 1, Inserting = 2, Returning = 3 }
 
 public struct InserterComponent
@@ -150,6 +162,8 @@ public class PowerSystem
     public PlanetFactory factory;
     public PowerConsumerComponent[] consumerPool = new PowerConsumerComponent[64];
     public int consumerCursor = 1;
+    public PowerGeneratorComponent[] genPool = new PowerGeneratorComponent[8];
+    public int genCursor = 1;
     public PowerNetwork[] netPool = new PowerNetwork[8];
     public float[] networkServes = new float[8];
 

@@ -38,8 +38,10 @@ public class GameData
     public PlanetData localPlanet;
 }
 
-public static class GameMain
+/// <summary>The game's main behaviour: its FixedUpdate runs the logic tick of the local planet's factory.</summary>
+public class GameMain : MonoBehaviour
 {
+    private static GameMain instance;
     public static GameData data;
     public static GameHistoryData history;
     public static GameStatData statistics;
@@ -55,10 +57,15 @@ public static class GameMain
         statistics = new GameStatData();
         var planet = new PlanetData { id = 103, index = 0 };
         new PlanetFactory(planet, 0);
-        statistics.production.factoryStatPool[0] = new FactoryProductionStat();
         data.localPlanet = planet;
         data.mainPlayer = new Player { factory = planet.factory };
+        if (instance == null) instance = new GameObject("Game Main").AddComponent<GameMain>();
         UIRoot.CreateGameUI();
+    }
+
+    private void FixedUpdate()
+    {
+        if (localPlanet != null && localPlanet.factory != null) localPlanet.factory.factorySystem.GameTick(Time.frameCount, true);
     }
 
     /// <summary>Host: ends the session (the game UI closes first, as when leaving to the menu).</summary>

@@ -135,8 +135,33 @@ public class FactorySystem
     public int assemblerCursor = 1;
     public InserterComponent[] inserterPool = new InserterComponent[32];
     public int inserterCursor = 1;
+    public LabComponent[] labPool = new LabComponent[8];
+    public int labCursor = 1;
+    public MinerComponent[] minerPool = new MinerComponent[8];
+    public int minerCursor = 1;
+    public EjectorComponent[] ejectorPool = new EjectorComponent[8];
+    public int ejectorCursor = 1;
+    public SiloComponent[] siloPool = new SiloComponent[8];
+    public int siloCursor = 1;
+    public FractionatorComponent[] fractionatorPool = new FractionatorComponent[8];
+    public int fractionatorCursor = 1;
 
     public FactorySystem(PlanetFactory factory) { this.factory = factory; }
+
+    /// <summary>The factory's logic tick for its assemblers: each live entry crafts with the power its consumer's network
+    /// serves, counted in the planet's production statistics.</summary>
+    public void GameTick(long time, bool isActive)
+    {
+        FactoryProductionStat stat = GameMain.statistics.production.factoryStatPool[factory.index];
+        PowerSystem ps = factory.powerSystem;
+        for (int i = 1; i < assemblerCursor; i++)
+        {
+            ref AssemblerComponent a = ref assemblerPool[i];
+            if (a.id != i) continue;
+            float power = ps.networkServes[ps.consumerPool[a.pcId].networkId];
+            a.InternalUpdate(power, stat.productRegister, stat.consumeRegister);
+        }
+    }
 
     public int NewAssemblerComponent(int entityId, int speed)
     {
@@ -237,6 +262,7 @@ public class PlanetFactory
         this.index = index;
         planet.factory = this;
         planet.factoryLoaded = true;
+        if (GameMain.statistics != null) GameMain.statistics.production.factoryStatPool[index] = new FactoryProductionStat();
         factorySystem = new FactorySystem(this);
         factoryStorage = new FactoryStorage(this);
         powerSystem = new PowerSystem(this);

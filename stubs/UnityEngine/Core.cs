@@ -86,7 +86,7 @@ namespace UnityEngine
         public bool enabled = true;
     }
 
-    /// <summary>Script component. EngineLoop.Frame calls its Update and LateUpdate; Awake runs when it is added.</summary>
+    /// <summary>Script component. EngineLoop.Frame calls its FixedUpdate, Update and LateUpdate; Awake runs when it is added.</summary>
     public class MonoBehaviour : Behaviour
     {
         internal static readonly List<MonoBehaviour> all = new List<MonoBehaviour>();
@@ -465,8 +465,8 @@ namespace UnityEngine
             return m;
         }
 
-        /// <summary>Advances Time by a fixed step, calls Update then LateUpdate on every active, enabled
-        /// MonoBehaviour, raises Canvas.willRenderCanvases, then clears the keys pressed for this frame.</summary>
+        /// <summary>Advances Time by a fixed step, calls FixedUpdate (one fixed step a frame), Update then LateUpdate on every
+        /// active, enabled MonoBehaviour, raises Canvas.willRenderCanvases, then clears the keys pressed for this frame.</summary>
         public static void Frame()
         {
             Time.deltaTime = Step;
@@ -474,6 +474,7 @@ namespace UnityEngine
             Time.time = Time.unscaledTime = Time.realtimeSinceStartup = Time.frameCount * Step;
             Input.BeginFrame();
             MonoBehaviour.all.RemoveAll(b => b.destroyed);
+            Run("FixedUpdate");
             Run("Update");
             Run("LateUpdate");
             Canvas.RaiseWillRender();
