@@ -374,11 +374,12 @@ namespace DSPMolecularHub
             int other = PickAlternativeRecipe(before);
             if (other <= 0) { Log("[P2-TEST] 找不到可切换的第二个单原料配方，跳过分配器用例"); return; }
 
-            // Totals are read straight around the switch; a drop means items were lost during
-            // reallocation and is logged as an error.
-            int itemsBefore = hub.DebugTotalItems();
+            // Totals are read straight around the switch, the main player's package included (the
+            // replaced recipe's stock that no slot uses goes there); a drop means items were lost
+            // during reallocation and is logged as an error.
+            int itemsBefore = hub.DebugTotalItems() + PackageTotal();
             bool ok = hub.TrySetSlotRecipe(0, other, out string optReason, true);
-            int itemsAfter = hub.DebugTotalItems();
+            int itemsAfter = hub.DebugTotalItems() + PackageTotal();
             if (!ok)
             {
                 Log("[P2-TEST] 配方切换被拒绝（" + optReason + "）");
@@ -500,6 +501,16 @@ namespace DSPMolecularHub
             // 无论如何还原该分拣器原目标
             fs.SetInserterInsertTarget(testId, originalInsert, origOffset);
             Log($"[P3-TEST] 已还原分拣器 {testId} 原目标 {originalInsert}，careNeeds={fs.inserterPool[testId].careNeeds}");
+        }
+
+        // Items in the main player's package.
+        private static int PackageTotal()
+        {
+            Player player = GameMain.mainPlayer;
+            if (player == null || player.package == null) return 0;
+            int total = 0;
+            for (int i = 0; i < player.package.size; i++) total += player.package.grids[i].count;
+            return total;
         }
 
         // 挑一个单输入单输出的组装配方；排除现配方

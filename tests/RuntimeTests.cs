@@ -201,9 +201,10 @@ public class RuntimeTests
         Assert.All(f.entityNeeds[id], n => Assert.Equal(0, n));
         fs.inserterPool[ins[0]].filter = 1101;
         fs.inserterPool[ins[1]].filter = 1001;   // no grid takes ore: the front grids are filtered, the rest banned
-        for (int t = 0; t < 3; t++) fs.GameTickInserters(t, true);
+        Host.Frames(3);
         StorageComponent st = Host.StorageOf(f, id);
-        Assert.Equal((1101, 3), (st.grids[0].itemId, st.grids[0].count));
+        AssemblerComponent slot = Slot(f, HubRegistry.FindByEntity(f, id), 0);   // the slot draws the ingots and starts a gear
+        Assert.Equal((1101, 3), (st.grids[0].itemId, st.grids[0].count + slot.served[0] + (slot.replicating ? 1 : 0)));
         Assert.Equal(0, st.GetItemCount(1001));
     }
 }

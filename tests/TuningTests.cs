@@ -117,6 +117,7 @@ public class TuningTests
             Assert.Contains("[P0-TEST] 已建枢纽：entityId=3 protoId=6007", log);
             Assert.Contains("[P1-INC] 通过", log);                          // fed with inc through InsertInto
             Assert.Matches(@"\[P2-TEST\] 配方切换 \d+ → \d+\(.+\) 成功", log);
+            Assert.DoesNotContain("换配方丢件", log);                        // the replaced recipe's stock went to the package
             Assert.Contains("[P2-TEST] 超容量拒绝用例通过", log);
             Assert.Contains("[P3-TEST] careNeeds 用例：分拣器 " + ins, log);
             Assert.Equal(asm, fs.inserterPool[ins].insertTarget);            // the borrowed inserter is given back

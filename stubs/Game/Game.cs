@@ -38,7 +38,7 @@ public class GameData
     public PlanetData localPlanet;
 }
 
-/// <summary>The game's main behaviour: its FixedUpdate runs the logic tick of the local planet's factory.</summary>
+/// <summary>The game's main behaviour: its FixedUpdate runs the logic tick of the local planet's factory, assemblers then inserters.</summary>
 public class GameMain : MonoBehaviour
 {
     private static GameMain instance;
@@ -65,7 +65,9 @@ public class GameMain : MonoBehaviour
 
     private void FixedUpdate()
     {
-        if (localPlanet != null && localPlanet.factory != null) localPlanet.factory.factorySystem.GameTick(Time.frameCount, true);
+        if (localPlanet == null || localPlanet.factory == null) return;
+        localPlanet.factory.factorySystem.GameTick(Time.frameCount, true);
+        localPlanet.factory.factorySystem.GameTickInserters(Time.frameCount, true);
     }
 
     /// <summary>Host: ends the session (the game UI closes first, as when leaving to the menu).</summary>
