@@ -1461,7 +1461,8 @@ namespace DSPMolecularHub
                         continue;
                     }
                     AssemblerComponent a = fs.assemblerPool[pid];
-                    if (a.id != pid || a.entityId != entityId)
+                    // Detached entries (entityId 0) are this hub's slots in storage mode.
+                    if (a.id != pid || (a.entityId != entityId && !(HubConst.StorageMode && a.entityId == 0)))
                     {
                         continue;
                     }
@@ -2208,7 +2209,7 @@ namespace DSPMolecularHub
         }
 
         /// <summary>
-        /// 取产物：先从仓库取，不足时把槽位产物搬进仓库并计入。
+        /// 取产物：先从仓库取，不足时从槽位产物缓冲扣除并计入。
         /// </summary>
         public int TakeProductStock(int itemId, int max)
         {
@@ -2235,7 +2236,7 @@ namespace DSPMolecularHub
                     if (prod[k] != itemId || slot.produced[k] <= 0)
                         continue;
                     int want = Mathf.Min(slot.produced[k], max - total);
-                    int added = AddToStorage(itemId, want, 0);
+                    int added = want;
                     if (added > 0)
                     {
                         slot.produced[k] -= added;
@@ -2247,7 +2248,7 @@ namespace DSPMolecularHub
             return total;
         }
 
-        /// <summary>取原料：先从仓库取，不足时把槽位原料缓冲搬进仓库并计入。</summary>
+        /// <summary>取原料：先从仓库取，不足时从槽位原料缓冲扣除并计入。</summary>
         public int TakeStock(int itemId, int max)
         {
             int total = TakeFromStorage(itemId, max, out _);
@@ -2273,7 +2274,7 @@ namespace DSPMolecularHub
                     if (req[k] != itemId || slot.served[k] <= 0)
                         continue;
                     int want = Mathf.Min(slot.served[k], max - total);
-                    int added = st != null ? AddToStorage(itemId, want, 0) : 0;
+                    int added = st != null ? want : 0;
                     if (added <= 0)
                     {
                         break;
@@ -2344,7 +2345,7 @@ namespace DSPMolecularHub
             {
                 return;
             }
-            for (int i = 1; i < Mathf.Min(fs.assemblerCount, fs.assemblerPool.Length); i++)
+            for (int i = 1; i < Mathf.Min(fs.assemblerCursor, fs.assemblerPool.Length); i++)
             {
                 if (fs.assemblerPool[i].id == i && !IsSlotRegistered(i))
                 {
@@ -2374,7 +2375,8 @@ namespace DSPMolecularHub
                         // Recorded so DetectExternalRecipeChanges sees no change for an adopted
                         // entry.
                         lastSeenRecipe[emptyIdx] = fs.assemblerPool[i].recipeId;
-                        fs.assemblerPool[i].entityId = 0;
+                        // Detached only in storage mode: outside it EnsureSlot keeps entries tied to the entity.
+                        if (HubConst.StorageMode) fs.assemblerPool[i].entityId = 0;
                         fs.assemblerPool[i].pcId = hubPcId;
                     }
                 }

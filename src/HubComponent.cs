@@ -136,8 +136,8 @@ namespace DSPMolecularHub
         private static System.Reflection.MethodInfo qsSpeedBonusFrom;
 
         /// <summary>
-        /// Caches the Value property of the first config holder read; QsValueOf reuses it for later
-        /// holders.
+        /// Caches the Value property of the last config holder type read; QsValueOf looks it up again
+        /// for a holder of another type.
         /// </summary>
         private static System.Reflection.PropertyInfo qsValueProp;
         private static object qsSpeedBonusSwitch;
@@ -337,6 +337,7 @@ namespace DSPMolecularHub
                 int overflow = newInputProductStacks - freeGridsNow;
                 List<int> yankedItems = null;
                 List<int> yankedCounts = null;
+                List<int> yankedInc = null;
                 if (overflow > 0)
                 {
                     // 共享空格不够：把超出的旧库存按整堆退回玩家
@@ -354,11 +355,14 @@ namespace DSPMolecularHub
                         while (overflow > 0 && currentCount > 0 && oldCounts[i] > 0)
                         {
                             int yank = Math.Min(Math.Min(currentCount, item1S), oldCounts[i]);
-                            if (yankedItems == null) { yankedItems = new List<int>(4); yankedCounts = new List<int>(4); }
+                            if (yankedItems == null) { yankedItems = new List<int>(4); yankedCounts = new List<int>(4); yankedInc = new List<int>(4); }
+                            // The stack leaves with its share of the item's inc.
+                            int yankInc = oldInc[i] * yank / oldCounts[i];
                             yankedItems.Add(ti);
                             yankedCounts.Add(yank);
+                            yankedInc.Add(yankInc);
                             oldCounts[i] -= yank;
-                            oldInc[i] = Math.Max(0, oldInc[i] - yank);
+                            oldInc[i] -= yankInc;
                             currentCount -= yank;
                             overflow--;
                         }
@@ -436,7 +440,7 @@ namespace DSPMolecularHub
                 st.NotifyStorageChange();
                 // Items are handed to the player only after the storage is consistent again; both
                 // helpers ignore null lists.
-                GiveOverflowToPlayer(yankedItems, yankedCounts);
+                GiveOverflowToPlayer(yankedItems, yankedCounts, yankedInc);
                 GiveOrphanItemsToPlayer(leftoverItems, leftoverCounts);
                 if (overflowRefunded > 0)
                 {
@@ -482,7 +486,7 @@ namespace DSPMolecularHub
         }
 
         /// <summary>共享格不足时退出的旧库存：归还玩家背包。</summary>
-        private void GiveOverflowToPlayer(List<int> items, List<int> counts)
+        private void GiveOverflowToPlayer(List<int> items, List<int> counts, List<int> incs)
         {
             // Entries with count 0 are skipped; the warning and popup appear only when units were
             // handed over, and given counts the units requested, not those the package accepted.
@@ -497,7 +501,7 @@ namespace DSPMolecularHub
                 {
                     if (counts[i] > 0)
                     {
-                        GiveToPlayer(p, items[i], counts[i], entityId);
+                        GiveToPlayer(p, items[i], counts[i], incs[i], entityId);
                         given += counts[i];
                     }
                 }
@@ -1438,9 +1442,9 @@ namespace DSPMolecularHub
                             }
                             slotIds[idx] = i;
                             lastSeenRecipe[idx] = fs.assemblerPool[i].recipeId;
-                            // Claimed entries are detached and stamped with the hub pcId, the same
-                            // state EnsureSlot creates in storage mode.
-                            fs.assemblerPool[i].entityId = 0;
+                            // Claimed entries are stamped with the hub pcId and, in storage mode,
+                            // detached: the state EnsureSlot creates and accepts in each mode.
+                            if (HubConst.StorageMode) fs.assemblerPool[i].entityId = 0;
                             fs.assemblerPool[i].pcId = hubPcId;
                         }
                     }
@@ -2527,7 +2531,7 @@ namespace DSPMolecularHub
             if (holder == null) return null;
             try
             {
-                if (qsValueProp == null) qsValueProp = holder.GetType().GetProperty("Value");
+                if (qsValueProp == null || qsValueProp.ReflectedType != holder.GetType()) qsValueProp = holder.GetType().GetProperty("Value");
                 if (qsValueProp != null) return qsValueProp.GetValue(holder, null);
             }
             catch { }
@@ -3023,11 +3027,11 @@ namespace DSPMolecularHub
             for (int i = 0; i < n; i++)
             {
                 int itemId = bufItems[i];
-                int incDump;
-                int got = TakeFromStorage(itemId, 2000, out incDump);
+                int inc;
+                int got = TakeFromStorage(itemId, 2000, out inc);
                 if (got > 0)
                 {
-                    GiveToPlayer(player, itemId, got, entityId);
+                    GiveToPlayer(player, itemId, got, inc, entityId);
                     routed += got;
                 }
             }

@@ -104,7 +104,7 @@ namespace DSPMolecularHub
                 if (eid > 0 && eid < factory.entityPool.Length &&
                     factory.entityPool[eid].id > 0 &&
                     factory.entityPool[eid].protoId == HubConst.RuntimeItemId &&
-                    FindByEntity(factory, eid) == null) { continue; }
+                    !(byFactory.TryGetValue(factory, out Dictionary<int, HubComponent> map) && map.ContainsKey(eid))) { continue; }
 
                 // These values are captured before removal only so they can be logged. They are
                 // read while the component still holds them.

@@ -104,7 +104,7 @@ internal static class HubRegistry
                     && entityId < factory.entityPool.Length
                     && factory.entityPool[entityId].id > 0
                     && factory.entityPool[entityId].protoId == HubConst.RuntimeItemId
-                    && FindByEntity(factory, entityId) == null)
+                    && !(byFactory.TryGetValue(factory, out var registered) && registered.ContainsKey(entityId)))
                 {
                     continue;
                 }

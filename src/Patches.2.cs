@@ -547,11 +547,14 @@ namespace DSPMolecularHub
         {
             try
             {
-                // Only hubs on the local planet's factory are written to the side file. With no
-                // local planet or factory, nothing is saved.
-                if (GameMain.localPlanet == null || GameMain.localPlanet.factory == null) return;
+                // Hubs on every planet's factory are written to the side file, also while the
+                // player is in space.
+                if (GameMain.data == null) return;
                 string path = HubSaveStore.SaveFilePath(saveName);
-                HubRegistry.Save(GameMain.localPlanet.factory, path);
+                for (int i = 0; i < GameMain.data.factoryCount; i++)
+                {
+                    if (GameMain.data.factories[i] != null) HubRegistry.Save(GameMain.data.factories[i], path);
+                }
             }
             catch (Exception ex) { Plugin.Log.LogError("枢纽配置保存失败：" + ex); }
         }
@@ -611,7 +614,7 @@ namespace DSPMolecularHub
                 {
                     HubComponent hub = list[i];
                     if (hub == null) continue;
-                    if (!hub.IsAlive()) { HubRegistry.DropQuiet(hub); continue; }
+                    if (!hub.IsAlive()) { HubRegistry.DropQuiet(hub); i--; continue; }
                     PlanetFactory pf = hub.Factory;
                     if (pf == null || pf.entitySignPool == null) continue;
                     int id = hub.entityId;

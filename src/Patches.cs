@@ -660,12 +660,15 @@ internal static class Patches
     {
         try
         {
-            if (GameMain.localPlanet != null && GameMain.localPlanet.factory != null)
+            if (GameMain.data != null)
             {
-                // Only the local planet's factory is written, so hubs on other planets are not
-                // part of this save call.
+                // Every planet's factory is written, so hubs on other planets, or on all of them
+                // while the player is in space, are part of this save call.
                 string path = HubSaveStore.SaveFilePath(saveName);
-                HubRegistry.Save(GameMain.localPlanet.factory, path);
+                for (int i = 0; i < GameMain.data.factoryCount; i++)
+                {
+                    if (GameMain.data.factories[i] != null) HubRegistry.Save(GameMain.data.factories[i], path);
+                }
             }
         }
         catch (Exception e)
@@ -715,7 +718,7 @@ internal static class Patches
                 if (h == null) continue;
                 // Hubs whose entity is gone are dropped from the registry here. Their signs are
                 // then no longer touched.
-                if (!h.IsAlive()) { HubRegistry.DropQuiet(h); continue; }
+                if (!h.IsAlive()) { HubRegistry.DropQuiet(h); i--; continue; }
                 PlanetFactory f = h.Factory;
                 if (f == null || f.entitySignPool == null) continue;
                 int id = h.entityId;

@@ -37,6 +37,7 @@ public class SaveTests
         int[][] before = State(f, a, b);
         Assert.Equal(2, before[2][0]);
 
+        GameMain.data.localPlanet = null;   // the player saves from space
         Assert.True(GameSave.SaveCurrentGame("sv-two-hubs"));
         GameMain.End();
         Assert.True(GameSave.LoadCurrentGame("sv-two-hubs"));

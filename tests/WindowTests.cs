@@ -1,3 +1,4 @@
+using System.Linq;
 using DSPMolecularHub;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -218,7 +219,7 @@ public class WindowTests
     {
         OpenHub();
         Assert.True(hub.TrySetSlotRecipe(0, 2, out _));
-        P.package.AddItem(1101, 30, 0, out _);
+        P.package.AddItem(1101, 30, 60, out _);
         P.package.AddItem(1001, 10, 0, out _);
         P.SetHandItems(1101, 1, 0);
         P.controller.actionInspect.FastFillIn();
@@ -227,6 +228,7 @@ public class WindowTests
         Assert.Equal(10, P.package.GetItemCount(1001));   // no slot needs it
         P.controller.actionInspect.FastTakeOut();
         Assert.Equal(30, P.package.GetItemCount(1101));
+        Assert.Equal(60, P.package.grids.Where(g => g.itemId == 1101).Sum(g => g.inc));   // sprayed stock keeps its points
         P.controller.actionInspect.FastFillIn();
         Assert.Equal(30, HubStorage.GetItemCount(1101));
         P.SetHandItems(0, 0, 0);

@@ -36,6 +36,8 @@ public class GameData
     public GameDesc gameDesc = new GameDesc();
     public Player mainPlayer;
     public PlanetData localPlanet;
+    public PlanetFactory[] factories = new PlanetFactory[8];
+    public int factoryCount;
 }
 
 /// <summary>The game's main behaviour: its FixedUpdate runs the logic tick of the local planet's factory, assemblers then inserters.</summary>
@@ -56,7 +58,7 @@ public class GameMain : MonoBehaviour
         history = new GameHistoryData();
         statistics = new GameStatData();
         var planet = new PlanetData { id = 103, index = 0 };
-        new PlanetFactory(planet, 0);
+        data.factories[data.factoryCount++] = new PlanetFactory(planet, 0);
         data.localPlanet = planet;
         data.mainPlayer = new Player { factory = planet.factory };
         if (instance == null) instance = new GameObject("Game Main").AddComponent<GameMain>();

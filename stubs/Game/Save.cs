@@ -12,7 +12,7 @@ public static class GameSave
 
     public static string SavePath(string saveName) { return GameConfig.gameSaveFolder + CommonUtils.ValidFileName(saveName) + saveExt; }
 
-    /// <summary>Writes the session (seed, history, player package, the local factory) to the save file.</summary>
+    /// <summary>Writes the session (seed, history, player package, its one factory, also while the player is in space) to the save file.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool SaveCurrentGame(string saveName)
     {
@@ -27,7 +27,7 @@ public static class GameSave
             w.Write(GameMain.history.recipeUnlocked.Count);
             foreach (int r in GameMain.history.recipeUnlocked) w.Write(r);
             WriteStorage(w, GameMain.mainPlayer.package);
-            PlanetData p = GameMain.localPlanet;
+            PlanetData p = GameMain.data.factories[0].planet;
             w.Write(p.id); w.Write(p.index);
             WriteFactory(w, p.factory);
             w.Flush();
