@@ -168,6 +168,8 @@ namespace DSPMolecularHub
             // 选择器状态每次打开先归零
             if (UIRecipePicker.isOpened) UIRecipePicker.Close();
             selectedSlot = -1;
+            // The rate read-out starts afresh for the hub bound now.
+            Array.Clear(rateLastRecipe, 0, rateLastRecipe.Length);
             // 每次打开都刷一次（切换选中实体后内容立即更新）
             UpdateUI();
             Plugin.Log.LogInfo($"已打开分子装配枢纽窗口（实体 {newEntityId}，槽位 {8} 个）" +

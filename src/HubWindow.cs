@@ -1833,9 +1833,9 @@ namespace DSPMolecularHub
             {
                 if (prodFrames[i] == null || prodIcons[i] == null || prodCounts[i] == null)
                     continue;
-                // Cells beyond the returned count are drawn empty, even if they hold leftovers
-                // from an earlier frame.
-                int pItem = (i < prodShown) ? prodItems[i] : 0;
+                // Cells beyond the returned count are drawn empty and their leftovers from an
+                // earlier frame cleared, so a click on them takes nothing.
+                int pItem = prodItems[i] = (i < prodShown) ? prodItems[i] : 0;
 
                 if (pItem <= 0)
                 {

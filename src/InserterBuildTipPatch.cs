@@ -108,6 +108,10 @@ namespace DSPMolecularHub
                 if (filters.Count < 3)
                 {
                     __instance.filterGroup.SetActive(false); // 只有一个产物时关掉整块
+                    // The hidden group leaves no choice, so a filter kept from an earlier panel
+                    // is dropped.
+                    __instance.selectedIndex = 0;
+                    __instance.selectedFilter = 0;
                 }
                 else
                 {
