@@ -40,6 +40,7 @@ namespace DSPMolecularHub {
         /// track set.
         /// </summary>
         private static int trackedHub = -1;
+        private static PlanetFactory trackedFactory;
         private static int trackN;
         // ---- 探针B：分拣器条目差分状态 ----
         private static readonly int[] insEnt = new int[MaxInserters];
@@ -114,7 +115,7 @@ namespace DSPMolecularHub {
         private static void ProbeAnim(PlanetFactory pf, HubComponent hub, int frame) {
             // Rebuild when the hub changes (e.g. a different planet or a rebuilt hub) or when the
             // track set is empty; an empty set therefore retries every frame.
-            if (trackedHub != hub.entityId || trackN <= 0) {
+            if (trackedHub != hub.entityId || trackedFactory != pf || trackN <= 0) {
                 RebuildTracking(pf, hub);
             }
             if (trackN <= 0) { return; }
@@ -149,6 +150,7 @@ namespace DSPMolecularHub {
             // Every slot is cleared first so stale signatures from a previous hub cannot suppress
             // the first log line.
             trackedHub = hub.entityId;
+            trackedFactory = pf;
             trackN = 0;
             for (int s = 0; s < MaxTracked; s++) {
                 trackEnt[s] = 0; trackSig[s] = 0L; trackFrame[s] = 0; trackText[s] = null;

@@ -51,6 +51,7 @@ namespace DSPMolecularHub
         /// table.
         /// </summary>
         private static int trackedHub = -1;
+        private static PlanetFactory trackedFactory;
 
         /// <summary>
         /// These parallel arrays are indexed by match position, not by inserter id.
@@ -149,9 +150,9 @@ namespace DSPMolecularHub
         // ---------- 动画载荷：枢纽本体 + 半径 30 内最近的三个实体 ----------
         private static void ProbeAnim(PlanetFactory pf, HubComponent hub, int frame)
         {
-            // Rebuild when the hub entity changes. Slot 0 always holds the hub, so trackN is at
-            // least 1 after a rebuild.
-            if (trackedHub != hub.entityId || trackN <= 0) RebuildTracking(pf, hub);
+            // Rebuild when the hub entity or its factory changes. Slot 0 always holds the hub, so
+            // trackN is at least 1 after a rebuild.
+            if (trackedHub != hub.entityId || trackedFactory != pf || trackN <= 0) RebuildTracking(pf, hub);
             if (trackN <= 0) return;
 
             for (int i = 0; i < trackN; i++)
@@ -183,6 +184,7 @@ namespace DSPMolecularHub
         private static void RebuildTracking(PlanetFactory pf, HubComponent hub)
         {
             trackedHub = hub.entityId;
+            trackedFactory = pf;
             trackN = 0;
             for (int i = 0; i < MaxTracked; i++)
             {

@@ -101,14 +101,13 @@ namespace DSPMolecularHub {
         // The first successful poll always applies the file, even if its write time matches the
         // stored value. That makes file values override the compile-time defaults at startup.
         if (!firstPoll && w == lastWriteUtc) return;
-        // The timestamp is stored before reading. If the read throws, the same write time is
-        // skipped afterwards, and the file is re-read only once its write time changes again.
+        // The file is read before the timestamp and the first-poll flag are stored, so a read
+        // that throws is retried on the next poll.
+        string[] lines = File.ReadAllLines(FilePath);
         lastWriteUtc = w;
-        // The first-poll flag is cleared before ReadAllLines runs. If that first read fails, the
-        // next success counts as an update and never logs the full "已加载" state.
         bool first = firstPoll;
         firstPoll = false;
-        Apply(File.ReadAllLines(FilePath), first);
+        Apply(lines, first);
       } catch (Exception ex) {
         Plugin.Log.LogWarning("[hot-tune] 读取失败：" + ex.Message);
       }

@@ -85,12 +85,14 @@ namespace DSPMolecularHub
                 // Change is detected only through the last-write time. On the first poll the file
                 // is applied regardless.
                 if (!firstPoll && wt == lastWriteUtc) return;
+                // Read before the write time is stored, so a read that throws is retried next poll.
+                string[] lines = File.ReadAllLines(FilePath);
                 lastWriteUtc = wt;
                 // Captured before clearing, because Apply needs to know whether this is the
                 // initial load.
                 bool first = firstPoll;
                 firstPoll = false;
-                Apply(File.ReadAllLines(FilePath), first);
+                Apply(lines, first);
             }
             catch (Exception e)
             {

@@ -111,7 +111,7 @@ namespace DSPMolecularHub
                     hubEntity = c.entityId;
                     hubStorage = factory.entityPool[c.entityId].storageId;
                     built = true;
-                    RecipeProto rp = LDB.recipes.Select(recipe);
+                    RecipeProto rp = LDB.recipes.Select(reuseRecipe);
                     if (rp != null && rp.Items != null && rp.Items.Length > 0)
                     {
                         feedItem = rp.Items[0];
@@ -150,14 +150,17 @@ namespace DSPMolecularHub
 
             // 以参照实体位置为基准求出生点和朝向（朝上为行星径向）
             Vector3 radialOut = refPos.normalized;
-            Vector3 spawnPos = Quaternion.AngleAxis(6f, radialOut) * refPos;
             Vector3 tangent = Vector3.Cross(radialOut, Vector3.up);
             // Near the poles the radial direction is almost parallel to world up and the cross
             // product collapses, so world right is used instead.
             if (tangent.sqrMagnitude < 0.01f) tangent = Vector3.Cross(radialOut, Vector3.right);
             tangent.Normalize();
-            // Using the radial direction as up keeps the building upright on the surface.
-            Quaternion spawnRot = Quaternion.LookRotation(tangent, radialOut);
+            // Turning 6° about the tangent moves the spawn point along the surface, beside the
+            // reference.
+            Vector3 spawnPos = Quaternion.AngleAxis(6f, tangent) * refPos;
+            // Using the spawn point's radial direction as up keeps the building upright on the
+            // surface.
+            Quaternion spawnRot = Quaternion.LookRotation(tangent, spawnPos.normalized);
 
             EntityData fake = new EntityData();
             fake.protoId = 6007;

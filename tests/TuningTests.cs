@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using DSPMolecularHub;
 using UnityEngine;
@@ -35,6 +36,14 @@ public class TuningTests
         Tune("debug=0\ntick=1\nholdmul=4\nselftest=0\nprobeanim=0\nprobeins=0\nprobestats=0\n", 2);
         File.Delete(TunePath);
         File.Delete(SnapPath);
+    }
+
+    /// <summary>The self-test builds once a process; its state is set back so each case starts it afresh.</summary>
+    private static void FreshSelfTest()
+    {
+        foreach (FieldInfo f in typeof(HubSelfTest).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+            f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+        typeof(HubSelfTest).TypeInitializer.Invoke(null, null);
     }
 
     [Fact]
@@ -81,6 +90,26 @@ public class TuningTests
     }
 
     [Fact]
+    public void A_tune_file_locked_when_polled_is_applied_once_it_is_free()
+    {
+        Host.NewSession();
+        try
+        {
+            File.WriteAllText(TunePath, "holdmul=3\n");
+            File.SetLastWriteTimeUtc(TunePath, stamp = stamp.AddSeconds(1));
+            using (new FileStream(TunePath, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Thread.Sleep(300);
+                Host.Frames(2);
+            }
+            Assert.Equal(4, HotTune.HoldMul);   // the editor still held it: not read
+            Tune("holdmul=3\n", touch: false);
+            Assert.Equal(3, HotTune.HoldMul);
+        }
+        finally { Restore(); }
+    }
+
+    [Fact]
     public void Probes_log_the_first_hub_its_inserters_and_the_factory_statistics_only_with_debug()
     {
         PlanetFactory factory = Host.NewSession();
@@ -111,10 +140,12 @@ public class TuningTests
         FactorySystem fs = factory.factorySystem;
         int ins = fs.NewInserterComponent(arm, asm);
         fs.inserterPool[ins].pickTarget = asm;
+        FreshSelfTest();
         try
         {
             string log = Tune("debug=1\ntick=1\nselftest=1\n", 3001);
             Assert.Contains("[P0-TEST] 已建枢纽：entityId=3 protoId=6007", log);
+            Assert.True((factory.entityPool[3].pos - factory.entityPool[asm].pos).magnitude > 10f);   // beside the reference, not on it
             Assert.Contains("[P1-INC] 通过", log);                          // fed with inc through InsertInto
             Assert.Matches(@"\[P2-TEST\] 配方切换 \d+ → \d+\(.+\) 成功", log);
             Assert.DoesNotContain("换配方丢件", log);                        // the replaced recipe's stock went to the package
@@ -125,6 +156,23 @@ public class TuningTests
             Assert.Contains("[P4-TEST] 存档结构：新 TrailerFile.version=5 → 通过", log);
             // Only the careNeeds case fails, as it must while InserterNeeds.NeedsEnabled stays off.
             Assert.All(log.Split('\n'), l => Assert.True(!l.Contains("-TEST]") || !l.Contains("失败") || l.Contains("[P3-TEST] careNeeds"), l));
+        }
+        finally { Restore(); }
+    }
+
+    [Fact]
+    public void Self_test_reusing_a_hub_switches_its_slot_and_feeds_the_new_recipes_ingredient()
+    {
+        PlanetFactory factory = Host.NewSession();
+        HubComponent hub = HubRegistry.FindByEntity(factory, Host.PlaceHub(factory));
+        Assert.True(hub.TrySetSlotRecipe(0, 4, out _));   // Quantum Chip: 1301 + 1201
+        FreshSelfTest();
+        try
+        {
+            string log = Tune("debug=1\nselftest=1\n", 30);
+            Assert.Contains("[复用]", log);
+            Assert.Equal(2, hub.GetSlotRecipe(0));            // Gear, from 1101
+            Assert.Contains("[投料 #1] itemId=1101 ", log);
         }
         finally { Restore(); }
     }
