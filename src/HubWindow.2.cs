@@ -1164,9 +1164,9 @@ namespace DSPMolecularHub
             for (int i = 0; i < 8; i++)
             {
                 if (matFrames[i] == null || matIcons[i] == null || matCounts[i] == null) continue;
-                // Cells at or past the filled count are cleared, because matItems keeps stale ids
-                // from earlier frames.
-                int itemId = i < nUnique ? matItems[i] : 0;
+                // Cells at or past the filled count are cleared, in matItems too, because it keeps
+                // stale ids from earlier frames that a click would read.
+                int itemId = matItems[i] = i < nUnique ? matItems[i] : 0;
                 bool flash = Time.realtimeSinceStartup < matFlashUntil;
                 if (itemId <= 0)
                 {
@@ -1245,7 +1245,8 @@ namespace DSPMolecularHub
             for (int i = 0; i < 8; i++)
             {
                 if (prodFrames[i] == null || prodIcons[i] == null || prodCounts[i] == null) continue;
-                int itemId = i < nProd ? prodItems[i] : 0;
+                // Cleared past the count too, so a click on an empty cell takes nothing.
+                int itemId = prodItems[i] = i < nProd ? prodItems[i] : 0;
                 if (itemId <= 0)
                 {
                     prodIcons[i].sprite = null;

@@ -121,6 +121,10 @@ namespace DSPMolecularHub
                 if (originalFilters.Count < 3)
                 {
                     __instance.filterGroup.SetActive(false);
+                    // The hidden group leaves no choice, so a filter kept from an earlier panel
+                    // is dropped.
+                    __instance.selectedIndex = 0;
+                    __instance.selectedFilter = 0;
                     return;
                 }
                 RenderIcons(__instance, originalFilters);
