@@ -8,7 +8,7 @@ using IcarusII.Game.Tools;
 using UnityEngine;
 using Xunit;
 
-/// <summary>J3 icon, J4 text, and the other mods: J24 CommonAPI compat probe, J25 IcarusII, J26 DSPQualitySystem.</summary>
+/// <summary>The icon, the texts, and the other mods: the CommonAPI compat probe, IcarusII, DSPQualitySystem.</summary>
 [Collection("host")]
 public class ModTests
 {

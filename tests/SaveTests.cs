@@ -4,7 +4,7 @@ using DSPMolecularHub;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Saving and loading the hubs (J18) and copy/paste of their slot recipes (J19).</summary>
+/// <summary>Saving and loading the hubs and copy/paste of their slot recipes.</summary>
 [Collection("host")]
 public class SaveTests
 {

@@ -6,7 +6,7 @@ using DSPMolecularHub;
 using UnityEngine;
 using Xunit;
 
-/// <summary>J20-J23: hot-tune.txt, the debug gate and snapshot, the probes, the self-test.</summary>
+/// <summary>hot-tune.txt, the debug gate and snapshot, the probes, the self-test.</summary>
 [Collection("host")]
 public class TuningTests
 {

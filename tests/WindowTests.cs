@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using Xunit;
 using Btn = UnityEngine.EventSystems.PointerEventData.InputButton;
 
-/// <summary>J10-J17, J27: the hub window, the storage button, the right-click mirror, the storage-window guard, game-UI fixes.</summary>
+/// <summary>The hub window, the storage button, the right-click mirror, the storage-window guard, game-UI fixes.</summary>
 [Collection("host")]
 public class WindowTests
 {
