@@ -33,7 +33,7 @@ namespace DSPMolecularHub
 
         // Cached at install time for the probe path.
         private static Type jsonValueType;
-        private static MethodInfo buildDataType;
+        private static MethodInfo buildDataMethod;
 
         internal static bool Installed => installed;
 
@@ -44,8 +44,7 @@ namespace DSPMolecularHub
             if (installed) return;
             try
             {
-                bool ok = TryInstall();
-                if (ok) return;
+                if (TryInstall()) return;
             }
             catch (Exception e)
             {
@@ -99,9 +98,9 @@ namespace DSPMolecularHub
             }
 
             // These are set only after a patch succeeded; TryProbe checks installed before
-            // touching buildDataType.
+            // touching buildDataMethod.
             jsonValueType = jsonValue;
-            buildDataType = buildData;
+            buildDataMethod = buildData;
             jsonParseMethod = jsonParse;
             jsonSetMethod = jsonSet;
             installed = true;
@@ -317,7 +316,7 @@ namespace DSPMolecularHub
         {
             json = null;
             error = null;
-            if (!installed || buildDataType == null)
+            if (!installed || buildDataMethod == null)
             {
                 error = "未安装 IcarusII";
                 return false;
@@ -326,7 +325,7 @@ namespace DSPMolecularHub
             {
                 // The argument array must match BuildData's four parameters in order: planet,
                 // entityId, expectProtoId 0 and a null fields set.
-                object result = buildDataType.Invoke(null, new object[] { planet, entityId, 0, null });
+                object result = buildDataMethod.Invoke(null, new object[] { planet, entityId, 0, null });
                 if (result == null) { error = "BuildData 返回 null"; return false; }
                 json = result.ToString();
                 return true;
