@@ -296,18 +296,18 @@ namespace DSPMolecularHub
 
                     // The bus length comes from busItems alone. If busCounts is shorter than
                     // busItems it is padded with 0, and extra counts are dropped.
-                    int m = h != null && h.busItems != null ? h.busItems.Length : 0;
-                    hubBusLen[i] = m;
+                    int len = h != null && h.busItems != null ? h.busItems.Length : 0;
+                    hubBusLen[i] = len;
                     // The bus arrays grow once per hub, by that hub's length, before its entries
                     // are copied in from baseBus onward.
-                    hubBusItems = Grow<int>(hubBusItems, m);
-                    hubBusCounts = Grow<int>(hubBusCounts, m);
-                    for (int b = 0; b < m; b++)
+                    hubBusItems = Grow<int>(hubBusItems, len);
+                    hubBusCounts = Grow<int>(hubBusCounts, len);
+                    for (int b = 0; b < len; b++)
                     {
                         hubBusItems[baseBus + b] = h.busItems[b];
                         hubBusCounts[baseBus + b] = h.busCounts != null && b < h.busCounts.Length ? h.busCounts[b] : 0;
                     }
-                    baseBus += m;
+                    baseBus += len;
                 }
             }
         }
@@ -493,15 +493,15 @@ namespace DSPMolecularHub
                     var check = new byte[12];
                     if (f.Read(check, 0, 12) == 12)
                     {
-                        bool middleOk = true;
-                        for (int i = 0; i < 8; i++) if (check[4 + i] != magic[i]) { middleOk = false; break; }
+                        bool magicOk = true;
+                        for (int i = 0; i < 8; i++) if (check[4 + i] != magic[i]) { magicOk = false; break; }
                         int stored = BitConverter.ToInt32(check, 0);
                         f.Seek(HeaderLengthOffset, SeekOrigin.Begin);
                         var hback = new byte[8];
                         f.Read(hback, 0, 8);
                         long headerBack = BitConverter.ToInt64(hback, 0);
 
-                        verified = middleOk && stored == body.Length && headerBack == totalWithTrailer;
+                        verified = magicOk && stored == body.Length && headerBack == totalWithTrailer;
                     }
                 }
                 catch { verified = false; }
