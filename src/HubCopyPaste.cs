@@ -173,13 +173,13 @@ internal static class HubCopyPaste
     /// </summary>
     public static string Encode(int[] recipes)
     {
-        if (recipes == null || recipes.Length < 8)
+        if (recipes == null || recipes.Length < HubConst.SlotCount)
         {
             return null;
         }
-        var sb = new System.Text.StringBuilder("MHUB1:".Length + 8 * 7);
-        sb.Append("MHUB1:");
-        for (int i = 0; i < 8; i++)
+        var sb = new System.Text.StringBuilder(HubConst.CopyPayloadMagic.Length + HubConst.SlotCount * 7);
+        sb.Append(HubConst.CopyPayloadMagic);
+        for (int i = 0; i < HubConst.SlotCount; i++)
         {
             if (i > 0)
             {
@@ -190,7 +190,7 @@ internal static class HubCopyPaste
             {
                 v = 0;
             }
-            if (v > 1000000)
+            if (v > HubConst.CopyPayloadMaxRecipeId)
             {
                 return null;
             }
@@ -211,18 +211,18 @@ internal static class HubCopyPaste
         {
             return false;
         }
-        if (content.Length <= "MHUB1:".Length)
+        if (content.Length <= HubConst.CopyPayloadMagic.Length)
         {
             return false;
         }
-        if (string.CompareOrdinal(content, 0, "MHUB1:", 0, "MHUB1:".Length) != 0)
+        if (string.CompareOrdinal(content, 0, HubConst.CopyPayloadMagic, 0, HubConst.CopyPayloadMagic.Length) != 0)
         {
             return false;
         }
 
-        var output = new int[8];
+        var output = new int[HubConst.SlotCount];
         int count = 0;
-        int tokenStart = "MHUB1:".Length;
+        int tokenStart = HubConst.CopyPayloadMagic.Length;
         do
         {
             int comma = content.IndexOf(',', tokenStart);
@@ -242,20 +242,20 @@ internal static class HubCopyPaste
                 acc = acc * 10 + (c - '0');
                 // Checking after every digit keeps the value within int range and mirrors the
                 // upper limit in Encode.
-                if (acc > 1000000)
+                if (acc > HubConst.CopyPayloadMaxRecipeId)
                 {
                     return false;
                 }
             }
             // A ninth token is rejected before it would be written past the eight-element array.
-            if (count >= 8)
+            if (count >= HubConst.SlotCount)
             {
                 return false;
             }
             output[count++] = (int)acc;
             if (comma < 0)
             {
-                if (count != 8)
+                if (count != HubConst.SlotCount)
                 {
                     return false;
                 }
@@ -482,7 +482,7 @@ internal static class HubCopyPaste
         {
             return;
         }
-        __result = Tip("molecularHubCopyMessage", "已复制分子装配枢纽的 8 条槽位配方");
+        __result = Tip(HubConst.CopyTipKey, "已复制分子装配枢纽的 8 条槽位配方");
     }
 
     private static void Postfix_PastedTipText(ref BuildingParameters __instance, ref string __result)
@@ -491,7 +491,7 @@ internal static class HubCopyPaste
         {
             return;
         }
-        __result = Tip("molecularHubPasteMessage", "已粘贴 8 条槽位配方到分子装配枢纽");
+        __result = Tip(HubConst.PasteTipKey, "已粘贴 8 条槽位配方到分子装配枢纽");
     }
 
     private static void Postfix_BuildClosed()
