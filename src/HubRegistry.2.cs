@@ -73,7 +73,7 @@ namespace DSPMolecularHub
                 if (hub == null || hub.Factory != factory) { continue; }
                 // Eight matches the eight recipe slots. The interface slot is counted on top, so
                 // each hub claims at most nine pool entries.
-                for (int s = 0; s < 8; s++)
+                for (int s = 0; s < HubConst.SlotCount; s++)
                 {
                     int poolId = hub.GetSlotPoolId(s);
                     if (poolId > 0) { owned.Add(poolId); }
@@ -227,7 +227,7 @@ namespace DSPMolecularHub
             {
                 HubComponent hub = all[i];
                 if (hub == null || hub.Factory != factory) { continue; }
-                for (int s = 0; s < 8; s++)
+                for (int s = 0; s < HubConst.SlotCount; s++)
                 {
                     if (hub.GetSlotPoolId(s) == poolId) { return true; }
                 }

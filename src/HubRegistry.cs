@@ -59,7 +59,7 @@ internal static class HubRegistry
             {
                 continue;
             }
-            for (int s = 0; s < 8; s++)
+            for (int s = 0; s < HubConst.SlotCount; s++)
             {
                 int poolId = hub.GetSlotPoolId(s);
                 if (poolId > 0)
@@ -279,7 +279,7 @@ internal static class HubRegistry
             {
                 continue;
             }
-            for (int s = 0; s < 8; s++)
+            for (int s = 0; s < HubConst.SlotCount; s++)
             {
                 if (hub.GetSlotPoolId(s) == poolId)
                 {
