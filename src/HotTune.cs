@@ -130,105 +130,105 @@ namespace DSPMolecularHub
                 {
                     // 控制类
                     case "tick":
-                        if (TryBool(val, out var b0) && b0 != TickEnabled) { TickEnabled = b0; changed.Add("tick=" + (b0 ? 1 : 0)); }
+                        if (TryBool(val, out var tick) && tick != TickEnabled) { TickEnabled = tick; changed.Add("tick=" + (tick ? 1 : 0)); }
                         continue;
                     case "drive":
                         // vanilla, 1, true or on set VanillaDrive to true; mod, 0, false or off
                         // set it to false.
-                        if (TryDrive(val, out var b1) && b1 != VanillaDrive)
-                        { VanillaDrive = b1; changed.Add("drive=" + (b1 ? "vanilla" : "mod")); }
+                        if (TryDrive(val, out var vanilla) && vanilla != VanillaDrive)
+                        { VanillaDrive = vanilla; changed.Add("drive=" + (vanilla ? "vanilla" : "mod")); }
                         continue;
                     case "rebalance":
-                        if (TryBool(val, out var b2) && b2 != Rebalance) { Rebalance = b2; changed.Add("rebalance=" + (b2 ? 1 : 0)); }
+                        if (TryBool(val, out var rebalance) && rebalance != Rebalance) { Rebalance = rebalance; changed.Add("rebalance=" + (rebalance ? 1 : 0)); }
                         continue;
                     case "chain":
-                        if (TryBool(val, out var b3) && b3 != Chain) { Chain = b3; changed.Add("chain=" + (b3 ? 1 : 0)); }
+                        if (TryBool(val, out var chain) && chain != Chain) { Chain = chain; changed.Add("chain=" + (chain ? 1 : 0)); }
                         continue;
                     // 整数类
                     case "holdmul":
                         // Multipliers, caps and the speed must be greater than 0; zero or negative
                         // values are ignored.
-                        if (TryInt(val, out var i0) && i0 > 0 && i0 != HoldMul) { HoldMul = i0; changed.Add("holdMul=" + i0); }
+                        if (TryInt(val, out var holdMul) && holdMul > 0 && holdMul != HoldMul) { HoldMul = holdMul; changed.Add("holdMul=" + holdMul); }
                         continue;
                     case "holdfloor":
                         // Floors also accept 0.
-                        if (TryInt(val, out var i1) && i1 >= 0 && i1 != HoldFloor) { HoldFloor = i1; changed.Add("holdFloor=" + i1); }
+                        if (TryInt(val, out var holdFloor) && holdFloor >= 0 && holdFloor != HoldFloor) { HoldFloor = holdFloor; changed.Add("holdFloor=" + holdFloor); }
                         continue;
                     case "productcap":
-                        if (TryInt(val, out var i2) && i2 > 0 && i2 != ProductCap) { ProductCap = i2; changed.Add("productCap=" + i2); }
+                        if (TryInt(val, out var productCap) && productCap > 0 && productCap != ProductCap) { ProductCap = productCap; changed.Add("productCap=" + productCap); }
                         continue;
                     case "chainreserve":
-                        if (TryInt(val, out var i3) && i3 > 0 && i3 != ChainReserve) { ChainReserve = i3; changed.Add("chainReserve=" + i3); }
+                        if (TryInt(val, out var chainReserve) && chainReserve > 0 && chainReserve != ChainReserve) { ChainReserve = chainReserve; changed.Add("chainReserve=" + chainReserve); }
                         continue;
                     case "exportintermediates":
-                        if (TryBool(val, out var bX) && bX != ExportIntermediates) { ExportIntermediates = bX; changed.Add("exportIntermediates=" + (bX ? 1 : 0)); }
+                        if (TryBool(val, out var exportIntermediates) && exportIntermediates != ExportIntermediates) { ExportIntermediates = exportIntermediates; changed.Add("exportIntermediates=" + (exportIntermediates ? 1 : 0)); }
                         continue;
                     case "slotspeed":
-                        if (TryInt(val, out var i4) && i4 > 0 && i4 != SlotSpeedInt) { SlotSpeedInt = i4; changed.Add("slotSpeed=" + i4); }
+                        if (TryInt(val, out var slotSpeed) && slotSpeed > 0 && slotSpeed != SlotSpeedInt) { SlotSpeedInt = slotSpeed; changed.Add("slotSpeed=" + slotSpeed); }
                         continue;
                     case "buscap":
-                        if (TryInt(val, out var i5) && i5 > 0 && i5 != BusCap) { BusCap = i5; changed.Add("busCap=" + i5); }
+                        if (TryInt(val, out var busCap) && busCap > 0 && busCap != BusCap) { BusCap = busCap; changed.Add("busCap=" + busCap); }
                         continue;
                     case "requestmul":
-                        if (TryInt(val, out var i6) && i6 > 0 && i6 != RequestMul) { RequestMul = i6; changed.Add("requestMul=" + i6); }
+                        if (TryInt(val, out var requestMul) && requestMul > 0 && requestMul != RequestMul) { RequestMul = requestMul; changed.Add("requestMul=" + requestMul); }
                         continue;
                     case "requestfloor":
-                        if (TryInt(val, out var i7) && i7 >= 0 && i7 != RequestFloor) { RequestFloor = i7; changed.Add("requestFloor=" + i7); }
+                        if (TryInt(val, out var requestFloor) && requestFloor >= 0 && requestFloor != RequestFloor) { RequestFloor = requestFloor; changed.Add("requestFloor=" + requestFloor); }
                         continue;
                     // 开关类
                     case "insertfix":
                     // stackfix is an alias that sets InsertFix and is echoed as insertfix.
                     case "stackfix":
-                        if (TryBool(val, out var b6) && b6 != InsertFix) { InsertFix = b6; changed.Add("insertfix=" + (b6 ? 1 : 0)); }
+                        if (TryBool(val, out var insertFix) && insertFix != InsertFix) { InsertFix = insertFix; changed.Add("insertfix=" + (insertFix ? 1 : 0)); }
                         continue;
                     case "copypaste":
-                        if (TryBool(val, out var b6c) && b6c != CopyPaste) { CopyPaste = b6c; changed.Add("copypaste=" + (b6c ? 1 : 0)); }
+                        if (TryBool(val, out var copyPaste) && copyPaste != CopyPaste) { CopyPaste = copyPaste; changed.Add("copypaste=" + (copyPaste ? 1 : 0)); }
                         continue;
                     case "animfix":
-                        if (TryBool(val, out var b7) && b7 != AnimFix) { AnimFix = b7; changed.Add("animFix=" + (b7 ? 1 : 0)); }
+                        if (TryBool(val, out var animFix) && animFix != AnimFix) { AnimFix = animFix; changed.Add("animFix=" + (animFix ? 1 : 0)); }
                         continue;
                     case "powerfix":
-                        if (TryBool(val, out var b8) && b8 != PowerFix) { PowerFix = b8; changed.Add("powerFix=" + (b8 ? 1 : 0)); }
+                        if (TryBool(val, out var powerFix) && powerFix != PowerFix) { PowerFix = powerFix; changed.Add("powerFix=" + (powerFix ? 1 : 0)); }
                         continue;
                     case "probeanim":
-                        if (TryBool(val, out var b9) && b9 != ProbeAnim) { ProbeAnim = b9; changed.Add("probeAnim=" + (b9 ? 1 : 0)); }
+                        if (TryBool(val, out var probeAnim) && probeAnim != ProbeAnim) { ProbeAnim = probeAnim; changed.Add("probeAnim=" + (probeAnim ? 1 : 0)); }
                         continue;
                     case "probeins":
-                        if (TryBool(val, out var b10) && b10 != ProbeIns) { ProbeIns = b10; changed.Add("probeIns=" + (b10 ? 1 : 0)); }
+                        if (TryBool(val, out var probeIns) && probeIns != ProbeIns) { ProbeIns = probeIns; changed.Add("probeIns=" + (probeIns ? 1 : 0)); }
                         continue;
                     case "probestats":
-                        if (TryBool(val, out var b11) && b11 != ProbeStats) { ProbeStats = b11; changed.Add("probeStats=" + (b11 ? 1 : 0)); }
+                        if (TryBool(val, out var probeStats) && probeStats != ProbeStats) { ProbeStats = probeStats; changed.Add("probeStats=" + (probeStats ? 1 : 0)); }
                         continue;
                     case "selftest":
-                        if (TryBool(val, out var b4) && b4 != SelfTest)
+                        if (TryBool(val, out var selfTest) && selfTest != SelfTest)
                         {
-                            SelfTest = b4;
-                            changed.Add("selftest=" + (b4 ? 1 : 0));
-                            Plugin.Log.LogInfo(b4
+                            SelfTest = selfTest;
+                            changed.Add("selftest=" + (selfTest ? 1 : 0));
+                            Plugin.Log.LogInfo(selfTest
                                 ? "[P0-TEST] 自检已打开：将在本地行星自动建造一台枢纽并投料观察。"
                                 : "[P0-TEST] 自检已关闭。");
                         }
                         continue;
                     case "debug":
-                        if (TryBool(val, out var b5) && b5 != Debug)
+                        if (TryBool(val, out var debug) && debug != Debug)
                         {
-                            Debug = b5;
+                            Debug = debug;
                             // The window flag is set here, so HubLog.DebugOn follows at once and
                             // the "opened" message below gets printed.
-                            HubWindow.DebugEnabled = b5;    // 调试标签可见性跟随
-                            changed.Add("debug=" + (b5 ? 1 : 0));
+                            HubWindow.DebugEnabled = debug;    // 调试标签可见性跟随
+                            changed.Add("debug=" + (debug ? 1 : 0));
                             // Requests a snapshot on enabling, so a JSON file appears on the next
                             // Drive instead of waiting for the 300-tick cycle.
-                            if (b5) HubDebug.RequestSnapshot();
-                            Plugin.Log.LogInfo(b5 ? "[dbg] 调试总闸已打开：详细日志 + 自检探针 + 每 300 tick 写枢纽状态快照。"
+                            if (debug) HubDebug.RequestSnapshot();
+                            Plugin.Log.LogInfo(debug ? "[dbg] 调试总闸已打开：详细日志 + 自检探针 + 每 300 tick 写枢纽状态快照。"
                                                   : "[dbg] 调试总闸已关闭。");
                         }
                         continue;
                     case "stack":
-                        if (TryBool(val, out var b8s) && b8s != Stack)
+                        if (TryBool(val, out var stack) && stack != Stack)
                         {
-                            Stack = b8s;
-                            changed.Add("stack=" + (b8s ? 1 : 0));
+                            Stack = stack;
+                            changed.Add("stack=" + (stack ? 1 : 0));
                         }
                         continue;
                 }
