@@ -30,8 +30,8 @@ namespace DSPMolecularHub
         /// Fixed-point speed where 10000 means 1.00×, so 15000 is 1.5× and 5000 is 0.5×. It starts
         /// equal to HubConst.SlotSpeedInt, and the file can override it.
         /// </summary>
-        public static int SlotSpeedInt = 10000;      // 1.00× = 10000
-        public static int BusCap = 2000;             // 总线驻留=总线预约的绝对天花板
+        public static int SlotSpeedInt = HubConst.SlotSpeedInt;      // 1.00× = 10000
+        public static int BusCap = HubConst.BusCapPerItem;             // 总线驻留=总线预约的绝对天花板
         public static int RequestMul = 4;                // 总线：base 需求 = provided × 本倍数 × 配方种类数
         public static int RequestFloor = 50;             // 每种基础原料需求的最小值
         public static bool InsertFix = true;
