@@ -43,7 +43,7 @@ namespace DSPMolecularHub {
         private static PlanetFactory trackedFactory;
         private static int trackN;
         // ---- 探针B：分拣器条目差分状态 ----
-        private static readonly int[] insEnt = new int[MaxInserters];
+        private static readonly int[] insId = new int[MaxInserters];
         private static readonly long[] insSig = new long[MaxInserters];
         private static readonly int[] insFrame = new int[MaxInserters];
         private static readonly string[] insText = new string[MaxInserters];
@@ -288,7 +288,7 @@ namespace DSPMolecularHub {
                 // id != i marks a freed pool slot.
                 if (ins.id != i) { continue; }
                 if (ins.insertTarget != hubEid) { continue; }
-                insEnt[found] = i;
+                insId[found] = i;
                 found++;
             }
             // When the count changes, slots at or beyond the new count are reset so a returning
@@ -300,8 +300,8 @@ namespace DSPMolecularHub {
                 }
             }
             for (int i = 0; i < insN; i++) {
-                int eid = insEnt[i];
-                // insEnt holds inserter pool ids, not entity ids, despite the name eid.
+                int eid = insId[i];
+                // insId holds inserter pool ids, not entity ids, despite the name eid.
                 if (eid <= 0 || eid >= fs.inserterCursor) { continue; }
                 ref InserterComponent ins = ref fs.inserterPool[eid];
                 long sig = InsSig(pf, ins);
@@ -437,12 +437,12 @@ namespace DSPMolecularHub {
             if (holder == null) { return; }
             try {
                 Type ht = holder.GetType();
-                FieldInfo pf_ = ht.GetField(poolField, BindingFlags.Instance | BindingFlags.Public);
-                if (pf_ == null) {
+                FieldInfo poolF = ht.GetField(poolField, BindingFlags.Instance | BindingFlags.Public);
+                if (poolF == null) {
                     Plugin.Log.LogWarning("[probe-pool] 找不到字段 " + poolField);
                     return;
                 }
-                Array pool = pf_.GetValue(holder) as Array;
+                Array pool = poolF.GetValue(holder) as Array;
                 if (pool == null) { return; }
                 // If the cursor field is absent, not an int, or not positive, the whole array
                 // length is scanned instead.

@@ -56,7 +56,7 @@ namespace DSPMolecularHub
         /// <summary>
         /// These parallel arrays are indexed by match position, not by inserter id.
         /// </summary>
-        private static readonly int[] insEnt = new int[MaxInserters];
+        private static readonly int[] insId = new int[MaxInserters];
         private static readonly long[] insSig = new long[MaxInserters];
         private static readonly int[] insFrame = new int[MaxInserters];
         private static readonly string[] insText = new string[MaxInserters];
@@ -366,7 +366,7 @@ namespace DSPMolecularHub
                 // A slot whose id differs from its index is free or has been recycled, so it is
                 // skipped.
                 if (ins.id != i || ins.insertTarget != hubEnt) continue;   // 槽位可能复用
-                insEnt[n++] = i;
+                insId[n++] = i;
             }
             // Only slots beyond the new count are cleared. Slots below it keep their previous
             // baselines and are compared by position.
@@ -384,7 +384,7 @@ namespace DSPMolecularHub
 
             for (int i = 0; i < insN; i++)
             {
-                int pid = insEnt[i];
+                int pid = insId[i];
                 if (pid <= 0 || pid >= fs.inserterCursor) continue;
                 InserterComponent ins = fs.inserterPool[pid];
                 long sig = InsSig(pf, ins);
@@ -555,9 +555,9 @@ namespace DSPMolecularHub
             try
             {
                 System.Type t = holder.GetType();
-                FieldInfo pf_ = t.GetField(poolField, BindingFlags.Public | BindingFlags.Instance);
-                if (pf_ == null) { Plugin.Log.LogWarning("[probe-pool] 找不到字段 " + poolField); return; }
-                Array arr = pf_.GetValue(holder) as Array;
+                FieldInfo poolF = t.GetField(poolField, BindingFlags.Public | BindingFlags.Instance);
+                if (poolF == null) { Plugin.Log.LogWarning("[probe-pool] 找不到字段 " + poolField); return; }
+                Array arr = poolF.GetValue(holder) as Array;
                 if (arr == null) return;
                 // Falls back to the full array length when the cursor field is missing, is not an
                 // int, or is not positive.
@@ -761,15 +761,15 @@ namespace DSPMolecularHub
                 // FactoryProductionStat 的公有字段一览
                 sb.Length = 0;
                 sb.Append("[probe-stats] stat fields: ");
-                FieldInfo[] fs2 = typeof(FactoryProductionStat).GetFields(BindingFlags.Public | BindingFlags.Instance);
-                for (int i = 0; i < fs2.Length; i++)
+                FieldInfo[] statFields = typeof(FactoryProductionStat).GetFields(BindingFlags.Public | BindingFlags.Instance);
+                for (int i = 0; i < statFields.Length; i++)
                 {
                     object v = null;
                     // A getter that throws is printed as null, so one bad field does not abort the
                     // whole line.
-                    try { v = fs2[i].GetValue(fp); } catch {}
+                    try { v = statFields[i].GetValue(fp); } catch {}
                     Array av = v as Array;
-                    sb.Append(fs2[i].Name).Append('=')
+                    sb.Append(statFields[i].Name).Append('=')
                       .Append(av != null ? "arr" + av.Length.ToString() : (v == null ? "null" : v.ToString()))
                       .Append(' ');
                 }
