@@ -395,7 +395,7 @@ namespace DSPMolecularHub {
             sb.Append("[probe-slots] hub=").Append(e).Append(" iface=").Append(hub.InterfacePoolId).Append(" slots:");
             // Slots 0..7 are read through GetSlotPoolId; slots outside the assembler pool are left
             // out of the line.
-            for (int s = 0; s < 8; s++) {
+            for (int s = 0; s < HubConst.SlotCount; s++) {
                 int sp = hub.GetSlotPoolId(s);
                 if (sp > 0 && sp < fs.assemblerPool.Length) {
                     ref AssemblerComponent asm = ref fs.assemblerPool[sp];
@@ -419,7 +419,7 @@ namespace DSPMolecularHub {
             if (fs.inserterPool != null) {
                 int n = Mathf.Min(fs.inserterCursor, fs.inserterPool.Length);
                 int found = 0;
-                for (int i = 1; i < n && found < 8; i++) {
+                for (int i = 1; i < n && found < MaxInserters; i++) {
                     InserterComponent ins = fs.inserterPool[i];
                     if (ins.id != i || ins.insertTarget != e) { continue; }
                     found++;
@@ -559,7 +559,7 @@ namespace DSPMolecularHub {
                 DumpPools(pf, hub);
                 sb.Length = 0;
                 sb.Append("[probe-stats] hub=").Append(e).Append(" iface=").Append(hub.InterfacePoolId).Append(" cursor=").Append(fs.assemblerCursor).Append(" slots=[");
-                for (int s = 0; s < 8; s++) {
+                for (int s = 0; s < HubConst.SlotCount; s++) {
                     if (s > 0) { sb.Append(','); }
                     sb.Append(hub.GetSlotPoolId(s));
                 }

@@ -503,7 +503,7 @@ namespace DSPMolecularHub
               .Append(" iface=").Append(hub.InterfacePoolId).Append(" slots:");
             // Slots 0 to 7 are queried. Out-of-range pool ids are left out of the line rather than
             // printed.
-            for (int s = 0; s < 8; s++)
+            for (int s = 0; s < HubConst.SlotCount; s++)
             {
                 int pid = hub.GetSlotPoolId(s);
                 if (pid <= 0 || pid >= fs.assemblerPool.Length) continue;
@@ -537,7 +537,7 @@ namespace DSPMolecularHub
                 {
                     // Mirrors ProbeInserter's limit: only the first eight matching arms are
                     // dumped.
-                    if (n >= 8) break;
+                    if (n >= MaxInserters) break;
                     InserterComponent ins = fs.inserterPool[i];
                     if (ins.id != i || ins.insertTarget != hubEnt) continue;
                     n++;
@@ -697,7 +697,7 @@ namespace DSPMolecularHub
                   .Append(" cursor=").Append(fs.assemblerCursor)
                   .Append(" slots=[");
                 // All eight slot values are printed as returned, including 0 and out-of-range ids.
-                for (int s = 0; s < 8; s++)
+                for (int s = 0; s < HubConst.SlotCount; s++)
                 {
                     if (s > 0) sb.Append(',');
                     sb.Append(hub.GetSlotPoolId(s));
