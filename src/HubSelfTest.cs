@@ -27,16 +27,16 @@ namespace DSPMolecularHub
         private static int feedRounds;
         private static bool incVerdictLogged;
 
-        // P2-B：分配器热切换 / 超容量拒绝用例，各自只跑一次
+        // 分配器热切换 / 超容量拒绝用例，各自只跑一次
         private static bool allocTested;
-        // P3：分拣器 needs 缺料广告用例，只跑一次
+        // 分拣器 needs 缺料广告用例，只跑一次
         private static bool needsTested;
-        // P4：UI 接管 / 仓库按钮 / 存档迁移用例，只跑一次
+        // UI 接管 / 仓库按钮 / 存档迁移用例，只跑一次
         private static bool p4Tested;
-        // P6：IcarusII 注入用例，只跑一次
+        // IcarusII 注入用例，只跑一次
         private static bool p6Tested;
 
-        // 带 inc 成功插入枢纽次数（P1 验收信号）
+        // 带 inc 成功插入枢纽次数
         private static int incFeedSuccess;
 
         /// <summary>
@@ -194,7 +194,7 @@ namespace DSPMolecularHub
             if (st == null || st.id == 0) Log("枢纽没有储藏组件（storageId 无效），检查 prefabDesc 字段写入");
             else Log($"储藏组件：id={st.id} entityId={st.entityId} size={st.size} type={st.type} next={st.next} bottom={st.bottom}");
 
-            // P2-B 自检：登记的枢纽组件 + 池 id 表 + 槽 0 配一个简单的单输入单输出配方
+            // 自检：登记的枢纽组件 + 池 id 表 + 槽 0 配一个简单的单输入单输出配方
             hubStorage = st != null ? st.id : hubStorage;
             HubComponent hb = HubRegistry.FindByEntity(factory, eid);
             if (hb == null)
@@ -228,7 +228,7 @@ namespace DSPMolecularHub
                         feedStack = Math.Max(Math.Min(perCraft * 4, 200), 10);
                         Log($"槽位 0 配方={testRecipe}({rp.name}) 原料={feedItem}原版需求/次={perCraft} 每次投={feedStack}");
                     }
-                    // P2-B 的两个用例挂到 Tick() 里跑
+                    // 两个用例挂到 Tick() 里跑
                     Dump(factory, planet);
                 }
             }
@@ -276,7 +276,7 @@ namespace DSPMolecularHub
             // delta is the amount actually accepted. feedStack is always between 10 and 200, so
             // the byte cast keeps its value.
             int delta = factory.InsertInto(hubEntity, 0, feedItem, (byte)feedStack, itemInc, ref remainInc);
-            // Only rounds sent with inc count toward the P1 verdict.
+            // Only rounds sent with inc count toward the inc verdict.
             if (delta > 0 && itemInc > 0) incFeedSuccess++;
             feedRounds++;
             // 日志别太密：前 5 轮每轮都打，之后每 20 轮一次
@@ -351,7 +351,7 @@ namespace DSPMolecularHub
                 }
             }
 
-            // P1-inc 验收判定（投料超过 6 轮后只记一次）：
+            // inc 判定（投料超过 6 轮后只记一次）：
             // 仓库 inc 合计、槽位 0 incServed 合计或带 inc 成功投料次数任一 > 0 即判通过。
             if (feedRounds > 6 && !incVerdictLogged)
             {
@@ -365,7 +365,7 @@ namespace DSPMolecularHub
             Log(sb.ToString());
         }
 
-        // P2-B 验收 ①：换配方前后物品总量不应减少（丢件 = 0）。
+        // 换配方前后物品总量不应减少（丢件 = 0）。
         // 同时用一个刻意超大的容量请求触发「仓库容量不足拒绝」，只校验、不改状态。
         // 挂到 Tick() 里跑（built 之后、ticks 自增之后）。
         private static void TestAllocation(PlanetFactory factory)
@@ -410,7 +410,7 @@ namespace DSPMolecularHub
             Dump(factory, GameMain.localPlanet);
         }
 
-        // P4 验收：UI 接管（布尔判定，非按钮点击）+ 仓库按钮 + 存档迁移。
+        // UI 接管（布尔判定，非按钮点击）+ 仓库按钮 + 存档迁移。
         private static void TestUiTakeover(PlanetFactory factory)
         {
             HubComponent hub = HubRegistry.FindByEntity(factory, hubEntity);
@@ -459,7 +459,7 @@ namespace DSPMolecularHub
             }
         }
 
-        // P3 验收 ②：分拣器指向枢纽后，`careNeeds` 应转 true 且 `needs` 表里登记该枢纽
+        // 分拣器指向枢纽后，`careNeeds` 应转 true 且 `needs` 表里登记该枢纽
         private static void TestInserterNeeds(PlanetFactory factory)
         {
             HubComponent hub = HubRegistry.FindByEntity(factory, hubEntity);
