@@ -32,9 +32,9 @@ namespace DSPMolecularHub
         // 分拣器 needs 缺料广告用例，只跑一次
         private static bool needsTested;
         // UI 接管 / 仓库按钮 / 存档迁移用例，只跑一次
-        private static bool p4Tested;
+        private static bool uiTested;
         // IcarusII 注入用例，只跑一次
-        private static bool p6Tested;
+        private static bool icarusTested;
 
         // 带 inc 成功插入枢纽次数
         private static int incFeedSuccess;
@@ -75,8 +75,8 @@ namespace DSPMolecularHub
             // needs at 600, IcarusII at 800, UI at 3000.
             if (!allocTested && ticks >= 400) { allocTested = true; TestAllocation(factory); }
             if (!needsTested && ticks >= 600) { needsTested = true; TestInserterNeeds(factory); }
-            if (!p4Tested && ticks >= 3000) { p4Tested = true; TestUiTakeover(factory); }
-            if (!p6Tested && ticks >= 800) { p6Tested = true; TestIcarusInject(factory); }
+            if (!uiTested && ticks >= 3000) { uiTested = true; TestUiTakeover(factory); }
+            if (!icarusTested && ticks >= 800) { icarusTested = true; TestIcarusInject(factory); }
             // At most 20 dumps, so periodic dumps stop after tick 4000.
             if (ticks % 200 == 0 && dumps < 20) { dumps++; Dump(factory, planet); }
         }
