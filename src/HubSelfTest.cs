@@ -97,7 +97,7 @@ namespace DSPMolecularHub
                     if (factory.entityPool[c.entityId].id != c.entityId) continue;
 
                     int count = 0, recipe = 0;
-                    for (int s = 0; s < 8; s++)
+                    for (int s = 0; s < HubConst.SlotCount; s++)
                     {
                         int r = c.GetSlotRecipe(s);
                         if (r != 0) { count++; if (count == 1) recipe = r; }
@@ -137,7 +137,7 @@ namespace DSPMolecularHub
                 EntityData e = factory.entityPool[i];
                 if (e.id != i || e.protoId <= 0) continue;
                 // Hubs are skipped so the reference is never another hub.
-                if (e.protoId == 6007) continue;
+                if (e.protoId == HubConst.ItemId) continue;
                 float d = (e.pos - origin).sqrMagnitude;
                 if (d < best) { best = d; refPos = e.pos; refId = i; }
             }
@@ -163,7 +163,7 @@ namespace DSPMolecularHub
             Quaternion spawnRot = Quaternion.LookRotation(tangent, spawnPos.normalized);
 
             EntityData fake = new EntityData();
-            fake.protoId = 6007;
+            fake.protoId = HubConst.ItemId;
             fake.modelIndex = 666; // 有意不用正式枢纽的模型，避免与正式枢纽混淆
             fake.pos = spawnPos;
             fake.rot = spawnRot;
@@ -204,7 +204,7 @@ namespace DSPMolecularHub
             else
             {
                 StringBuilder sb = new StringBuilder();
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < HubConst.SlotCount; i++)
                 {
                     int pid = hb.GetSlotPoolId(i);
                     sb.Append(pid).Append(' ');
@@ -245,7 +245,7 @@ namespace DSPMolecularHub
             {
                 RecipeProto p = arr[k];
                 if (p == null || p.ID <= 0) continue;
-                if (p.ID == 163) continue;
+                if (p.ID == HubConst.RecipeId) continue;
                 if (p.Type != ERecipeType.Assemble) continue;
                 if (p.Items == null || p.ItemCounts == null || p.Results == null || p.ResultCounts == null) continue;
                 if (p.Items.Length != 1 || p.Results.Length != 1) continue;
@@ -326,7 +326,7 @@ namespace DSPMolecularHub
             HubComponent hub = HubRegistry.FindByEntity(factory, hubEntity);
             if (hub != null)
             {
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < HubConst.SlotCount; i++)
                 {
                     int pid = hub.GetSlotPoolId(i);
                     if (pid <= 0) continue;
@@ -528,7 +528,7 @@ namespace DSPMolecularHub
                 // Excluding the current recipe guarantees a real switch. It returns 0 when the
                 // current recipe is the only candidate.
                 if (p.ID == excludeId) continue;
-                if (p.ID == 163) continue;
+                if (p.ID == HubConst.RecipeId) continue;
                 if (p.Type != ERecipeType.Assemble) continue;
                 if (p.Items == null || p.Results == null) continue;
                 if (p.Items.Length != 1 || p.Results.Length != 1) continue;
