@@ -205,7 +205,7 @@ namespace DSPMolecularHub
                 string buildTime = "unknown";
                 // Best-effort only: if the file time cannot be read, the log shows "unknown".
                 try { buildTime = File.GetLastWriteTime(dllPath).ToString("yyyy-MM-dd HH:mm:ss"); } catch { }
-                Log.LogMessage($"构建指纹 build={"v0.2.2-feedpersist"} | 文件时间={buildTime} | 路径={dllPath} | ID：物品 {6007} / 模型 {666} / 配方 {163} / 科技 {1993}");
+                Log.LogMessage($"构建指纹 build={"v0.2.2-feedpersist"} | 文件时间={buildTime} | 路径={dllPath} | ID：物品 {HubConst.ItemId} / 模型 {HubConst.ModelId} / 配方 {HubConst.RecipeId} / 科技 {HubConst.TechId}");
             }
 
             // All three registrations happen while the `ProtoRegistry` mod-load scope is open. The
@@ -300,51 +300,51 @@ namespace DSPMolecularHub
 
             // The item is requested as ID 6007 with a stack size of 50. Its icon description is
             // built from the two hub tint colours.
-            ItemProto item = hubItem = ProtoRegistry.RegisterItem(6007, "molecularHubName", "molecularHubDesc",
+            ItemProto item = hubItem = ProtoRegistry.RegisterItem(HubConst.ItemId, "molecularHubName", "molecularHubDesc",
                 "Icons/ItemRecipe/assembler-4", ProtoRegistry.GetGridIndex(2, 14, 1), 50, EItemType.Production,
                 ProtoRegistry.GetDefaultIconDesc(HubConst.TintTeal, HubConst.TintGold));
             // Stores the ID that `RegisterItem` actually returned; the log further down prints it
             // next to the requested 6007 so any difference shows.
             HubConst.RuntimeItemId = item.ID;
-            ProtoRegistry.AddModelToItemProto(model, item, new int[] { 1 }, 810);
+            ProtoRegistry.AddModelToItemProto(model, item, new int[] { 1 }, HubConst.BuildIndex);
 
             // Three inputs in amounts 8, 16 and 20 produce one hub item. The recipe's grid slot
             // and name are taken from the item.
-            var recipe = ProtoRegistry.RegisterRecipe(163, ERecipeType.Assemble, 240,
-                new int[] { 2305, 1305, 2014 }, new int[] { 8, 16, 20 },
+            var recipe = ProtoRegistry.RegisterRecipe(HubConst.RecipeId, ERecipeType.Assemble, 240,
+                new int[] { HubConst.BlueAssemblerId, HubConst.QuantumChipId, HubConst.WhiteClawId }, new int[] { 8, 16, 20 },
                 new int[] { item.ID }, new int[] { 1 },
                 "molecularHubRecipeDesc", 0, item.GridIndex, "molecularHubName", "");
             // Like the item, this records the ID that was actually assigned.
             HubConst.RuntimeRecipeId = recipe.ID;
 
             // Prerequisite 1705; cost is item 6006 ×2000; the tech unlocks only the hub recipe.
-            var tech = ProtoRegistry.RegisterTech(1993, "molecularHubName", "molecularHubTechDesc", "molecularHubTechConclusion",
-                "Icons/ItemRecipe/assembler-4", new int[] { 1705 }, new int[] { 6006 }, new int[] { 2000 }, 18000L,
+            var tech = ProtoRegistry.RegisterTech(HubConst.TechId, "molecularHubName", "molecularHubTechDesc", "molecularHubTechConclusion",
+                "Icons/ItemRecipe/assembler-4", new int[] { HubConst.TechPreTechId }, new int[] { HubConst.UniverseMatrixId }, new int[] { HubConst.MatrixItemPoints }, HubConst.HashNeeded,
                 new int[] { recipe.ID }, HubConst.TechPosition);
             // Sets the prerequisites explicitly and clears the implicit list, so 1705 is the only
             // tech required whatever `RegisterTech` stored.
-            tech.PreTechs = new int[] { 1705 };
+            tech.PreTechs = new int[] { HubConst.TechPreTechId };
             tech.PreTechsImplicit = new int[0];
 
-            Log.LogDebug($"已注册：请求 ID 物品 {6007} / 配方 {163}；运行期真实 ID 物品 {item.ID} / 配方 {recipe.ID}；模型 {666}；科技 {1993}");
-            Log.LogDebug($"ID 自检：物品 {item.ID} / 模型 {666}（原版模型数 {LDB.models.dataArray.Length}，安全上界 {LDB.models.dataArray.Length + 64}）/ 配方 {recipe.ID} / 科技 {1993}");
+            Log.LogDebug($"已注册：请求 ID 物品 {HubConst.ItemId} / 配方 {HubConst.RecipeId}；运行期真实 ID 物品 {item.ID} / 配方 {recipe.ID}；模型 {HubConst.ModelId}；科技 {HubConst.TechId}");
+            Log.LogDebug($"ID 自检：物品 {item.ID} / 模型 {HubConst.ModelId}（原版模型数 {LDB.models.dataArray.Length}，安全上界 {LDB.models.dataArray.Length + 64}）/ 配方 {recipe.ID} / 科技 {HubConst.TechId}");
         }
 
         private ModelProto RegisterHubModel()
         {
             // Model 456 supplies both the prefab path and the stats copied below; without it, no
             // hub model is made.
-            var baseModel = LDB.models.Select(456);
+            var baseModel = LDB.models.Select(HubConst.VanillaMk4ModelId);
             if (baseModel == null)
             {
-                Log.LogError("找不到制造台 Mk.IV 的模型（model " + 456 + "）！");
+                Log.LogError("找不到制造台 Mk.IV 的模型（model " + HubConst.VanillaMk4ModelId + "）！");
                 return null;
             }
             if (!WarnIfModelIdTooLarge()) return null;
 
             // `RegisterModel` receives only the prefab path, so HP, object type, renderer type,
             // symmetry and order are copied from the base model afterwards.
-            var model = ProtoRegistry.RegisterModel(666, baseModel.PrefabPath, null, 0);
+            var model = ProtoRegistry.RegisterModel(HubConst.ModelId, baseModel.PrefabPath, null, 0);
             if (model != null)
             {
                 model.HpMax = baseModel.HpMax;
@@ -363,9 +363,9 @@ namespace DSPMolecularHub
             // Example: with 600 vanilla models the limit is 664, so 666 fails and registration
             // stops; with 650 models the limit is 714 and 666 passes.
             int limit = LDB.models.dataArray.Length + 64;
-            if (666 < limit) return true;
+            if (HubConst.ModelId < limit) return true;
             Log.LogError(string.Format("模型 ID {0} 超出原版安全上界 {1}（= 原版模型数 {2} + 64）。继续注册会让进入存档时抛 IndexOutOfRangeException，已放弃注册模型。请把 HubConst.ModelId 改成一个小于 {1} 的空闲值（例如原版最大模型 ID + 1）。",
-                666, limit, LDB.models.dataArray.Length));
+                HubConst.ModelId, limit, LDB.models.dataArray.Length));
             return false;
         }
 
@@ -406,14 +406,14 @@ namespace DSPMolecularHub
         {
             // Assemble is used only if neither item 2318 nor model 456 has a `prefabDesc`.
             ERecipeType recipeType = ERecipeType.Assemble;
-            var blackItem = LDB.items.Select(2318);
+            var blackItem = LDB.items.Select(HubConst.VanillaMk4ItemId);
             if (blackItem != null && blackItem.prefabDesc != null)
             {
                 recipeType = blackItem.prefabDesc.assemblerRecipeType;
             }
             else
             {
-                var blackModel = LDB.models.Select(456);
+                var blackModel = LDB.models.Select(HubConst.VanillaMk4ModelId);
                 if (blackModel != null && blackModel.prefabDesc != null)
                     recipeType = blackModel.prefabDesc.assemblerRecipeType;
             }
@@ -429,13 +429,13 @@ namespace DSPMolecularHub
             }
             // Runs up to three times in a session. Each run reads the source again and overwrites
             // the hub values, so the hub ends up with whatever the source holds at the last call.
-            var hubModel = LDB.models.Select(666);
+            var hubModel = LDB.models.Select(HubConst.ModelId);
             if (hubModel != null && hubModel.prefabDesc != null)
             {
                 hubModel.prefabDesc.assemblerRecipeType = recipeType;
                 written++;
             }
-            Log.LogDebug($"配方等级对齐黑台：Mk.IV(物品{2318}/模型{456}) 运行期 assemblerRecipeType={(int)recipeType}({recipeType})，已写入枢纽 PrefabDesc {written} 处；生产速度仍为 slotSpeed={10000}（1×，drive={(HotTune.VanillaDrive ? "vanilla" : "mod")}，未改动）");
+            Log.LogDebug($"配方等级对齐黑台：Mk.IV(物品{HubConst.VanillaMk4ItemId}/模型{HubConst.VanillaMk4ModelId}) 运行期 assemblerRecipeType={(int)recipeType}({recipeType})，已写入枢纽 PrefabDesc {written} 处；生产速度仍为 slotSpeed={HubConst.SlotSpeedInt}（1×，drive={(HotTune.VanillaDrive ? "vanilla" : "mod")}，未改动）");
 
             try
             {
@@ -458,7 +458,7 @@ namespace DSPMolecularHub
 
         private void FinalizeHubModel()
         {
-            var model = LDB.models.Select(666);
+            var model = LDB.models.Select(HubConst.ModelId);
             // Tinting needs a loaded prefab. Without one, the model keeps its original materials.
             if (model == null || model.prefabDesc == null || model.prefabDesc.prefab == null)
             {
@@ -546,10 +546,10 @@ namespace DSPMolecularHub
             }
             // The model and the item are written independently. The error below appears only when
             // neither has a `prefabDesc`.
-            var model = LDB.models.Select(666);
+            var model = LDB.models.Select(HubConst.ModelId);
             int written = 0;
             if (model != null && model.prefabDesc != null)
-                written += WriteEnergy(model.prefabDesc, "模型 " + 666);
+                written += WriteEnergy(model.prefabDesc, "模型 " + HubConst.ModelId);
             if (item.prefabDesc != null)
                 written += WriteEnergy(item.prefabDesc, "物品 " + item.ID);
             if (written == 0)
@@ -560,7 +560,7 @@ namespace DSPMolecularHub
             // The numbers in this log line are fixed literals, not values read back from the
             // descriptions.
             Log.LogDebug(string.Format("枢纽：物品 {0}，模型中 {1}，耗电 {2} J/tick（{3:0.0} MW），待机 {4} J/tick（{5:0.0} kW），每槽速度 {6}",
-                item.ID, 666, 360000L, 21.6, 7200L, 432d, 10000));
+                item.ID, HubConst.ModelId, HubConst.WorkEnergyPerTick, 21.6, HubConst.IdleEnergyPerTick, 432d, HubConst.SlotSpeedInt));
         }
 
         private static void ProbeStackPrefabs()
@@ -588,7 +588,7 @@ namespace DSPMolecularHub
                     }
                 }
                 // The hub is logged separately, even if it was not among the first eight.
-                var hub = LDB.models.Select(666);
+                var hub = LDB.models.Select(HubConst.ModelId);
                 if (hub != null && hub.prefabDesc != null)
                 {
                     var d = hub.prefabDesc;
@@ -610,10 +610,10 @@ namespace DSPMolecularHub
             {
                 // 360000 J/tick × 60 = 21.6 MW while working, and 7200 J/tick × 60 = 432 kW idle.
                 // The speed value 10000 is written in both modes.
-                desc.workEnergyPerTick = 360000L;
-                desc.idleEnergyPerTick = 7200L;
+                desc.workEnergyPerTick = HubConst.WorkEnergyPerTick;
+                desc.idleEnergyPerTick = HubConst.IdleEnergyPerTick;
                 desc.isPowerConsumer = true;
-                desc.assemblerSpeed = 10000;
+                desc.assemblerSpeed = HubConst.SlotSpeedInt;
 
                 // In storage mode the building stops being an assembler and becomes a 10 × 6 =
                 // 60-slot storage.
@@ -621,15 +621,15 @@ namespace DSPMolecularHub
                 {
                     desc.isAssembler = false;
                     desc.isStorage = true;
-                    desc.storageCol = 10;
-                    desc.storageRow = 6;
+                    desc.storageCol = HubConst.StorageCol;
+                    desc.storageRow = HubConst.StorageRow;
                     // When stacking is on, each level sits 5 units above the one below, ports and
                     // slots are allowed, and rotation is off. When stacking is off, all four
                     // fields are reset.
                     if (HotTune.Stack)
                     {
                         desc.multiLevel = true;
-                        desc.lapJoint = new Vector3(0f, 5f, 0f);
+                        desc.lapJoint = new Vector3(0f, HubConst.StackLapJointY, 0f);
                         desc.multiLevelAllowPortsOrSlots = true;
                         desc.multiLevelAllowRotate = false;
                     }
@@ -643,7 +643,7 @@ namespace DSPMolecularHub
 
                     // Reads the storage fields back. Only a match counts as a successful write and
                     // triggers the once-only stack probe.
-                    if (desc.isStorage && desc.storageCol == 10 && desc.storageRow == 6)
+                    if (desc.isStorage && desc.storageCol == HubConst.StorageCol && desc.storageRow == HubConst.StorageRow)
                     {
                         Log.LogDebug(string.Format("[P0] 仓库字段已写入 {0}：isStorage={1} 格数={2}x{3}={4}，isAssembler={5}，耗电 {6}/{7}；堆叠 fields: multiLevel={8} lapJoint=({9:0.#},{10:0.#},{11:0.#}) allowPorts={12} allowRotate={13} stack={14}",
                             what, desc.isStorage, desc.storageCol, desc.storageRow, desc.storageCol * desc.storageRow,
@@ -661,7 +661,7 @@ namespace DSPMolecularHub
                 // In production mode only the assembler flag changes. Success is judged by reading
                 // back the two energy values.
                 desc.isAssembler = true;
-                if (desc.workEnergyPerTick == 360000L && desc.idleEnergyPerTick == 7200L)
+                if (desc.workEnergyPerTick == HubConst.WorkEnergyPerTick && desc.idleEnergyPerTick == HubConst.IdleEnergyPerTick)
                 {
                     Log.LogDebug(string.Format("耗电已写入 {0} 的 PrefabDesc：工作 {1} J/tick（{2:0.0} MW），待机 {3} J/tick（{4:0.0} kW）",
                         what, desc.workEnergyPerTick, desc.workEnergyPerTick * 60d / 1e6,
@@ -669,7 +669,7 @@ namespace DSPMolecularHub
                     return 1;
                 }
                 Log.LogError(string.Format("{0} 的耗电回读不一致：期望 {1}/{2}，实际 {3}/{4}",
-                    what, 360000L, 7200L, desc.workEnergyPerTick, desc.idleEnergyPerTick));
+                    what, HubConst.WorkEnergyPerTick, HubConst.IdleEnergyPerTick, desc.workEnergyPerTick, desc.idleEnergyPerTick));
             }
             catch (Exception e)
             {
