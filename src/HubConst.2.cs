@@ -88,8 +88,8 @@ namespace DSPMolecularHub
         /// These runtime ids start equal to ItemId and RecipeId. The copy/paste code matches
         /// prebuild protoId against RuntimeItemId, so the two must stay in step.
         /// </summary>
-        public static int RuntimeItemId = 6007;
-        public static int RuntimeRecipeId = 163;
+        public static int RuntimeItemId = ItemId;
+        public static int RuntimeRecipeId = RecipeId;
 
         public static readonly Vector2 TechPosition = new Vector2(72f, -4f);
         public static readonly Color TintTeal = new Color(0.043f, 0.549f, 0.478f, 1f);

@@ -98,8 +98,8 @@ namespace DSPMolecularHub
         }
 
         // 运行期使用的 ID
-        public static int RuntimeItemId = 6007;
-        public static int RuntimeRecipeId = 163;
+        public static int RuntimeItemId = ItemId;
+        public static int RuntimeRecipeId = RecipeId;
 
         // --- 科技树位置 ---
         public static readonly Vector2 TechPosition = new Vector2(72f, -4f);
