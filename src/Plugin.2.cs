@@ -72,7 +72,7 @@ namespace DSPMolecularHub
             // 用 ProtoRegistry 登记好默认名的协议表项
             using (ProtoRegistry.StartModLoad("org.telremex.dsp.molecularhub"))
             {
-                RegisterResources();
+                LogPluginDir();
                 RegisterLocalization();
                 RegisterContent();
             }
@@ -126,7 +126,7 @@ namespace DSPMolecularHub
             }
         }
 
-        private void RegisterResources()
+        private void LogPluginDir()
         {
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             Log.LogInfo($"插件目录：{dir}");

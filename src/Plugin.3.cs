@@ -37,7 +37,7 @@ namespace DSPMolecularHub
             // to this mod.
             using (ProtoRegistry.StartModLoad("org.telremex.dsp.molecularhub"))
             {
-                RegisterResources();
+                LogPluginDir();
                 RegisterLocalization();
                 RegisterContent();
             }
@@ -79,7 +79,7 @@ namespace DSPMolecularHub
             }
         }
 
-        private void RegisterResources()
+        private void LogPluginDir()
         {
             // 这里只做诊断日志，不写入任何图标资源。
             var pluginFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);

@@ -212,7 +212,7 @@ namespace DSPMolecularHub
             // scope closes when the `using` block disposes it, before patching starts.
             using (ProtoRegistry.StartModLoad("org.telremex.dsp.molecularhub"))
             {
-                RegisterResources();
+                LogPluginDir();
                 RegisterLocalization();
                 RegisterContent();
             }
@@ -275,7 +275,7 @@ namespace DSPMolecularHub
             }
         }
 
-        private void RegisterResources()
+        private void LogPluginDir()
         {
             // This only logs the directory; no resources are loaded here.
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
