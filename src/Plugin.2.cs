@@ -189,7 +189,7 @@ namespace DSPMolecularHub
                 return null;
             }
             // 前置探测：模型 ID 超出安全上界就不注册
-            if (!WarnIfModelIdTooLarge())
+            if (!CheckModelIdFits())
                 return null;
 
             ModelProto cloned = ProtoRegistry.RegisterModel(
@@ -211,7 +211,7 @@ namespace DSPMolecularHub
 
         /// <summary>把「超出原版安全上界的模型 ID」这条最危险的路径前置拒绝。
         /// 安全上界 = 当前 models 数组长度 + 64。</summary>
-        private bool WarnIfModelIdTooLarge()
+        private bool CheckModelIdFits()
         {
             // For example, with 650 models safeMax is 714 and 666 passes. With 600 models safeMax
             // is 664 and registration is refused.

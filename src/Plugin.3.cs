@@ -177,7 +177,7 @@ namespace DSPMolecularHub
             }
 
             // 先做容量预检：超出安全上界会造成存档崩溃。
-            if (!WarnIfModelIdTooLarge())
+            if (!CheckModelIdFits())
                 return null;
 
             var clone = ProtoRegistry.RegisterModel(
@@ -202,7 +202,7 @@ namespace DSPMolecularHub
         /// <summary>
         /// 容量预检：模型 ID 必须小于「原版模型数 + 64」，否则放弃注册模型。
         /// </summary>
-        private bool WarnIfModelIdTooLarge()
+        private bool CheckModelIdFits()
         {
             int vanillaModelCount = LDB.models.dataArray.Length;
             int maxSafe = vanillaModelCount + 64;

@@ -340,7 +340,7 @@ namespace DSPMolecularHub
                 Log.LogError("找不到制造台 Mk.IV 的模型（model " + HubConst.VanillaMk4ModelId + "）！");
                 return null;
             }
-            if (!WarnIfModelIdTooLarge()) return null;
+            if (!CheckModelIdFits()) return null;
 
             // `RegisterModel` receives only the prefab path, so HP, object type, renderer type,
             // symmetry and order are copied from the base model afterwards.
@@ -358,7 +358,7 @@ namespace DSPMolecularHub
             return model;
         }
 
-        private bool WarnIfModelIdTooLarge()
+        private bool CheckModelIdFits()
         {
             // Example: with 600 vanilla models the limit is 664, so 666 fails and registration
             // stops; with 650 models the limit is 714 and 666 passes.
