@@ -563,8 +563,8 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
             lastEncCount = encN;
 
             // 本枢纽就能产出、且总线存量已足够的物品不对外申报
-            int gH = 17;
-            int gHits = 0;
+            int excludedHash = 17;
+            int excludedCount = 0;
             if (HotTune.Rebalance)
             {
                 for (int j = 0; j < candN; j++)
@@ -580,30 +580,30 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
                         this.candExcluded[j] = 1;
                         // This is a fingerprint of the excluded set, used only to avoid logging
                         // the same list every tick.
-                        gH = gH * 31 + itemId;
-                        gHits++;
+                        excludedHash = excludedHash * 31 + itemId;
+                        excludedCount++;
                     }
                 }
             }
-            if (gHits > 0 && gH != this.lastInternalExcludedHash)
+            if (excludedCount > 0 && excludedHash != this.lastInternalExcludedHash)
             {
-                this.lastInternalExcludedHash = gH;
+                this.lastInternalExcludedHash = excludedHash;
                 System.Text.StringBuilder inB = new System.Text.StringBuilder(160);
                 inB.Append("内部可产，不对外申报[");
-                bool withCommaI = false;
+                bool needComma = false;
                 for (int j = 0; j < candN; j++)
                 {
                     if (this.candExcluded[j] == 0) continue;
-                    if (withCommaI) inB.Append(',');
-                    withCommaI = true;
+                    if (needComma) inB.Append(',');
+                    needComma = true;
                     inB.Append(this.candIds[j]);
                 }
                 inB.Append("]（总线存量已高于喂料阈值，改由内部总线直连供给）");
                 Plugin.Log.LogInfo(inB.ToString());
             }
-            else if (gHits == 0) this.lastInternalExcludedHash = 0;
+            else if (excludedCount == 0) this.lastInternalExcludedHash = 0;
                 // 已申报且仍在候选里的物品按原位次保留
-            int m = 0;
+            int needN = 0;
             for (int i = 0; i < this.hubInputIds.Length; i++)
             {
                 int itemId = this.hubInputIds[i];
@@ -612,11 +612,11 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
                 if (ci >= 0 && this.candUsed[ci] == 0 && this.candExcluded[ci] == 0)
                 {
                     this.candUsed[ci] = 1;
-                    this.needsCache[m++] = itemId;
+                    this.needsCache[needN++] = itemId;
                 }
             }
             // 空位按需求份数、再按存量补位；只补持续进入候选足够久的项
-            while (m < this.needsCache.Length)
+            while (needN < this.needsCache.Length)
             {
                 int best = -1;
                 for (int j = 0; j < candN; j++)
@@ -633,37 +633,37 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
                 }
                 if (best < 0) break;
                 this.candUsed[best] = 1;
-                this.needsCache[m++] = this.candIds[best];
+                this.needsCache[needN++] = this.candIds[best];
             }
             // §B 溢出日志：候选超过接口上限时输出；指纹去重
-            int excN = 0;
-            for (int j = 0; j < candN; j++) if (this.candExcluded[j] == 0) excN++;
+            int eligibleN = 0;
+            for (int j = 0; j < candN; j++) if (this.candExcluded[j] == 0) eligibleN++;
             // This runs when more items qualify than the 6 interface positions allow. The log line
             // lists the ones left out. Its hash covers both lists, so it prints again only when
             // either list changes.
-            if (excN > m)
+            if (eligibleN > needN)
             {
                 int h = 17;
                 for (int j = 0; j < candN; j++)
                     if (this.candUsed[j] == 0 && this.candExcluded[j] == 0) h = h * 31 + this.candIds[j];
-                for (int i = 0; i < m; i++) h = h * 31 + this.needsCache[i];
+                for (int i = 0; i < needN; i++) h = h * 31 + this.needsCache[i];
                 if (h != this.lastExcludedHash)
                 {
                     this.lastExcludedHash = h;
                     System.Text.StringBuilder eb = new System.Text.StringBuilder(200);
                     eb.Append("可对外申报的输入物品种类超过接口上限 6：本轮申报[");
-                    for (int i = 0; i < m; i++)
+                    for (int i = 0; i < needN; i++)
                     {
                         if (i > 0) eb.Append(',');
                         eb.Append(this.needsCache[i]);
                     }
                     eb.Append("]，未申报[");
-                    bool withCommaL = false;
+                    bool needComma = false;
                     for (int j = 0; j < candN; j++)
                     {
                         if (this.candUsed[j] != 0 || this.candExcluded[j] != 0) continue;
-                        if (withCommaL) eb.Append(',');
-                        withCommaL = true;
+                        if (needComma) eb.Append(',');
+                        needComma = true;
                         eb.Append(this.candIds[j]).Append("(缺口").Append(this.candStock[j]).Append(')');
                     }
                     eb.Append(HotTune.InsertFix
@@ -681,16 +681,16 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
             for (int j = 0; j < candN; j++)
             {
                 if (candExcluded[j] != 0 || candUsed[j] != 0) continue;
-                int _u = candIds[j];
-                if (this.IsInternalProduct(_u)) continue;
+                int itemId = candIds[j];
+                if (this.IsInternalProduct(itemId)) continue;
                 if (this.uiUnadvExternalCount >= this.uiUnadvExternalIds.Length) break;
-                this.uiUnadvExternalIds[this.uiUnadvExternalCount++] = _u;
+                this.uiUnadvExternalIds[this.uiUnadvExternalCount++] = itemId;
             }
 
             // The entityNeeds binding is refreshed after the advertised list. If
             // RebuildSorterNeeds or BindEntityNeeds throws, the exception is swallowed so the tick
             // is not interrupted.
-            this.UpdateHubInputIds(this.needsCache, m);
+            this.UpdateHubInputIds(this.needsCache, needN);
             try
             {
                 this.RebuildSorterNeeds();
@@ -753,12 +753,12 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
                 fs.assemblerPool[slot] = comp;
                 try
                 {
-                    int[][] entityNeedsI = this.factory.entityNeeds;
+                    int[][] entityNeeds = this.factory.entityNeeds;
                     // entityNeeds points at the interface needs array here. BindEntityNeeds later
                     // in the same tick points it at sorterNeeds instead, so the last writer
                     // decides which list sorters see.
-                    if (entityNeedsI != null && this.entityId > 0 && this.entityId < entityNeedsI.Length)
-                        entityNeedsI[this.entityId] = comp.needs;
+                    if (entityNeeds != null && this.entityId > 0 && this.entityId < entityNeeds.Length)
+                        entityNeeds[this.entityId] = comp.needs;
                 }
                 catch
                 {
@@ -815,14 +815,14 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
                 if (slot > 0 && slot < this.factory.factorySystem.assemblerPool.Length)
                 {
                     AssemblerComponent itf = this.factory.factorySystem.assemblerPool[slot];
-                    RecipeExecuteData oldD = this.interfaceRecipeOld;
-                    bool wantServed = (itf.served != null && itf.served.Length == requires.Length
+                    RecipeExecuteData oldRecipe = this.interfaceRecipeOld;
+                    bool buffersFit = (itf.served != null && itf.served.Length == requires.Length
                         && itf.produced != null && itf.produced.Length == products.Length);
-                    bool sameProducts = SameInts(products, (oldD != null) ? oldD.products : null);
+                    bool sameProducts = SameInts(products, (oldRecipe != null) ? oldRecipe.products : null);
                     // The interface buffers are reallocated only when their length or the product
                     // set changes. That keeps input already delivered by sorters in place across
                     // ordinary need updates.
-                    if (!wantServed || !sameProducts)
+                    if (!buffersFit || !sameProducts)
                     {
                         // 先把旧 served 退还总线，再重建缓冲
                         if (itf.served != null && this.hubInputIds != null)
