@@ -17,7 +17,7 @@ namespace DSPMolecularHub
         private int insertFixLogCount;
 
         // 无统计对象时使用的暂存寄存器
-        private static readonly int[] TempRegister = new int[12000];
+        private static readonly int[] TempRegister = new int[HubConst.MaxItemId];
 private int exportOverflowLogCount;   // 诊断：中间品溢出日志上限
 private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         private int probeTick;
@@ -111,7 +111,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
                     if (this.sorterNeeds[j] == itemId) { duplicate = true; break; }
                 if (!duplicate) this.sorterNeeds[n++] = itemId;
             }
-            for (int slot = 0; slot < 8 && n < this.sorterNeeds.Length; slot++)
+            for (int slot = 0; slot < HubConst.SlotCount && n < this.sorterNeeds.Length; slot++)
             {
                 int recipeId = this.GetSlotRecipe(slot);
                 if (recipeId <= 0) continue;
@@ -158,7 +158,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         public int TryInsertBusItem(int itemId, int count)
         {
             // The 12000 bound matches the store size set by EnsureBus.
-            if (itemId <= 0 || count <= 0 || itemId >= 12000) return 0;
+            if (itemId <= 0 || count <= 0 || itemId >= HubConst.MaxItemId) return 0;
             this.EnsureBus();
             if (itemId >= this.bus.Length) return 0;
             lock (this.busLock)
@@ -185,7 +185,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         {
             // The store is reallocated only if it is missing or too small. Reallocating discards
             // its contents.
-            if (this.bus == null || this.bus.Length < 12000) this.bus = new int[12000];
+            if (this.bus == null || this.bus.Length < HubConst.MaxItemId) this.bus = new int[HubConst.MaxItemId];
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
             int[] pr = (stats != null) ? stats.productRegister : TempRegister;
             int[] co = (stats != null) ? stats.consumeRegister : TempRegister;
             int ran = 0;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 AssemblerComponent slot;
                 if (!this.TryGetSlotRef(fs, i, out slot)) continue;
@@ -356,7 +356,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         {
             FactorySystem fs = (this.factory != null) ? this.factory.factorySystem : null;
             if (fs == null) return false;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 AssemblerComponent comp;
                 if (!this.TryGetSlotRef(fs, i, out comp)) continue;
@@ -374,7 +374,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         {
             FactorySystem fs = (this.factory != null) ? this.factory.factorySystem : null;
             if (fs == null) return false;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 AssemblerComponent comp;
                 if (!this.TryGetSlotRef(fs, i, out comp)) continue;
@@ -393,7 +393,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
             FactorySystem fs = (this.factory != null) ? this.factory.factorySystem : null;
             if (fs == null) return 0;
             int demand = 0;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 AssemblerComponent comp;
                 if (!this.TryGetSlotRef(fs, i, out comp)) continue;
@@ -444,8 +444,8 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         private void SnapshotServed(int slotIndex, ref AssemblerComponent slot)
         {
             // The snapshot holds 6 inputs per slot. Inputs past the sixth are not recorded.
-            int baseIdx = slotIndex * 6;
-            for (int i = 0; i < 6; i++)
+            int baseIdx = slotIndex * HubConst.MaxNeedsPerSlot;
+            for (int i = 0; i < HubConst.MaxNeedsPerSlot; i++)
                 servedSnapshot[baseIdx + i] = (slot.served != null && i < slot.served.Length) ? slot.served[i] : 0;
         }
 
@@ -453,7 +453,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         public int GetServedSnapshot(int slotIndex, int itemIndex)
         {
             // Out-of-range indexes return 0 instead of throwing.
-            int idx = slotIndex * 6 + itemIndex;
+            int idx = slotIndex * HubConst.MaxNeedsPerSlot + itemIndex;
             if (idx < 0 || idx >= servedSnapshot.Length) return 0;
             return servedSnapshot[idx];
         }
@@ -465,8 +465,8 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         {
             if (this.hubPcId <= 0 && this.factory != null)
                 this.hubPcId = this.factory.entityPool[this.entityId].powerConId;
-            component.workEnergyPerTick = 360000L;
-            component.idleEnergyPerTick = 7200L;
+            component.workEnergyPerTick = HubConst.WorkEnergyPerTick;
+            component.idleEnergyPerTick = HubConst.IdleEnergyPerTick;
         }
 
         /// <summary>
@@ -490,7 +490,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
             Array.Clear(this.starvedNow, 0, this.starvedNow.Length);
             int candN = 0;
             int encN = 0;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 AssemblerComponent slot;
                 if (!this.TryGetSlotRef(fs, i, out slot)) continue;
@@ -774,7 +774,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         /// </summary>
         private void RebuildInterfaceRecipe(FactorySystem fs)
         {
-            int k = 6;
+            int k = HubConst.MaxAdvertisedNeeds;
             int[] requires = new int[k];
             int[] counts = new int[k];
             for (int i = 0; i < k; i++)
@@ -790,7 +790,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
             int pn = 0;
             if (fs != null)
             {
-                for (int i = 0; i < 8 && pn < k; i++)
+                for (int i = 0; i < HubConst.SlotCount && pn < k; i++)
                 {
                     AssemblerComponent slot;
                     if (!this.TryGetSlotRef(fs, i, out slot)) continue;
@@ -880,7 +880,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
                 const int MAX = 48;
                 int[] idsArr = new int[MAX];
                 int nIds = 0;
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < HubConst.SlotCount; i++)
                 {
                     AssemblerComponent slot;
                     if (!this.TryGetSlotRef(fs, i, out slot)) continue;
@@ -908,7 +908,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
                     int it = idsArr[k];
                     if (it <= 0 || it >= this.bus.Length) continue;
                     int slotIn = 0, slotOut = 0;
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; i < HubConst.SlotCount; i++)
                     {
                         AssemblerComponent slot;
                         if (this.TryGetSlotRef(fs, i, out slot) && slot.recipeExecuteData != null)
@@ -962,7 +962,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
                 b.AppendFormat("缓冲探针 有效速度={0:0.00}x（写入者={1}） slotSpeed={2} holdMul={3} productCap={4} busCap={5} requestMul={6} requestFloor={7} rebalance={8} drive={9} |",
                     effSpeed, writers, HotTune.SlotSpeedInt, HotTune.HoldMul, HotTune.ProductCap, HotTune.BusCap,
                     HotTune.RequestMul, HotTune.RequestFloor, HotTune.Rebalance ? 1 : 0, HotTune.VanillaDrive ? "vanilla" : "mod");
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < HubConst.SlotCount; i++)
                 {
                     AssemblerComponent slot;
                     if (!this.TryGetSlotRef(fs, i, out slot)) continue;
@@ -1001,7 +1001,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
             itf.served = new int[this.interfaceRecipe.requires.Length];
             itf.incServed = new int[this.interfaceRecipe.requires.Length];
             itf.produced = new int[this.interfaceRecipe.products.Length];
-            itf.needs = new int[6];
+            itf.needs = new int[HubConst.MaxAdvertisedNeeds];
             itf.recipeId = 0;
             itf.recipeType = ERecipeType.None;
             itf.speed = 0;
@@ -1009,7 +1009,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
             itf.recipeExecuteData = this.interfaceRecipe;
             itf.pcId = this.hubPcId;
             fs.assemblerPool[iSlot] = itf;
-            this.UpdateHubInputIds(this.UpdateNeeds(), 6);
+            this.UpdateHubInputIds(this.UpdateNeeds(), HubConst.MaxAdvertisedNeeds);
         }
 
         /// <summary>
@@ -1061,7 +1061,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
 
         private void EnsureInterfaceRecipe()
         {
-            this.UpdateHubInputIds(this.UpdateNeeds(), 6);
+            this.UpdateHubInputIds(this.UpdateNeeds(), HubConst.MaxAdvertisedNeeds);
             FactorySystem fs = (this.factory != null) ? this.factory.factorySystem : null;
             if (fs != null) this.RebuildInterfaceRecipe2(fs);
         }
@@ -1078,7 +1078,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         private int CountInSlots(FactorySystem fs, int itemId)
         {
             int total = (this.bus != null && itemId > 0 && itemId < this.bus.Length) ? this.bus[itemId] : 0;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 AssemblerComponent slot;
                 if (!this.TryGetSlotRef(fs, i, out slot)) continue;
@@ -1163,7 +1163,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
             int requested = count;
             // Product buffers are emptied first, in slot order, and the store is used only for
             // whatever is still owed.
-            for (int i = 0; i < 8 && count > 0; i++)
+            for (int i = 0; i < HubConst.SlotCount && count > 0; i++)
             {
                 AssemblerComponent slot;
                 if (!this.TryGetSlotRef(fs, i, out slot)) continue;
@@ -1227,25 +1227,25 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         }
 
         // ---------- 内部总线 ----------
-        private int[] bus = new int[12000];
+        private int[] bus = new int[HubConst.MaxItemId];
         private readonly object busLock = new object();
 
         private readonly int[] sorterNeeds = new int[16];
-        private readonly int[] lastProbeTime = new int[8];
-        private readonly int[] needsCache = new int[6];
-        private readonly int[] hubInputIds = new int[6];
+        private readonly int[] lastProbeTime = new int[HubConst.SlotCount];
+        private readonly int[] needsCache = new int[HubConst.MaxAdvertisedNeeds];
+        private readonly int[] hubInputIds = new int[HubConst.MaxAdvertisedNeeds];
         private readonly int[] candIds = new int[48];
         private readonly int[] candCount = new int[48];
         private readonly int[] candStock = new int[48];
         private readonly int[] candUsed = new int[48];
         private readonly int[] candExcluded = new int[48];
-        private readonly int[] wantTicks = new int[12000]; // §D 去抖计数
+        private readonly int[] wantTicks = new int[HubConst.MaxItemId]; // §D 去抖计数
         private readonly int[] encIds = new int[48];
-        private readonly int[] starvedTicks = new int[12000];
-        private readonly int[] starvedNow = new int[12000];
+        private readonly int[] starvedTicks = new int[HubConst.MaxItemId];
+        private readonly int[] starvedNow = new int[HubConst.MaxItemId];
         private readonly int[] slotLastProduced = new int[6];
-        private readonly int[] lastCycle = new int[8];
-        private readonly bool[] cycleInit = new bool[8];
-        private readonly int[] outTaken = new int[12000];
+        private readonly int[] lastCycle = new int[HubConst.SlotCount];
+        private readonly bool[] cycleInit = new bool[HubConst.SlotCount];
+        private readonly int[] outTaken = new int[HubConst.MaxItemId];
     }
 }
