@@ -29,8 +29,8 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         private int feedRotation;
         private int lastInternalExcludedHash; // 内部可产品未申报日志去重指纹
         private int lastEncCount;             // 上帧 encIds 长度（探针查看用）
-        private int lastExcludedHash;         // §B 排除日志去重指纹
-        private int needsAssertFailCount;     // R1 接口位 needs/requires 断言失败日志去重计数
+        private int lastExcludedHash;         // 排除日志去重指纹
+        private int needsAssertFailCount;     // 接口位 needs/requires 断言失败日志去重计数
         private bool inputMapDirty;
 
         private RecipeExecuteData interfaceRecipeOld;
@@ -635,7 +635,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
                 this.candUsed[best] = 1;
                 this.needsCache[needN++] = this.candIds[best];
             }
-            // §B 溢出日志：候选超过接口上限时输出；指纹去重
+            // 溢出日志：候选超过接口上限时输出；指纹去重
             int eligibleN = 0;
             for (int j = 0; j < candN; j++) if (this.candExcluded[j] == 0) eligibleN++;
             // This runs when more items qualify than the 6 interface positions allow. The log line
@@ -1239,7 +1239,7 @@ private int needsChangeLogCount;      // 诊断：needs 变更日志上限
         private readonly int[] candStock = new int[48];
         private readonly int[] candUsed = new int[48];
         private readonly int[] candExcluded = new int[48];
-        private readonly int[] wantTicks = new int[HubConst.MaxItemId]; // §D 去抖计数
+        private readonly int[] wantTicks = new int[HubConst.MaxItemId]; // 去抖计数
         private readonly int[] encIds = new int[48];
         private readonly int[] starvedTicks = new int[HubConst.MaxItemId];
         private readonly int[] starvedNow = new int[HubConst.MaxItemId];
