@@ -176,7 +176,7 @@ namespace DSPMolecularHub
                 img.gameObject.SetActive(true);
                 img.enabled = proto != null; // id=0（无筛选）那格不显示图标
                 img.sprite = icon;
-                ((Graphic)img).rectTransform.anchoredPosition = new Vector2(i % 3 * 50 + 13, i / 3 * -50 - 37);
+                img.rectTransform.anchoredPosition = new Vector2(i % 3 * 50 + 13, i / 3 * -50 - 37);
             }
             // Cells left over from a longer earlier list are hidden, not destroyed, so later
             // refreshes can reuse them.
@@ -187,10 +187,10 @@ namespace DSPMolecularHub
 
             inst.filterGroup.SetActive(filters.Count > 1);
 
-            int n = filters.Count > 3 ? 3 : filters.Count;
+            int cols = filters.Count > 3 ? 3 : filters.Count;
             int rows = (filters.Count - 1) / 3 + 1;
             // For example, 5 candidates give 3 columns and 2 rows, so the panel is 166 by 174.
-            inst.filterTrans.sizeDelta = new Vector2(50 * n + 16, 50 * rows + 74);
+            inst.filterTrans.sizeDelta = new Vector2(50 * cols + 16, 50 * rows + 74);
 
             inst.selectedIndex = selIndex;
             // selIndex always lies within filters here, so this lookup is in range.
