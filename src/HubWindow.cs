@@ -802,15 +802,15 @@ namespace DSPMolecularHub
             {
                 // Cells start 64 px in with a 64 px stride. The last cell, i = 7, starts at x 512
                 // and its 58 px width ends at 570, inside the 580 px panel.
-                GameObject iconGo = MakeNode("mat" + i.ToString(), matPanel, new Vector2(leftLabelPadX + i * 64f, -24f), new Vector2(0f, 1f));
-                RectTransform iconRt = iconGo.GetComponent<RectTransform>();
-                iconRt.pivot = new Vector2(0f, 1f);
-                iconRt.sizeDelta = new Vector2(58f, 76f);
-                Image iconImg = iconGo.AddComponent<Image>();
-                iconImg.color = new Color(0.12f, 0.24f, 0.22f, 0.95f);
-                matFrames[i] = iconImg;
+                GameObject matGo = MakeNode("mat" + i.ToString(), matPanel, new Vector2(leftLabelPadX + i * 64f, -24f), new Vector2(0f, 1f));
+                RectTransform matRt = matGo.GetComponent<RectTransform>();
+                matRt.pivot = new Vector2(0f, 1f);
+                matRt.sizeDelta = new Vector2(58f, 76f);
+                Image matImg = matGo.AddComponent<Image>();
+                matImg.color = new Color(0.12f, 0.24f, 0.22f, 0.95f);
+                matFrames[i] = matImg;
 
-                GameObject pic = MakeNode("icon", iconRt, new Vector2(0f, -4f), new Vector2(0.5f, 1f));
+                GameObject pic = MakeNode("icon", matRt, new Vector2(0f, -4f), new Vector2(0.5f, 1f));
                 RectTransform picRt = pic.GetComponent<RectTransform>();
                 picRt.pivot = new Vector2(0.5f, 1f);
                 picRt.sizeDelta = new Vector2(42f, 42f);
@@ -819,22 +819,22 @@ namespace DSPMolecularHub
                 picImg.raycastTarget = false;
                 matIcons[i] = picImg;
 
-                Text c = MakeText("cnt", iconRt, "", 12, TextAnchor.LowerCenter,
+                Text cntText = MakeText("cnt", matRt, "", 12, TextAnchor.LowerCenter,
                     new Vector2(0f, 2f), new Vector2(0.5f, 0f), new Vector2(0.5f, 0f));
-                c.rectTransform.sizeDelta = new Vector2(54f, 18f);
-                c.color = Color.white;
-                matCounts[i] = c;
+                cntText.rectTransform.sizeDelta = new Vector2(54f, 18f);
+                cntText.color = Color.white;
+                matCounts[i] = cntText;
 
                 // 右上角小标记：「外」= 已公告的外部需求物品，「内」= 其余
-                Text tag = MakeText("tag", iconRt, "", 10, TextAnchor.UpperRight,
+                Text tag = MakeText("tag", matRt, "", 10, TextAnchor.UpperRight,
                     new Vector2(-2f, -1f), new Vector2(1f, 1f), new Vector2(1f, 1f));
                 tag.rectTransform.pivot = new Vector2(1f, 1f);
                 tag.rectTransform.anchoredPosition = new Vector2(-2f, -1f);
                 tag.rectTransform.sizeDelta = new Vector2(18f, 14f);
                 tag.color = new Color(0.6f, 0.9f, 0.75f);
                 matTags[i] = tag;
-                Button matBtn = iconGo.AddComponent<Button>();
-                matBtn.targetGraphic = iconImg;
+                Button matBtn = matGo.AddComponent<Button>();
+                matBtn.targetGraphic = matImg;
                 int capturedM = i;
                 matBtn.onClick.AddListener(() => OnMaterialClick(capturedM));
             }
@@ -897,11 +897,11 @@ namespace DSPMolecularHub
                 picImg.raycastTarget = false;
                 prodIcons[i] = picImg;
 
-                Text c = MakeText("cnt", prodRt, "", 12, TextAnchor.LowerCenter,
+                Text cntText = MakeText("cnt", prodRt, "", 12, TextAnchor.LowerCenter,
                     new Vector2(0f, 2f), new Vector2(0.5f, 0f), new Vector2(0.5f, 0f));
-                c.rectTransform.sizeDelta = new Vector2(54f, 18f);
-                c.color = Color.white;
-                prodCounts[i] = c;
+                cntText.rectTransform.sizeDelta = new Vector2(54f, 18f);
+                cntText.color = Color.white;
+                prodCounts[i] = cntText;
 
                 Button prodBtn = prodGo.AddComponent<Button>();
                 prodBtn.targetGraphic = prodImg;
@@ -1457,14 +1457,14 @@ namespace DSPMolecularHub
                 FactorySystem fs = (pf != null) ? pf.factorySystem : null;
                 if (pf == null || fs == null)
                     return;
-                int sid = savedRecipe;
+                int recipeId = savedRecipe;
                 HubComponent hubOwner = savedHubEntity > 0
                     ? HubRegistry.FindByEntity(pf, savedHubEntity) : null;
                 // The hub's current record takes priority over the recipe saved when the mirror
                 // began. The saved value is used only when the hub can no longer be found on the
                 // local planet.
                 if (hubOwner != null)
-                    sid = hubOwner.GetSlotRecipe(slot);
+                    recipeId = hubOwner.GetSlotRecipe(slot);
 
                 // The id-equals-index check confirms this pool entry is still a live component.
                 // Stale ids from a removed component are skipped.
@@ -1472,7 +1472,7 @@ namespace DSPMolecularHub
                     && fs.assemblerPool[poolId].id == poolId)
                 {
                     fs.assemblerPool[poolId].entityId = 0;
-                    fs.assemblerPool[poolId].recipeId = sid;
+                    fs.assemblerPool[poolId].recipeId = recipeId;
                     fs.assemblerPool[poolId].recipeType = savedType;
                 }
 
@@ -1484,7 +1484,7 @@ namespace DSPMolecularHub
                     pf.entityPool[savedHubEntity].assemblerId = 0;
 
                 Plugin.Log.LogInfo(string.Format("[mirror] 已还原槽位 {0}（assemblerPool id={1}，entityId→0，recipe={2}）",
-                    slot, poolId, sid));
+                    slot, poolId, recipeId));
             }
             catch (Exception e)
             {
@@ -1733,7 +1733,7 @@ namespace DSPMolecularHub
             catch { matShown = 0; }
 
             // This counts every input type, so it can exceed the 8 cells shown.
-            int bestAll = hub.AllInputTypeCount;
+            int allNeed = hub.AllInputTypeCount;
 
             for (int i = 0; i < 8; i++)
             {
@@ -1777,26 +1777,26 @@ namespace DSPMolecularHub
             }
 
             // ---- 原料栏额外说明：仓库缺料诊断 ----
-            int extra = Mathf.Max(0, bestAll - matShown);
+            int extra = Mathf.Max(0, allNeed - matShown);
             // extra is the number of input types that did not fit. For example, 11 types with 8
             // shown gives 3.
             if (inputHintText != null)
             {
-                int advExtra = 0;
+                int unadvertisedCount = 0;
                 try
                 {
                     _ = hub.ExternalInputTypeCount;
                     // At most 16 item ids fit. The return value says how many leading entries of
                     // the buffer are valid.
-                    advExtra = hub.GetUnadvertisedExternalInputs(uiTempUnadvertised, uiTempUnadvertised.Length);
+                    unadvertisedCount = hub.GetUnadvertisedExternalInputs(uiTempUnadvertised, uiTempUnadvertised.Length);
                 }
-                catch { advExtra = 0; }
+                catch { unadvertisedCount = 0; }
 
-                if (advExtra > 0)
+                if (unadvertisedCount > 0)
                 {
                     StringBuilder sb = new StringBuilder(220);
                     sb.Append("仓库缺料：");
-                    for (int i = 0; i < advExtra; i++)
+                    for (int i = 0; i < unadvertisedCount; i++)
                     {
                         if (i > 0) sb.Append(',');
                         int itm = uiTempUnadvertised[i];
@@ -1810,7 +1810,7 @@ namespace DSPMolecularHub
                     inputHintText.text = sb.ToString();
                     inputHintText.color = new Color(1f, 0.58f, 0.32f, 1f);
                 }
-                else if (bestAll > 0)
+                else if (allNeed > 0)
                 {
                     inputHintText.text = "原料已齐";
                     inputHintText.color = new Color(0.62f, 0.75f, 0.72f, 1f);
