@@ -282,7 +282,7 @@ namespace DSPMolecularHub
             UpdateUI();
             Plugin.Log.LogInfo(string.Format("已打开分子装配枢纽窗口（实体 {0}，槽位 {1} 个）"
                 + "| 父链 lossyScale {2:0.####} | canvas rect {3}x{4} | screen {5}x{6} | activeInHierarchy {7}",
-                newEntityId, 8,
+                newEntityId, HubConst.SlotCount,
                 transform.lossyScale.x,
                 (root != null) ? (int)root.rect.width : -1,
                 (root != null) ? (int)root.rect.height : -1,
@@ -465,7 +465,7 @@ namespace DSPMolecularHub
                 {
                     StringBuilder sb = new StringBuilder(160);
                     sb.Append("槽位 assemblerPool id：");
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; i < HubConst.SlotCount; i++)
                         sb.Append("[").Append(i).Append("]=").Append(h.GetSlotPoolId(i)).Append(" ");
                     sb.Append("接口位=").Append(h.InterfacePoolId);
                     Plugin.Log.LogInfo(sb.ToString());
@@ -621,7 +621,7 @@ namespace DSPMolecularHub
 
             // ---- 装配矩阵：4×2 = 8 个槽位 ----
             // 布局：第一行 0–3，第二行 4–7
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 int col = i % 4;
                 int row = i / 4;
@@ -1027,7 +1027,7 @@ namespace DSPMolecularHub
             }
             else
             {
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < HubConst.SlotCount; i++)
                     hub.SetSlotRecipe(i, 0, true);
                 Plugin.Log.LogInfo("已清空全部 8 个槽位的配方。");
             }
@@ -1284,7 +1284,7 @@ namespace DSPMolecularHub
         private void ToggleDetail(int slotIndex)
         {
             // Any index outside 0..7 acts as "close". Callers pass -1 for that purpose.
-            if (slotIndex < 0 || slotIndex >= 8)
+            if (slotIndex < 0 || slotIndex >= HubConst.SlotCount)
             {
                 detailSlot = -1;
                 if (detailPanel != null)
@@ -1493,11 +1493,11 @@ namespace DSPMolecularHub
         }
 
         /// <summary>槽位图标 / 底框 / 进度条 / 名称，供 UpdateUI 刷新。</summary>
-        private readonly Image[] slotIcons = new Image[8];
-        private readonly Image[] slotFrames = new Image[8];
-        private readonly Image[] slotProgress = new Image[8];
-        private readonly Text[] slotLabels = new Text[8];
-        private readonly Image[] slotSelect = new Image[8];
+        private readonly Image[] slotIcons = new Image[HubConst.SlotCount];
+        private readonly Image[] slotFrames = new Image[HubConst.SlotCount];
+        private readonly Image[] slotProgress = new Image[HubConst.SlotCount];
+        private readonly Text[] slotLabels = new Text[HubConst.SlotCount];
+        private readonly Image[] slotSelect = new Image[HubConst.SlotCount];
 
         /// <summary>当前选中的槽位（单击槽位后会打开配方选择器，由它的回调接着处理）。</summary>
         private int selectedSlot = -1;
@@ -1522,7 +1522,7 @@ namespace DSPMolecularHub
         /// <summary>
         /// Each entry holds the time of that slot's last accepted clear click, starting at 0.
         /// </summary>
-        private readonly float[] clearBtnLast = new float[8];
+        private readonly float[] clearBtnLast = new float[HubConst.SlotCount];
         private readonly List<int> wantedCache = new List<int>(32);
 
         /// <summary>收料/收产物后格子高亮闪烁的截止时间。</summary>
@@ -1532,14 +1532,14 @@ namespace DSPMolecularHub
         // 用制造台自身的 cycleCount 增量算平均每分钟产出。
         // 从换配方那一刻起盯；每 2 秒刷新一次读数。
 
-        private static readonly float[] rateStamp = new float[8];
+        private static readonly float[] rateStamp = new float[HubConst.SlotCount];
         /// <summary>
         /// rateLastRecipe starts at 0, so a slot's first recipe always takes the reset branch. The
         /// unsampled branch is reached only while the recipe is still 0.
         /// </summary>
-        private static readonly int[] rateCycle = new int[8];
-        private static readonly float[] ratePerMin = new float[8];
-        private static readonly int[] rateLastRecipe = new int[8];
+        private static readonly int[] rateCycle = new int[HubConst.SlotCount];
+        private static readonly float[] ratePerMin = new float[HubConst.SlotCount];
+        private static readonly int[] rateLastRecipe = new int[HubConst.SlotCount];
 
         // 右键镜像的临时置换状态；静态，跨窗口实例维护（窗口实例可能重建）。
         private static int mirrorSlotIndex = -1;
@@ -1572,7 +1572,7 @@ namespace DSPMolecularHub
             if (dbgSb == null) dbgSb = new System.Text.StringBuilder(256);
             dbgSb.Length = 0;
             dbgSb.Append("槽位状态：");
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 int rid = (hub != null) ? hub.GetSlotRecipe(i) : 0;
                 float frameA = (slotFrames[i] != null) ? slotFrames[i].color.a : -1f;
@@ -1653,7 +1653,7 @@ namespace DSPMolecularHub
             }
 
             // ---- 装配矩阵状态 ----
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 AssemblerComponent slot;
                 bool haveSlot = hub.TryGetSlot(i, out slot);
