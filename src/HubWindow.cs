@@ -628,7 +628,7 @@ namespace DSPMolecularHub
                 GameObject cellGo = MakeNode("slot" + i.ToString(), grid, Vector2.zero, new Vector2(0f, 1f));
                 RectTransform cell = cellGo.GetComponent<RectTransform>();
                 cell.pivot = new Vector2(0f, 1f);
-                cell.sizeDelta = new Vector2(96f, 96f);           // 正方形小格
+                cell.sizeDelta = new Vector2(CellW, CellH);           // 正方形小格
                 // The cell stride is 96 + 8 = 104. For example, slot 5 sits at column 1, row 1,
                 // which is (104, -104).
                 cell.anchoredPosition = new Vector2(col * 104f, -row * 104f);
@@ -798,11 +798,11 @@ namespace DSPMolecularHub
             matRowLabel.horizontalOverflow = HorizontalWrapMode.Wrap;
 
             // 一行 8 格。
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.UiRowCells; i++)
             {
                 // Cells start 64 px in with a 64 px stride. The last cell, i = 7, starts at x 512
                 // and its 58 px width ends at 570, inside the 580 px panel.
-                GameObject matGo = MakeNode("mat" + i.ToString(), matPanel, new Vector2(leftLabelPadX + i * 64f, -24f), new Vector2(0f, 1f));
+                GameObject matGo = MakeNode("mat" + i.ToString(), matPanel, new Vector2(leftLabelPadX + i * cellStride, -24f), new Vector2(0f, 1f));
                 RectTransform matRt = matGo.GetComponent<RectTransform>();
                 matRt.pivot = new Vector2(0f, 1f);
                 matRt.sizeDelta = new Vector2(58f, 76f);
@@ -878,7 +878,7 @@ namespace DSPMolecularHub
             prodRowLabel.color = new Color(0.75f, 0.85f, 0.83f);
             prodRowLabel.horizontalOverflow = HorizontalWrapMode.Wrap;
 
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.UiRowCells; i++)
             {
                 GameObject prodGo = MakeNode("prod" + i.ToString(), prodPanel, new Vector2(leftLabelPadX + i * cellStride, -24f), new Vector2(0f, 1f));
                 RectTransform prodRt = prodGo.GetComponent<RectTransform>();
@@ -1502,20 +1502,20 @@ namespace DSPMolecularHub
         /// <summary>当前选中的槽位（单击槽位后会打开配方选择器，由它的回调接着处理）。</summary>
         private int selectedSlot = -1;
 
-        private readonly Image[] matIcons = new Image[8];
-        private readonly Text[] matCounts = new Text[8];
-        private readonly Image[] matFrames = new Image[8];
-        private readonly Text[] matTags = new Text[8];
-        private readonly Image[] prodIcons = new Image[8];
-        private readonly Text[] prodCounts = new Text[8];
-        private readonly Image[] prodFrames = new Image[8];
+        private readonly Image[] matIcons = new Image[HubConst.UiRowCells];
+        private readonly Text[] matCounts = new Text[HubConst.UiRowCells];
+        private readonly Image[] matFrames = new Image[HubConst.UiRowCells];
+        private readonly Text[] matTags = new Text[HubConst.UiRowCells];
+        private readonly Image[] prodIcons = new Image[HubConst.UiRowCells];
+        private readonly Text[] prodCounts = new Text[HubConst.UiRowCells];
+        private readonly Image[] prodFrames = new Image[HubConst.UiRowCells];
         /// <summary>
         /// These are filled by UpdateUI and read by the click handlers. A click therefore acts on
         /// what was drawn in the last frame.
         /// </summary>
-        private readonly int[] prodItems = new int[8];
-        private readonly int[] prodCountVals = new int[8];
-        private readonly int[] matItems = new int[8];
+        private readonly int[] prodItems = new int[HubConst.UiRowCells];
+        private readonly int[] prodCountVals = new int[HubConst.UiRowCells];
+        private readonly int[] matItems = new int[HubConst.UiRowCells];
         /// <summary>UI 显示缺料物品时用的临时区，避免每帧 new List。</summary>
         private readonly int[] uiTempUnadvertised = new int[16];
         private int vanillaSlot = -1;
@@ -1729,13 +1729,13 @@ namespace DSPMolecularHub
             int matShown = 0;
             // The return value is how many leading entries of matItems are valid this frame. On an
             // exception every material cell is drawn empty.
-            try { matShown = hub.FillRequiredInputs(matItems, 8); }
+            try { matShown = hub.FillRequiredInputs(matItems, HubConst.UiRowCells); }
             catch { matShown = 0; }
 
             // This counts every input type, so it can exceed the 8 cells shown.
             int allNeed = hub.AllInputTypeCount;
 
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.UiRowCells; i++)
             {
                 if (matFrames[i] == null || matIcons[i] == null || matCounts[i] == null)
                     continue;
@@ -1825,11 +1825,11 @@ namespace DSPMolecularHub
             int prodShown = 0;
             // The item and count arrays are filled in parallel. OnProductClick later reads these
             // same cached values.
-            try { prodShown = hub.CollectProducts(prodItems, prodCountVals, 8); }
+            try { prodShown = hub.CollectProducts(prodItems, prodCountVals, HubConst.UiRowCells); }
             catch { prodShown = 0; }
             bool prodFlashing = Time.realtimeSinceStartup < matFlashUntil;
 
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.UiRowCells; i++)
             {
                 if (prodFrames[i] == null || prodIcons[i] == null || prodCounts[i] == null)
                     continue;
