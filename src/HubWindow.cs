@@ -662,8 +662,7 @@ namespace DSPMolecularHub
                 slotProgress[i] = barImgSlot;
 
                 // 底部文字（配方简称）
-                const float fontSz = 12f;
-                Text labelText = MakeText("label", cell, "", (int)fontSz, TextAnchor.LowerCenter,
+                Text labelText = MakeText("label", cell, "", 12, TextAnchor.LowerCenter,
                     new Vector2(0f, 24f), new Vector2(0.5f, 0f), new Vector2(0.5f, 0f));
                 labelText.rectTransform.sizeDelta = new Vector2(90f, 18f);
                 slotLabels[i] = labelText;
