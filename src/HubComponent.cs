@@ -318,23 +318,23 @@ namespace DSPMolecularHub
                 for (int i = 0; i < size; i++) if (filters[i] == 0) freeGridsNow++;
 
                 // 旧库存超出新筛选格容量的部分需要占用共享空格
-                int newInputProductStacks = 0;
+                int stacksNeedingFreeGrids = 0;
                 for (int i = 0; i < oldItems.Count; i++)
                 {
                     int t = oldItems[i];
                     int filtered = 0;
                     for (int g = 0; g < size; g++) if (filters[g] == t) filtered++;
                     ItemProto ip = LDB.items.Select(t);
-                    int item1S = (ip != null && ip.StackSize > 0) ? ip.StackSize : 1;
+                    int stackSize = (ip != null && ip.StackSize > 0) ? ip.StackSize : 1;
                     // Assumes each filtered grid holds one full stack. Example: 250 units with a
                     // stack size of 100 and one filtered grid leave 150, which need (150 + 99) /
                     // 100 = 2 free grids.
-                    int currentCount = Math.Max(0, oldCounts[i] - filtered * item1S);
-                    newInputProductStacks += (currentCount + item1S - 1) / item1S;
+                    int uncovered = Math.Max(0, oldCounts[i] - filtered * stackSize);
+                    stacksNeedingFreeGrids += (uncovered + stackSize - 1) / stackSize;
                 }
                 // A positive value is the number of whole stacks that must leave the storage for
                 // the layout to apply.
-                int overflow = newInputProductStacks - freeGridsNow;
+                int overflow = stacksNeedingFreeGrids - freeGridsNow;
                 List<int> yankedItems = null;
                 List<int> yankedCounts = null;
                 List<int> yankedInc = null;
@@ -347,14 +347,14 @@ namespace DSPMolecularHub
                         int filtered = 0;
                         for (int g = 0; g < size; g++) if (filters[g] == ti) filtered++;
                         ItemProto ip = LDB.items.Select(ti);
-                        int item1S = (ip != null && ip.StackSize > 0) ? ip.StackSize : 1;
-                        int currentCount = Math.Max(0, oldCounts[i] - filtered * item1S);
+                        int stackSize = (ip != null && ip.StackSize > 0) ? ip.StackSize : 1;
+                        int uncovered = Math.Max(0, oldCounts[i] - filtered * stackSize);
                         // Each pass removes at most one stack and frees one grid. Continuing the
                         // example, an overflow of 1 takes 100 of the 150 uncovered units and
                         // leaves 150 in the snapshot.
-                        while (overflow > 0 && currentCount > 0 && oldCounts[i] > 0)
+                        while (overflow > 0 && uncovered > 0 && oldCounts[i] > 0)
                         {
-                            int yank = Math.Min(Math.Min(currentCount, item1S), oldCounts[i]);
+                            int yank = Math.Min(Math.Min(uncovered, stackSize), oldCounts[i]);
                             if (yankedItems == null) { yankedItems = new List<int>(4); yankedCounts = new List<int>(4); yankedInc = new List<int>(4); }
                             // The stack leaves with its share of the item's inc.
                             int yankInc = oldInc[i] * yank / oldCounts[i];
@@ -363,7 +363,7 @@ namespace DSPMolecularHub
                             yankedInc.Add(yankInc);
                             oldCounts[i] -= yank;
                             oldInc[i] -= yankInc;
-                            currentCount -= yank;
+                            uncovered -= yank;
                             overflow--;
                         }
                     }
@@ -372,7 +372,7 @@ namespace DSPMolecularHub
                     // lists are not handed out.
                     if (overflow > 0)
                     {
-                        reason = $"现有物品还需要 {newInputProductStacks} 个共享空格，新布局只剩 {freeGridsNow} 个（仓库 {size} 格，其中筛选格 {size - freeGridsNow} 格）";
+                        reason = $"现有物品还需要 {stacksNeedingFreeGrids} 个共享空格，新布局只剩 {freeGridsNow} 个（仓库 {size} 格，其中筛选格 {size - freeGridsNow} 格）";
                         return false;
                     }
                 }
