@@ -1292,10 +1292,10 @@ namespace DSPMolecularHub
                         int incLevel = SlotInputLevel(i, ref slot);
                         if (incLevel > 0)
                         {
-                            int qIdx = (factory != null && factory.planet != null) ? factory.planet.id : -1;
-                            if (qIdx > 0)
+                            int planetId = (factory != null && factory.planet != null) ? factory.planet.id : -1;
+                            if (planetId > 0)
                             {
-                                incLevel = QsUpgradeQuality(qIdx, entityId, incLevel);
+                                incLevel = QsUpgradeQuality(planetId, entityId, incLevel);
                             }
                         }
                         slot.produced[k] -= take;
@@ -1707,9 +1707,9 @@ namespace DSPMolecularHub
             {
                 FactorySystem fs = (factory != null) ? factory.factorySystem : null;
                 if (fs == null) { Plugin.Log.LogDebug($"[F1] {tag}：factorySystem=null"); return; }
-                int eid = factory.entityPool[entityId].assemblerId;
+                int assemblerId = factory.entityPool[entityId].assemblerId;
                 var sb = new StringBuilder(320);
-                sb.Append("[F1] ").Append(tag).Append("：entityPool.assemblerId=").Append(eid)
+                sb.Append("[F1] ").Append(tag).Append("：entityPool.assemblerId=").Append(assemblerId)
                   .Append("，assemblerCursor=").Append(fs.assemblerCursor).Append("，slotIds=[");
                 for (int i = 0; i < 8; i++) { if (i > 0) sb.Append(','); sb.Append(slotIds[i]); }
                 sb.Append("]，slotRecipes=[");
@@ -1730,12 +1730,12 @@ namespace DSPMolecularHub
                 int scanLimit2 = Mathf.Min(fs.assemblerCursor, fs.assemblerPool.Length);
                 for (int p = 1; p < scanLimit2; p++)
                     if (fs.assemblerPool[p].id == p && fs.assemblerPool[p].entityId == entityId
-                        && p != eid && fs.assemblerPool[p].recipeId == 0 && fs.assemblerPool[p].served == null)
+                        && p != assemblerId && fs.assemblerPool[p].recipeId == 0 && fs.assemblerPool[p].served == null)
                     { candidate = p; break; }
-                if (eid > 0 && eid < fs.assemblerPool.Length && fs.assemblerPool[eid].id == eid)
+                if (assemblerId > 0 && assemblerId < fs.assemblerPool.Length && fs.assemblerPool[assemblerId].id == assemblerId)
                 {
-                    AssemblerComponent ta = fs.assemblerPool[eid];
-                    sb.Append("，接口有效性：id=").Append(eid)
+                    AssemblerComponent ta = fs.assemblerPool[assemblerId];
+                    sb.Append("，接口有效性：id=").Append(assemblerId)
                       .Append(" recipeId=").Append(ta.recipeId)
                       .Append(" entityId=").Append(ta.entityId)
                       .Append(" servedLen=").Append(ta.served == null ? -1 : ta.served.Length)
@@ -1753,7 +1753,7 @@ namespace DSPMolecularHub
                 }
                 sb.Append("，原生装配候选(recipeId=0且served=null)=").Append(candidate);
                 bool aliased = false;
-                for (int s = 0; s < 8; s++) if (slotIds[s] == eid) aliased = true;
+                for (int s = 0; s < 8; s++) if (slotIds[s] == assemblerId) aliased = true;
                 sb.Append("，接口位与槽位冲突=").Append(aliased);
                 if (aliased) Plugin.Log.LogDebug(sb.ToString()); else Plugin.Log.LogDebug(sb.ToString());
             }
@@ -2644,10 +2644,10 @@ namespace DSPMolecularHub
             int outLevel = incLevel;
             if (incLevel > 0)
             {
-                int qIdx = (factory != null && factory.planet != null) ? factory.planet.id : -1;
-                if (qIdx > 0)
+                int planetId = (factory != null && factory.planet != null) ? factory.planet.id : -1;
+                if (planetId > 0)
                 {
-                    outLevel = QsUpgradeQuality(qIdx, entityId, incLevel);
+                    outLevel = QsUpgradeQuality(planetId, entityId, incLevel);
                 }
             }
             if (outLevel != incLevel)
@@ -2888,9 +2888,9 @@ namespace DSPMolecularHub
             if (HubConst.StorageMode)
             {
                 // 新建独立装配组件（entityId=0，共用枢纽 pcId）；NewAssemblerComponent 会覆盖实体的 assemblerId，需还原
-                int keepEidHw = factory.entityPool[entityId].assemblerId;
+                int keptAssemblerId = factory.entityPool[entityId].assemblerId;
             int slotId = fs.NewAssemblerComponent(entityId, 10000);
-            factory.entityPool[entityId].assemblerId = keepEidHw;
+            factory.entityPool[entityId].assemblerId = keptAssemblerId;
                 if (slotId <= 0)
                 {
                     Plugin.Log.LogError($"[P0] 枢纽槽位 {index} 分配 assemblerPool 组件失败（返回 {slotId}），该槽位本次不可用。");
@@ -2906,14 +2906,14 @@ namespace DSPMolecularHub
             }
 
             // 先备份 entity.assemblerId，NewAssemblerComponent 会覆盖它
-            int keepEidBak = factory.entityPool[entityId].assemblerId;
+            int savedAssemblerId = factory.entityPool[entityId].assemblerId;
                 poolId = fs.NewAssemblerComponent(entityId, 10000);
                 if (poolId <= 0)
                 {
                     Plugin.Log.LogError($"枢纽槽位 {index} 分配 assemblerPool 组件失败（返回 {poolId}），该槽位本次不可用。");
                     return;
                 }
-            factory.entityPool[entityId].assemblerId = keepEidBak;
+            factory.entityPool[entityId].assemblerId = savedAssemblerId;
             fs.assemblerPool[poolId].pcId = hubPcId;
             slotIds[index] = poolId;
         }
