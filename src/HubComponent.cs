@@ -2756,13 +2756,13 @@ namespace DSPMolecularHub
             if (fs == null) return total;
             for (int s = 0; s < slotIds.Length; s++)
             {
-                if (!TryGetSlotRef(fs, s, out var cc)) continue;
-                if (cc.recipeExecuteData == null || cc.served == null) continue;
-                int[] req = cc.recipeExecuteData.requires;
+                if (!TryGetSlotRef(fs, s, out var slot)) continue;
+                if (slot.recipeExecuteData == null || slot.served == null) continue;
+                int[] req = slot.recipeExecuteData.requires;
                 if (req == null) continue;
-                for (int k = 0; k < req.Length && k < cc.served.Length; k++)
+                for (int k = 0; k < req.Length && k < slot.served.Length; k++)
                 {
-                    if (req[k] == itemId) total += cc.served[k];
+                    if (req[k] == itemId) total += slot.served[k];
                 }
             }
             return total;
@@ -2781,19 +2781,19 @@ namespace DSPMolecularHub
             {
                 for (int s = 0; s < slotIds.Length; s++)
                 {
-                    if (!TryGetSlotRef(fs, s, out var cc)) continue;
-                    if (cc.recipeExecuteData == null || cc.produced == null) continue;
-                    int[] prod = cc.recipeExecuteData.products;
+                    if (!TryGetSlotRef(fs, s, out var slot)) continue;
+                    if (slot.recipeExecuteData == null || slot.produced == null) continue;
+                    int[] prod = slot.recipeExecuteData.products;
                     if (prod == null) continue;
-                    for (int k = 0; k < prod.Length && k < cc.produced.Length; k++)
+                    for (int k = 0; k < prod.Length && k < slot.produced.Length; k++)
                     {
                         int id = prod[k];
                         if (id <= 0) continue;
-                        int slot = IndexOf(items, n, id);
+                        int entry = IndexOf(items, n, id);
                         // A new kind takes the next index; once max kinds are known, further kinds
                         // are skipped.
-                        if (slot < 0) { if (n >= max) continue; slot = n; items[slot] = id; counts[slot] = 0; n++; }
-                        counts[slot] += cc.produced[k];
+                        if (entry < 0) { if (n >= max) continue; entry = n; items[entry] = id; counts[entry] = 0; n++; }
+                        counts[entry] += slot.produced[k];
                     }
                 }
             }
@@ -3058,11 +3058,11 @@ namespace DSPMolecularHub
             if (fs == null) return false;
             for (int s = 0; s < slotIds.Length; s++)
             {
-                if (TryGetSlotRef(fs, s, out var cc))
+                if (TryGetSlotRef(fs, s, out var slot))
                 {
-                    if (cc.recipeExecuteData != null)
+                    if (slot.recipeExecuteData != null)
                     {
-                        int[] prod = cc.recipeExecuteData.products;
+                        int[] prod = slot.recipeExecuteData.products;
                         if (prod != null && IndexOf(prod, prod.Length, itemId) >= 0) return true;
                     }
                 }
@@ -3150,10 +3150,10 @@ namespace DSPMolecularHub
             int kinds = 0;
             for (int s = 0; s < slotIds.Length; s++)
             {
-                if (!TryGetSlotRef(fs, s, out var cc)) continue;
-                if (cc.recipeId == 0 || cc.recipeExecuteData == null) continue;
-                int[] req = cc.recipeExecuteData.requires;
-                int[] reqCounts = cc.recipeExecuteData.requireCounts;
+                if (!TryGetSlotRef(fs, s, out var slot)) continue;
+                if (slot.recipeId == 0 || slot.recipeExecuteData == null) continue;
+                int[] req = slot.recipeExecuteData.requires;
+                int[] reqCounts = slot.recipeExecuteData.requireCounts;
                 if (req == null) continue;
                 for (int k = 0; k < req.Length; k++)
                 {
