@@ -40,7 +40,7 @@ namespace DSPMolecularHub
         /// </summary>
         private int allocRevision;
         /// <summary>当前分配快照（按格位置：>0 = 筛选物品 id）。</summary>
-        private int[] allocFilters = new int[60];
+        private int[] allocFilters = new int[HubConst.GridCount];
         /// <summary>
         /// Number of leading grids that hold inputs; AppendAllocationJson labels grid g as input
         /// when g is below this value and as product otherwise.
@@ -51,7 +51,7 @@ namespace DSPMolecularHub
         /// RecordAllocation always resets this to 2; it is the reserved count reported in the debug
         /// output, not a value derived from the storage.
         /// </summary>
-        private int allocReservedCount = 2;
+        private int allocReservedCount = HubConst.ReservedGrids;
         /// <summary>分配表是否健康（只读）。</summary>
         public bool GridAllocationOk => allocOk;
         /// <summary>分配失败原因（只读）。</summary>
@@ -60,9 +60,9 @@ namespace DSPMolecularHub
         // ====== 生命周期 / 字段 ======
         public int entityId;
         // 该实体在 FactorySystem.assemblerPool 中的槽位（poolId）。0 表示尚未创建。
-        private int[] slotIds = new int[8];
+        private int[] slotIds = new int[HubConst.SlotCount];
         // 上一次观测到的槽位配方快照，用于检测配方被外部改写。
-        private readonly int[] lastSeenRecipe = new int[8];
+        private readonly int[] lastSeenRecipe = new int[HubConst.SlotCount];
         // 枢纽绑定的物理仓库。
         private StorageComponent storage;
 
@@ -158,7 +158,7 @@ namespace DSPMolecularHub
         /// </summary>
         private int[] SnapshotRecipes()
         {
-            int[] recipes = new int[8];
+            int[] recipes = new int[HubConst.SlotCount];
             for (int i = 0; i < recipes.Length; i++)
             {
                 recipes[i] = GetSlotRecipe(i);
@@ -193,12 +193,12 @@ namespace DSPMolecularHub
                 return false;
             }
             // At most 2 reserved grids and never all of them, so a 2-grid storage reserves 1.
-            int reserved = Mathf.Min(2, size - 1);
+            int reserved = Mathf.Min(HubConst.ReservedGrids, size - 1);
 
             // 收集并集（去重 / 0 跳过），输入按 id 排序
             List<int> inputs = new List<int>(32);
             List<int> products = new List<int>(32);
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 int rid = recipes != null && i < recipes.Length ? recipes[i] : 0;
                 if (rid <= 0) continue;
@@ -570,7 +570,7 @@ namespace DSPMolecularHub
                 return false;
             }
             int size = Mathf.Min(st.size, st.grids.Length);
-            int reserved = Mathf.Min(2, size - 1);
+            int reserved = Mathf.Min(HubConst.ReservedGrids, size - 1);
             return CheckAllocationCapacity(inputCount, productCount, size, reserved, out reason);
         }
 
@@ -838,11 +838,11 @@ namespace DSPMolecularHub
             }
             else
             {
-                allocFilters = new int[60];
+                allocFilters = new int[HubConst.GridCount];
             }
             allocInputCount = inputCount;
             allocProductCount = productCount;
-            allocReservedCount = 2;
+            allocReservedCount = HubConst.ReservedGrids;
             allocOk = ok;
             allocReason = reason ?? "";
             allocRevision++;
@@ -955,7 +955,7 @@ namespace DSPMolecularHub
             get
             {
                 int occ = 0;
-                for (int s = 0; s < 8; s++) if (GetSlotRecipe(s) != 0) occ++;
+                for (int s = 0; s < HubConst.SlotCount; s++) if (GetSlotRecipe(s) != 0) occ++;
                 return occ;
             }
         }
@@ -1014,7 +1014,7 @@ namespace DSPMolecularHub
 
             int firstRecipe = 0;
             int occupied = 0;
-                    for (int s = 0; s < 8; s++)
+                    for (int s = 0; s < HubConst.SlotCount; s++)
                     {
                         int rid = GetSlotRecipe(s);
                         if (rid != 0)
@@ -1085,7 +1085,7 @@ namespace DSPMolecularHub
                     return storage;
                 }
                 // NewStorageComponent 可能返回 null；记录日志并返回 null，让调用方容错。
-                StorageComponent sc = factory.factoryStorage.NewStorageComponent(entityId, 60);
+                StorageComponent sc = factory.factoryStorage.NewStorageComponent(entityId, HubConst.GridCount);
                 if (sc == null)
                 {
                     Plugin.Log.LogError($"[P0] 枢纽实体 {entityId} 补建储藏组件失败（返回空）");
@@ -1174,7 +1174,7 @@ namespace DSPMolecularHub
             }
 
             sb.Append(",\"slots\":[");
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 if (i > 0) sb.Append(',');
                 // All eight slots are listed; pool details are added only for live entries whose
@@ -1217,7 +1217,7 @@ namespace DSPMolecularHub
 
         // --- 槽位级投喂等级缓存（每槽每输入格，-1 = 未知） ------
 
-        private readonly int[][] slotFeedLevels = new int[8][];
+        private readonly int[][] slotFeedLevels = new int[HubConst.SlotCount][];
 
         /// <summary>
         /// Refreshes the input cache, then copies ids; n is limited by max, the cached count and
@@ -1711,9 +1711,9 @@ namespace DSPMolecularHub
                 var sb = new StringBuilder(320);
                 sb.Append("[F1] ").Append(tag).Append("：entityPool.assemblerId=").Append(assemblerId)
                   .Append("，assemblerCursor=").Append(fs.assemblerCursor).Append("，slotIds=[");
-                for (int i = 0; i < 8; i++) { if (i > 0) sb.Append(','); sb.Append(slotIds[i]); }
+                for (int i = 0; i < HubConst.SlotCount; i++) { if (i > 0) sb.Append(','); sb.Append(slotIds[i]); }
                 sb.Append("]，slotRecipes=[");
-                for (int i = 0; i < 8; i++) { if (i > 0) sb.Append(','); sb.Append(GetSlotRecipe(i)); }
+                for (int i = 0; i < HubConst.SlotCount; i++) { if (i > 0) sb.Append(','); sb.Append(GetSlotRecipe(i)); }
                 sb.Append(']');
                 // 同实体组件：id:recipeId:servedLen
                 sb.Append("，同实体组件=[");
@@ -1753,7 +1753,7 @@ namespace DSPMolecularHub
                 }
                 sb.Append("，原生装配候选(recipeId=0且served=null)=").Append(candidate);
                 bool aliased = false;
-                for (int s = 0; s < 8; s++) if (slotIds[s] == assemblerId) aliased = true;
+                for (int s = 0; s < HubConst.SlotCount; s++) if (slotIds[s] == assemblerId) aliased = true;
                 sb.Append("，接口位与槽位冲突=").Append(aliased);
                 if (aliased) Plugin.Log.LogDebug(sb.ToString()); else Plugin.Log.LogDebug(sb.ToString());
             }
@@ -1849,8 +1849,8 @@ namespace DSPMolecularHub
                 PowerConsumerComponent[] pcs = factory.powerSystem.consumerPool;
                 if (pcs != null && hubPcId < pcs.Length && pcs[hubPcId].id == hubPcId)
                 {
-                    pcs[hubPcId].workEnergyPerTick = 360000L;
-                    pcs[hubPcId].idleEnergyPerTick = 7200L;
+                    pcs[hubPcId].workEnergyPerTick = HubConst.WorkEnergyPerTick;
+                    pcs[hubPcId].idleEnergyPerTick = HubConst.IdleEnergyPerTick;
                 }
             }
         }
@@ -1898,7 +1898,7 @@ namespace DSPMolecularHub
                 bool anySlotWorking = false;
                 int firstRecipe = 0;
                 int slotCount = 0;
-                for (int s = 0; s < 8; s++)
+                for (int s = 0; s < HubConst.SlotCount; s++)
                 {
                     int poolId = slotIds[s];
                     if (poolId > 0 && poolId < fs.assemblerPool.Length)
@@ -1930,8 +1930,8 @@ namespace DSPMolecularHub
                         powerFactor = psys.networkServes[netIdOut];
                     if (HotTune.PowerFix)
                     {
-                        if (pc.workEnergyPerTick <= 0L) pc.workEnergyPerTick = 360000L;
-                        if (pc.idleEnergyPerTick <= 0L) pc.idleEnergyPerTick = 7200L;
+                        if (pc.workEnergyPerTick <= 0L) pc.workEnergyPerTick = HubConst.WorkEnergyPerTick;
+                        if (pc.idleEnergyPerTick <= 0L) pc.idleEnergyPerTick = HubConst.IdleEnergyPerTick;
                         // Demand is switched by whether any slot is working, and the local copy is
                         // then written back to the pool.
                         pc.SetRequiredEnergy(anySlotWorking, 1000);
@@ -2006,8 +2006,8 @@ namespace DSPMolecularHub
         public int[] ExportRecipes()
         {
             // Same per-slot read as SnapshotRecipes; invalid slots export 0.
-            int[] recipes = new int[8];
-            for (int i = 0; i < 8; i++)
+            int[] recipes = new int[HubConst.SlotCount];
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 recipes[i] = GetSlotRecipe(i);
             }
@@ -2020,8 +2020,8 @@ namespace DSPMolecularHub
         public int[] ExportSlotPoolIds()
         {
             // Slots without a component export 0, so loading can tell them apart.
-            int[] ids = new int[8];
-            for (int i = 0; i < 8; i++) ids[i] = GetSlotPoolId(i);
+            int[] ids = new int[HubConst.SlotCount];
+            for (int i = 0; i < HubConst.SlotCount; i++) ids[i] = GetSlotPoolId(i);
             return ids;
         }
 
@@ -2037,7 +2037,7 @@ namespace DSPMolecularHub
             FactorySystem fs = factory.factorySystem;
             if (fs.assemblerPool == null) return;
             int adopted = 0;
-            for (int i = 0; i < 8 && i < ids.Length; i++)
+            for (int i = 0; i < HubConst.SlotCount && i < ids.Length; i++)
             {
                 int v = ids[i];
                 if (v <= 0 || v >= fs.assemblerPool.Length) continue;
@@ -2056,7 +2056,7 @@ namespace DSPMolecularHub
             // each accepted change already rebuilds the layout, and one more rebuild follows.
             // Entries of 0 are skipped, so they do not clear a slot.
             if (recipes == null) return;
-            for (int i = 0; i < 8 && i < recipes.Length; i++)
+            for (int i = 0; i < HubConst.SlotCount && i < recipes.Length; i++)
             {
                 if (recipes[i] > 0) SetSlotRecipe(i, recipes[i], false);
             }
@@ -2079,7 +2079,7 @@ namespace DSPMolecularHub
             Player mainPlayer = GameMain.mainPlayer;
             int applied = 0;
             int skippedLocked = 0;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < HubConst.SlotCount; i++)
             {
                 int rid = (i < recipes.Length) ? recipes[i] : 0;
                 if (rid < 0) rid = 0;
@@ -2175,8 +2175,8 @@ namespace DSPMolecularHub
                     // (unknown).
                     if (slotFeedLevels[index] == null)
                     {
-                        int[] lv = new int[8];
-                        for (int i = 0; i < 8; i++) lv[i] = -1;
+                        int[] lv = new int[MaxInputsPerSlot];
+                        for (int i = 0; i < MaxInputsPerSlot; i++) lv[i] = -1;
                         slotFeedLevels[index] = lv;
                     }
                     if (k < slotFeedLevels[index].Length)
@@ -2275,12 +2275,12 @@ namespace DSPMolecularHub
         public int[] ExportSlotFeedLevels()
         {
             // Row s occupies flat[s*8] to flat[s*8+7]; missing rows and positions export -1.
-            int[] flat = new int[8 * 8];
-            for (int s = 0; s < 8; s++)
+            int[] flat = new int[HubConst.SlotCount * MaxInputsPerSlot];
+            for (int s = 0; s < HubConst.SlotCount; s++)
             {
                 int[] row = slotFeedLevels[s];
-                for (int k = 0; k < 8; k++)
-                    flat[s * 8 + k] = (row != null && k < row.Length) ? row[k] : -1;
+                for (int k = 0; k < MaxInputsPerSlot; k++)
+                    flat[s * MaxInputsPerSlot + k] = (row != null && k < row.Length) ? row[k] : -1;
             }
             return flat;
         }
@@ -2290,15 +2290,15 @@ namespace DSPMolecularHub
         {
             // Arrays shorter than 64 are ignored entirely; negative values restore as unknown and
             // values above MaxIncLevel are capped.
-            if (flat == null || flat.Length < 8 * 8) return;
+            if (flat == null || flat.Length < HubConst.SlotCount * MaxInputsPerSlot) return;
             int maxIdx = MaxIncLevel();
-            for (int s = 0; s < 8; s++)
+            for (int s = 0; s < HubConst.SlotCount; s++)
             {
                 int[] row = slotFeedLevels[s];
-                if (row == null) { row = new int[8]; for (int k = 0; k < 8; k++) row[k] = -1; slotFeedLevels[s] = row; }
-                for (int k = 0; k < 8 && k < row.Length; k++)
+                if (row == null) { row = new int[MaxInputsPerSlot]; for (int k = 0; k < MaxInputsPerSlot; k++) row[k] = -1; slotFeedLevels[s] = row; }
+                for (int k = 0; k < MaxInputsPerSlot && k < row.Length; k++)
                 {
-                    int v = flat[s * 8 + k];
+                    int v = flat[s * MaxInputsPerSlot + k];
                     if (v < 0) { row[k] = -1; continue; }
                     row[k] = (v > maxIdx) ? maxIdx : v;
                 }
@@ -2613,7 +2613,7 @@ namespace DSPMolecularHub
             int bi = QsBuildingInc(factory.planet.id, entityId);
             float factor = QsSpeedFactor(bi);
             // 槽位标准速度 10000
-            const int baseSpeed = 10000;
+            const int baseSpeed = HubConst.SlotSpeedInt;
             int targ = (factor > 1.0001f) ? (int)(baseSpeed * factor + 0.5f) : baseSpeed;
             for (int s = 0; s < slotIds.Length; s++)
                 {
@@ -2875,7 +2875,7 @@ namespace DSPMolecularHub
         {
             if (factory == null || factory.factorySystem == null) return;
             FactorySystem fs = factory.factorySystem;
-            if (index < 0 || index >= 8) return;
+            if (index < 0 || index >= HubConst.SlotCount) return;
             int poolId = slotIds[index];
             if (poolId > 0 && poolId < fs.assemblerPool.Length && fs.assemblerPool[poolId].id == poolId
                 && (fs.assemblerPool[poolId].entityId == entityId
@@ -2889,7 +2889,7 @@ namespace DSPMolecularHub
             {
                 // 新建独立装配组件（entityId=0，共用枢纽 pcId）；NewAssemblerComponent 会覆盖实体的 assemblerId，需还原
                 int keptAssemblerId = factory.entityPool[entityId].assemblerId;
-            int slotId = fs.NewAssemblerComponent(entityId, 10000);
+            int slotId = fs.NewAssemblerComponent(entityId, HubConst.SlotSpeedInt);
             factory.entityPool[entityId].assemblerId = keptAssemblerId;
                 if (slotId <= 0)
                 {
@@ -2907,7 +2907,7 @@ namespace DSPMolecularHub
 
             // 先备份 entity.assemblerId，NewAssemblerComponent 会覆盖它
             int savedAssemblerId = factory.entityPool[entityId].assemblerId;
-                poolId = fs.NewAssemblerComponent(entityId, 10000);
+                poolId = fs.NewAssemblerComponent(entityId, HubConst.SlotSpeedInt);
                 if (poolId <= 0)
                 {
                     Plugin.Log.LogError($"枢纽槽位 {index} 分配 assemblerPool 组件失败（返回 {poolId}），该槽位本次不可用。");
@@ -3140,7 +3140,7 @@ namespace DSPMolecularHub
             // requireCounts 2 gives a target of 8, so 3 in stock leave 5 and 10 in stock still
             // count 1; the same item in two slots adds both. Inputs whose filtered grids are full
             // are left out, at most 32 kinds are tracked, and unused result entries stay 0.
-            int[] ids = new int[6];
+            int[] ids = new int[HubConst.MaxAdvertisedNeeds];
             FactorySystem fs = (factory != null) ? factory.factorySystem : null;
             if (fs == null) return ids;
             StorageComponent st = EnsureStorage();
@@ -3176,7 +3176,7 @@ namespace DSPMolecularHub
             }
 
             // 选 ≤6 种缺口最大的输入
-            for (int sel = 0; sel < 6; sel++)
+            for (int sel = 0; sel < HubConst.MaxAdvertisedNeeds; sel++)
             {
                 int best = -1;
                 for (int j = 0; j < kinds; j++)
