@@ -1156,13 +1156,13 @@ namespace DSPMolecularHub
                 sb.Append(",\"type\":").Append((int)st.type);
                 sb.Append(",\"bans\":").Append(st.bans);
                 sb.Append(",\"grids\":[");
-                int firstStorageGrid = 0;
+                int emitted = 0;
                 int storageSize = Math.Min(st.size, st.grids != null ? st.grids.Length : 0);
                 for (int g = 0; g < storageSize; g++)
                 {
                     StorageComponent.GRID grid = st.grids[g];
                     if (grid.itemId <= 0 && grid.filter <= 0 && grid.count <= 0) continue;
-                    if (firstStorageGrid++ > 0) sb.Append(',');
+                    if (emitted++ > 0) sb.Append(',');
                     sb.Append("{\"i\":").Append(g);
                     sb.Append(",\"item\":").Append(grid.itemId);
                     sb.Append(",\"filter\":").Append(grid.filter);
@@ -1897,7 +1897,7 @@ namespace DSPMolecularHub
 
                 bool anySlotWorking = false;
                 int firstRecipe = 0;
-                int slotCount = 0;
+                int occupiedSlots = 0;
                 for (int s = 0; s < HubConst.SlotCount; s++)
                 {
                     int poolId = slotIds[s];
@@ -1911,7 +1911,7 @@ namespace DSPMolecularHub
                             if (slot.recipeId > 0)
                             {
                                 if (firstRecipe == 0) firstRecipe = slot.recipeId;
-                                slotCount++;
+                                occupiedSlots++;
                             }
                         }
                     }
@@ -1925,9 +1925,9 @@ namespace DSPMolecularHub
                     && psys.consumerPool[pcId0].id == pcId0)
                 {
                     PowerConsumerComponent pc = psys.consumerPool[pcId0];
-                    int netIdOut = pc.networkId;
-                    if (psys.networkServes != null && netIdOut >= 0 && netIdOut < psys.networkServes.Length)
-                        powerFactor = psys.networkServes[netIdOut];
+                    int networkId = pc.networkId;
+                    if (psys.networkServes != null && networkId >= 0 && networkId < psys.networkServes.Length)
+                        powerFactor = psys.networkServes[networkId];
                     if (HotTune.PowerFix)
                     {
                         if (pc.workEnergyPerTick <= 0L) pc.workEnergyPerTick = HubConst.WorkEnergyPerTick;
@@ -1990,8 +1990,8 @@ namespace DSPMolecularHub
                     // slots whose entry is tied to this entity.
                     if (signPool[entityId].signType != 0) signPool[entityId].signType = 0;
                     uint iType = (uint)(firstRecipe > 0 ? 2 : 0);
-                    if (signPool[entityId].iconType != iType || (int)signPool[entityId].iconId0 != firstRecipe || signPool[entityId].count0 != slotCount)
-                    { signPool[entityId].iconType = iType; signPool[entityId].iconId0 = (uint)firstRecipe; signPool[entityId].count0 = slotCount; }
+                    if (signPool[entityId].iconType != iType || (int)signPool[entityId].iconId0 != firstRecipe || signPool[entityId].count0 != occupiedSlots)
+                    { signPool[entityId].iconType = iType; signPool[entityId].iconId0 = (uint)firstRecipe; signPool[entityId].count0 = occupiedSlots; }
                 }
             }
             catch (Exception e)
@@ -3159,10 +3159,10 @@ namespace DSPMolecularHub
                 {
                     int itemId = req[k];
                     if (itemId <= 0) continue;
-                    int need_k = (reqCounts != null && k < reqCounts.Length && reqCounts[k] > 0) ? reqCounts[k] : 1;
+                    int reqCount = (reqCounts != null && k < reqCounts.Length && reqCounts[k] > 0) ? reqCounts[k] : 1;
                     // 筛选格已满的输入不再广告
                     if (!HasAutomationInputSpace(itemId)) continue;
-                    int target = need_k * 4;
+                    int target = reqCount * 4;
                     int stock = 0;
                     if (st != null) stock = CountGrids(st, itemId);
                     int deficit = target - stock;
