@@ -1727,8 +1727,7 @@ namespace DSPMolecularHub
                 sb.Append(']');
                 // 候选扫描：同实体、未设配方且 served==null 的组件（只读）
                 int candidate = -1;
-                int scanLimit2 = Mathf.Min(fs.assemblerCursor, fs.assemblerPool.Length);
-                for (int p = 1; p < scanLimit2; p++)
+                for (int p = 1; p < scanLimit; p++)
                     if (fs.assemblerPool[p].id == p && fs.assemblerPool[p].entityId == entityId
                         && p != assemblerId && fs.assemblerPool[p].recipeId == 0 && fs.assemblerPool[p].served == null)
                     { candidate = p; break; }
