@@ -1538,10 +1538,10 @@ namespace DSPMolecularHub
             {
                 for (int i = 0; i < slotIds.Length; i++)
                 {
-                    int v = slotIds[i];
+                    int poolId = slotIds[i];
                     // Entries out of range or no longer live are skipped.
-                    if (v <= 0 || v >= fs.assemblerPool.Length || fs.assemblerPool[v].id != v) continue;
-                    RefundSlotToStorageOrPlayer(fs, p, v);
+                    if (poolId <= 0 || poolId >= fs.assemblerPool.Length || fs.assemblerPool[poolId].id != poolId) continue;
+                    RefundSlotToStorageOrPlayer(fs, p, poolId);
                 }
             }
             StorageComponent st = EnsureStorage();
@@ -2038,11 +2038,11 @@ namespace DSPMolecularHub
             int adopted = 0;
             for (int i = 0; i < HubConst.SlotCount && i < ids.Length; i++)
             {
-                int v = ids[i];
-                if (v <= 0 || v >= fs.assemblerPool.Length) continue;
-                if (fs.assemblerPool[v].id != v) continue;
-                if (fs.assemblerPool[v].entityId > 0) continue; // 已挂在别的实体上
-                slotIds[i] = v;
+                int poolId = ids[i];
+                if (poolId <= 0 || poolId >= fs.assemblerPool.Length) continue;
+                if (fs.assemblerPool[poolId].id != poolId) continue;
+                if (fs.assemblerPool[poolId].entityId > 0) continue; // 已挂在别的实体上
+                slotIds[i] = poolId;
                 adopted++;
             }
             if (adopted > 0) Plugin.Log.LogDebug($"[save] 实体 {entityId}：按存档槽位下标重连 {adopted} 个配方槽");
