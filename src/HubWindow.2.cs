@@ -44,7 +44,7 @@ namespace DSPMolecularHub
         private readonly Text[] matCounts = new Text[8];
         private readonly Image[] matFrames = new Image[8];
         private readonly Text[] matTags = new Text[8];
-        // ★ v1.1.0：产物展示格（和原料格同款，下方单独一行）
+        // 产物展示格（和原料格同款，下方单独一行）
         private readonly Image[] prodIcons = new Image[8];
         private readonly Text[] prodCounts = new Text[8];
         private readonly Image[] prodFrames = new Image[8];
@@ -53,14 +53,14 @@ namespace DSPMolecularHub
         private readonly int[] matItems = new int[8];
         private readonly int[] uiTempUnadvertised = new int[16];
 
-        // ★ v0.1.8：右键配方栏 → 打开原版装配机窗口（AssemblerWindow）
+        // 右键配方栏 → 打开原版装配机窗口（AssemblerWindow）
         //   - 窗口打开时临时挪到画面上方，原版窗关闭后还原
         private int vanillaSlot = -1;        // -1 未打开 / 0..7 当前打开的槽位
         private readonly float[] clearBtnLast = new float[8];   // 清空按钮的冷却计时（避免双触发）
 
-        private UnityEngine.Font font;       // ★ v0.1.10：游戏自带字体
+        private UnityEngine.Font font;       // 游戏自带字体
 
-        // ★ v0.1.10：窗口只建一次，之后只 SetActive 显隐。
+        // 窗口只建一次，之后只 SetActive 显隐。
         private bool built;
 
         private static bool vanillaWinPosSaved;
@@ -70,7 +70,7 @@ namespace DSPMolecularHub
         private Text inputHintText;
         private float matFlashUntil;
 
-        // ★ v0.1.9：配方栏详情信息窗口
+        // 配方栏详情信息窗口
         private RectTransform detailPanel;
         private Text detailText;
         private int detailSlot = -1;
@@ -209,7 +209,7 @@ namespace DSPMolecularHub
             catch (Exception ex) { Plugin.Log.LogDebug("[hubwindow] 清除查看焦点失败：" + ex.Message); }
         }
 
-        // ★ v0.1.11 还原原版装配机窗口坐标
+        // 还原原版装配机窗口坐标
         public static void RestoreVanillaWindowPos()
         {
             if (!vanillaWinPosSaved) return;
@@ -234,7 +234,7 @@ namespace DSPMolecularHub
             if (built) return;   // ★ 只 SetActive 不 Destroy，避免每次打开重建
             built = true;
 
-            // ★ v0.1.10：取游戏自带字体
+            // 取游戏自带字体
             font = FindGameFont();
 
             // Canvas：覆盖整个游戏屏幕，放在 sortingOrder 很高的位置
@@ -266,7 +266,7 @@ namespace DSPMolecularHub
             try { _ = Instance != null; } catch { }
         }
 
-        // ★ v1.0.7.3：诊断——打印每个槽位的 assemblerPool id
+        // 诊断——打印每个槽位的 assemblerPool id
         public void LogSlotIds(HubComponent h)
         {
             try
@@ -286,7 +286,7 @@ namespace DSPMolecularHub
             var panelGo = MakeNode("panel", root, Vector2.zero, new Vector2(0.5f, 0.5f));
             var panel = panelGo.GetComponent<RectTransform>();
             panel.pivot = new Vector2(0.5f, 0.5f);
-            panel.sizeDelta = new Vector2(620f, 660f);      // ★ v0.1.12：高度 600 → 660 适配材料/产物双行
+            panel.sizeDelta = new Vector2(620f, 660f);      // 高度 600 → 660 适配材料/产物双行
             panel.anchoredPosition = SavedPanelPos;
             var panelBg = panelGo.AddComponent<Image>();
             panelBg.color = new Color(0.06f, 0.13f, 0.12f, 0.94f);
@@ -521,7 +521,7 @@ namespace DSPMolecularHub
                 rclick.onRightClick = OnSlotRightClick;
             }
 
-            // ★ v0.1.10：材料栏和产物栏一起常驻显示（原料在上，产物在下）。
+            // 材料栏和产物栏一起常驻显示（原料在上，产物在下）。
 
             // ---- 原料（一行 8 格）----
             var matPanelGo = MakeNode("matPanel", panel, new Vector2(0f, -260f), new Vector2(0.5f, 1f));
@@ -667,13 +667,13 @@ namespace DSPMolecularHub
             stateText = MakeText("state", panel, "", 16, TextAnchor.UpperLeft,
                 new Vector2(12f, -524f), new Vector2(0f, 1f), new Vector2(0f, 1f));
             stateText.rectTransform.pivot = new Vector2(0f, 1f);
-            stateText.rectTransform.anchoredPosition = new Vector2(12f, -524f);  // ★ v0.1.12：行高 100
+            stateText.rectTransform.anchoredPosition = new Vector2(12f, -524f);  // 行高 100
             stateText.rectTransform.sizeDelta = new Vector2(panel.sizeDelta.x - 24f, 100f);
             stateText.color = new Color(0.75f, 0.85f, 0.83f);
             stateText.horizontalOverflow = HorizontalWrapMode.Wrap;
             stateText.verticalOverflow = VerticalWrapMode.Overflow;
 
-            // ★ v0.1.9：详情信息窗口
+            // 详情信息窗口
             var detailGo = MakeNode("detail", root, new Vector2(330f, 0f), new Vector2(0.5f, 0.5f));
             detailPanel = detailGo.GetComponent<RectTransform>();
             detailPanel.pivot = new Vector2(0.5f, 0.5f);
@@ -726,7 +726,7 @@ namespace DSPMolecularHub
             t.fontSize = size;
             t.alignment = anchor;
             t.color = Color.white;
-            // ★ v0.1.10：使用游戏自带字体
+            // 使用游戏自带字体
             if (font != null) t.font = font;
             // Text never catches raycasts, so labels placed over buttons do not block their
             // clicks.
@@ -734,7 +734,7 @@ namespace DSPMolecularHub
             return t;
         }
 
-        // ★ v0.1.10：游戏自带字体。
+        // 游戏自带字体。
         //   取法：扫描游戏里现存的 Text 组件，拿第一个非空 font。
         private static Font FindGameFont()
         {
@@ -819,7 +819,7 @@ namespace DSPMolecularHub
             }
         }
 
-        // ★ v1.1.1：原料栏是本建筑的原料总线；左键把该原料收入背包
+        // 原料栏是本建筑的原料总线；左键把该原料收入背包
         private void OnMaterialClick(int slotIndex)
         {
             try
@@ -836,7 +836,7 @@ namespace DSPMolecularHub
                 // The amount actually taken is what gets moved on, not the amount requested,
                 // because the take may return less.
                 int taken = hub.TakeStock(itemId, held);
-                // ★ v1.1.1：写背包，放不下的退回总线
+                // 写背包，放不下的退回总线
                 int moved = 0;
                 try
                 {
@@ -930,7 +930,7 @@ namespace DSPMolecularHub
             catch (Exception ex) { Plugin.Log.LogWarning("清空槽位异常：" + ex.Message); }
         }
 
-        // ★ v0.1.9：切换详情信息窗口（-1 = 关闭）
+        // 切换详情信息窗口（-1 = 关闭）
         private void ToggleDetail(int slotIndex)
         {
             if (slotIndex < 0 || slotIndex >= 8)
@@ -949,7 +949,7 @@ namespace DSPMolecularHub
         }
 
         /// <summary>
-        /// ★ v0.1.8：右键配方栏 → 打开原版装配机信息窗口。
+        /// 右键配方栏 → 打开原版装配机信息窗口。
         /// 临时把实体的 assemblerId 换成该槽位的 pool id，打开原版窗口后还原；
         /// 原版窗口挪到上方（不挡枢纽格子），原版窗关闭后在 UpdateUI 里还原位置。
         /// 原版窗口不可用或出错时降级为详情信息窗口。
@@ -1154,7 +1154,7 @@ namespace DSPMolecularHub
                 if (slotSelect[i] != null) slotSelect[i].gameObject.SetActive(i == selectedSlot);
             }
 
-            // ★ v1.1.1：原料行
+            // 原料行
             int nUnique;
             // The hub fills at most 8 input ids; a throw counts as no inputs so the row just shows
             // empty cells.
@@ -1265,7 +1265,7 @@ namespace DSPMolecularHub
                 }
             }
 
-            // ★ v0.1.9：详情信息窗口
+            // 详情信息窗口
             if (detailPanel != null)
             {
                 if (detailSlot < 0)
