@@ -126,8 +126,8 @@ public static class GameSave
         w.Write(fs.inserterCursor);
         for (int i = 1; i < fs.inserterCursor; i++)
         {
-            InserterComponent n = fs.inserterPool[i];
-            w.Write(n.id); w.Write(n.entityId); w.Write(n.insertTarget); w.Write(n.insertOffset); w.Write(n.careNeeds); w.Write(n.filter);
+            InserterComponent ins = fs.inserterPool[i];
+            w.Write(ins.id); w.Write(ins.entityId); w.Write(ins.insertTarget); w.Write(ins.insertOffset); w.Write(ins.careNeeds); w.Write(ins.filter);
         }
         PowerSystem ps = f.powerSystem;
         w.Write(ps.consumerCursor);
