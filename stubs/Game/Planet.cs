@@ -212,8 +212,7 @@ public class FactorySystem
     {
         inserterPool[inserterId].insertTarget = insertTarget;
         inserterPool[inserterId].insertOffset = (short)offset;
-        bool care = insertTarget > 0 && (factory.entityPool[insertTarget].assemblerId > 0 || factory.entityPool[insertTarget].storageId > 0);
-        inserterPool[inserterId].careNeeds = care;
+        inserterPool[inserterId].careNeeds = insertTarget > 0 && (factory.entityPool[insertTarget].assemblerId > 0 || factory.entityPool[insertTarget].storageId > 0);
     }
 
     /// <summary>One inserter tick: each inserter holding a filter item delivers one to its target.</summary>

@@ -52,8 +52,7 @@ namespace UnityEngine
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             if (original is GameObject g)
             {
-                GameObject copy = GameObject.CloneTree(g, parent);
-                return (T)(Object)copy;
+                return (T)(Object)GameObject.CloneTree(g, parent);
             }
             if (original is Component comp)
             {
