@@ -341,13 +341,13 @@ public class WindowTests
         Assert.All(menu.childButtons[0].transitions, t => Assert.NotNull(t));
 
         var go = new GameObject("button");
-        var img2 = go.AddComponent<Image>();
+        var image = go.AddComponent<Image>();
         var btn = go.AddComponent<UIButton>();
-        btn.transitions = new UIButton.Transition[] { null, new UIButton.Transition { target = img2, normalColor = new Color(1f, 0f, 0f) } };
+        btn.transitions = new UIButton.Transition[] { null, new UIButton.Transition { target = image, normalColor = new Color(1f, 0f, 0f) } };
         var bare = new GameObject("bare").AddComponent<UIButton>();
         Host.Frames(1);
         Assert.NotNull(btn.transitions[0]);
-        Assert.Equal(0f, img2.color.g);
+        Assert.Equal(0f, image.color.g);
         Assert.Empty(bare.transitions);
         Object.Destroy(go);
         Object.Destroy(bare.gameObject);
